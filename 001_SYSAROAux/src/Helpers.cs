@@ -1,0 +1,8 @@
+namespace SYSARO.Aux;
+
+/// <summary>
+/// No members yet.
+/// </summary>
+public static class Helpers
+{
+}

@@ -1,0 +1,1202 @@
+using SYSARO.HzzoAgentLib.Data;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Data.OleDb;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using static SYSARO.HzzoAgentLib.InvoiceSource;
+
+#nullable enable
+
+namespace SYSARO.HzzoAgentLib
+{
+  public sealed class InvoiceSource : DataSourceBase
+  {
+    private readonly OrgUnitProfile    m_orgUnitProfile;
+    private readonly List<InvoicingDevice> m_invoicingDevices;
+    private readonly Schema            m_schema;
+
+
+    public OrgUnitProfile OrgUnitProfile                        => m_orgUnitProfile;
+    public IReadOnlyList<InvoicingDevice> InvoicingDevices      => m_invoicingDevices;
+
+
+    protected override SchemaBase GetSchema()                   => m_schema;
+
+    private InvoiceSourceCounter? m_invoiceSourceCounter;
+
+
+    public bool IsOrgUnit(HzzoUnitId hzzoUnitId)
+    {
+      return HzzoUnitId.Comparer.Equals(hzzoUnitId, m_orgUnitProfile.HzzoUnitId);
+    }
+
+    public CapitRecord InsertCapit(CapitRecord rec)
+    {
+      // Only a record without a database index can be inserted. A record that has already been
+      // stored throws here.
+      if (!rec.IsTemporaryRecord)
+        throw new UnexpectedException("InsertCapit");
+
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.InsertCapitSql,
+                        db:       m_db,
+                        input:    Schema.GetInsertCapitParams(m_invoiceSourceCounter!, rec),
+                        preserve: true
+                      );
+
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+
+        // The autonumber is read before Take. Take moves the counter on only after the insert has
+        // affected exactly one row, so a failed insert uses up no record number.
+        return new CapitRecord
+               (
+                  OleDbHelper.GetLastAutoNumber(m_db),
+                  m_invoiceSourceCounter!.Take(),
+                  rec
+               );
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public void InsertCapitRequest(DateTime now, CapitRequest rec)
+    {
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.InsertCapitRequestSql,
+                        db:       m_db,
+                        input:    Schema.GetInsertCapitRequestParams(now, rec),
+                        preserve: true
+                      );
+
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+
+        // The new request row's autonumber becomes the request index for every record inserted
+        // after it. Its record number begins at 0, which Take rejects, so records can only be
+        // numbered once Start has been called.
+        m_invoiceSourceCounter = new InvoiceSourceCounter(OleDbHelper.GetLastAutoNumber(m_db));
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public InvoiceRecord InsertInvoiceForCapit(InvoiceRecord rec)
+    {
+      try
+      {
+        if (!rec.IsTemporaryRecord)
+          throw new UnexpectedException("InsertInvoiceForCapit");
+
+        InvoiceRecord invoiceRecord;
+
+        using var transaction = m_db.BeginTransaction();
+        try
+        {
+          using var q1 = OleDbHelper.CreateCommand
+                        (
+                          sql:      Schema.InsertInvoiceSql,
+                          db:       m_db,
+                          input:    Schema.GetInsertInvoiceSqlParams(rec),
+                          preserve: true
+                        );
+
+          q1.Transaction = transaction;
+
+          var res = q1.ExecuteNonQuery();
+          if (1 != res)
+            throw new InvalidUpdateRecordCountException();
+
+          // The autonumber is read inside the transaction so it belongs to this invoice insert.
+          // The invoice record built here is what the second statement uses to link the
+          // capitation.
+          invoiceRecord = new InvoiceRecord(OleDbHelper.GetLastAutoNumber(m_db, transaction), rec);
+
+          using var q2 = OleDbHelper.CreateCommand
+                        (
+                          sql:      Schema.InsertInvoiceCapitSql,
+                          db:       m_db,
+                          input:    Schema.GetInsertInvoiceCapitSqlParams(invoiceRecord),
+                          preserve: false
+                        );
+
+          q2.Transaction = transaction;
+
+          res = q2.ExecuteNonQuery();
+          // A link that does not update exactly one row throws. The catch below then rolls back
+          // the invoice row as well, so an invoice is never committed without its capitation link.
+          if (1 != res)
+            throw new UnexpectedException("InsertInvoiceForCapit");
+        }
+        catch
+        {
+          // A rollback that fails is swallowed so the original exception is the one rethrown.
+          try { transaction.Rollback(); } catch { }
+          throw;
+        }
+        // Commit happens only after both statements have affected exactly one row.
+        transaction.Commit();
+
+        return invoiceRecord;
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public InvoiceRecord InsertInvoiceForRecap(InvoiceRecord rec, SpecRecord spec)
+    {
+      try
+      {
+        if (!rec.IsTemporaryRecord)
+          throw new UnexpectedException("InsertInvoiceForRecap");
+
+        InvoiceRecord invoiceRecord;
+
+        using var transaction = m_db.BeginTransaction();
+        try
+        {
+          using var q1 = OleDbHelper.CreateCommand
+                        (
+                          sql:      Schema.InsertInvoiceSql,
+                          db:       m_db,
+                          input:    Schema.GetInsertInvoiceSqlParams(rec),
+                          preserve: true
+                        );
+
+          q1.Transaction = transaction;
+
+          var res = q1.ExecuteNonQuery();
+          if (1 != res)
+            throw new InvalidUpdateRecordCountException();
+
+          invoiceRecord = new InvoiceRecord(OleDbHelper.GetLastAutoNumber(m_db, transaction), rec);
+
+          string sqlSpecInvRef;
+
+          // The spec's cost allocation decides which invoice reference column gets the new
+          // invoice. Any other value throws, and the whole transaction is rolled back.
+          switch (spec.CostAllocation)
+          {
+            case CostAllocation.BasicInsurance:
+
+              sqlSpecInvRef = m_schema.UpdateSpecBasicInvoiceRefSql;
+              break;
+
+            case CostAllocation.SupplementalInsurance:
+
+              sqlSpecInvRef = m_schema.UpdateSpecSupplementalInvoiceRefSql;
+              break;
+
+            default:
+
+              throw new UnexpectedException("InsertInvoiceForRecap");
+          }
+
+          using var q2 = OleDbHelper.CreateCommand
+                        (
+                          sql:      sqlSpecInvRef,
+                          db:       m_db,
+                          input:    Schema.GetUpdateSpecInvoiceRefParams(invoiceRecord, spec),
+                          preserve: false
+                        );
+
+          q2.Transaction = transaction;
+
+          res = q2.ExecuteNonQuery();
+          // Exactly one spec row must take the reference. Otherwise the invoice insert is undone
+          // too.
+          if (1 != res)
+            throw new UnexpectedException("InsertInvoiceForRecap");
+        }
+        catch
+        {
+          try { transaction.Rollback(); } catch { }
+          throw;
+        }
+        transaction.Commit();
+
+        return invoiceRecord;
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public RecapRecord InsertRecap(RecapRecord rec)
+    {
+      if (!rec.IsTemporaryRecord)
+        throw new UnexpectedException("InsertRecap");
+
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.InsertRecapSql,
+                        db:       m_db,
+                        input:    Schema.GetInsertRecapParams(m_invoiceSourceCounter!, rec),
+                        preserve: true
+                      );
+
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+
+        // Same order as in InsertCapit: the stored reference and the returned reference both come
+        // from the counter's value before Take moves it on.
+        return new RecapRecord
+               (
+                  OleDbHelper.GetLastAutoNumber(m_db),
+                  m_invoiceSourceCounter!.Take(),
+                  rec
+               );
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+      
+    public void InsertRecapRequest(DateTime now, RecapRequest rec)
+    {
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.InsertRecapRequestSql,
+                        db:       m_db,
+                        input:    Schema.GetInsertRecapRequestParams(now, rec),
+                        preserve: true
+                      );
+
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+
+        // Same as for capitation requests: the counter is rebuilt on the new request's autonumber
+        // and stays unstarted until a success update calls Start.
+        m_invoiceSourceCounter = new InvoiceSourceCounter(OleDbHelper.GetLastAutoNumber(m_db));
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public IEnumerable<(CapitRecord rec, uint count)> SelectCapitsForInvoicing(DateTime dateFrom, DateTime dateTo, short? month, short? year)
+    {
+      using var q = OleDbHelper.CreateCommand
+                    (
+                      sql:      m_schema.SelectCapitsForInvoicingSql,
+                      db:       m_db,
+                      input:    Schema.GetSelectCapitsForInvoicingParams(dateFrom, dateTo, month, year),
+                      preserve: true
+                    );
+
+      using var r = q.ExecuteReader();
+
+      // The reader is always one row ahead. The first row of the next group has already been read
+      // when a group is yielded, so the outer loop must not call Read again before it takes that
+      // row.
+      var hasMoreRecords = r.Read();
+      
+      while (hasMoreRecords)
+      {
+        var capitRec  = m_schema.GetCapitRecordValue(r);
+        var recCount  = 0U;
+
+        hasMoreRecords = r.Read();
+        // Rows for one capitation arrive consecutively, so grouping compares each following row
+        // with the first row of its group. The first row is not counted: three rows for one
+        // capitation yield a count of 2. A change in the query's ordering would split a group into
+        // several results.
+        while (hasMoreRecords && m_schema.GetCapitRecordValue(r).ReferencesSameCapit(capitRec))
+        {
+          ++recCount;
+          hasMoreRecords = r.Read();
+        }
+
+        yield return (capitRec, recCount);
+      }
+    }
+
+    public IEnumerable<InvoiceRecord> SelectInvoicesForSending(DateTime dateFrom, DateTime dateTo, DocumentNumber invoiceNumber)
+    {
+      using var q = OleDbHelper.CreateCommand
+                    (
+                      sql:      Schema.SelectInvoicesForSendingSql,
+                      db:       m_db,
+                      input:    Schema.GetSelectInvoicesForSendingParams(dateFrom, dateTo, invoiceNumber),
+                      preserve: true
+                    );
+
+      using var r = q.ExecuteReader();
+
+      while (r.Read())
+        yield return m_schema.GetInvoiceRecordValue(r, m_orgUnitProfile.HzzoUnitId.InstCode);
+    }
+
+      public DateTime? SelectOldestNonRecapedSpecDate(DateTime minDate)
+      {
+        try
+        {
+          using var q = OleDbHelper.CreateCommand
+                        (
+                          sql: m_schema.SelectOldestNonRecapedSpecDateSql,
+                          db: m_db,
+                          input: Schema.GetSelectOldestNonRecapedSpecDateParams(minDate),
+                          preserve: true
+                        );
+
+          return Schema.GetSelectOldestNonRecapedSpecDateValue(q);
+        }
+        catch (InvoiceSourceException) { throw; }
+        catch (Exception ex)
+        {
+          throw new InvoiceSourceException(m_schema, ex);
+        }
+      }
+    
+    public IEnumerable<(SpecRecord spec, RecapRecord recap, uint count)> SelectRecapsForInvoicing(DateTime dateFrom, DateTime dateTo, string specNumber)
+    {
+      using var q = OleDbHelper.CreateCommand
+                    (
+                      sql:      m_schema.SelectRecapsForInvoicingSql,
+                      db:       m_db,
+                      input:    Schema.GetSelectRecapsForInvoicingParams(dateFrom, dateTo, specNumber, RecapStatus.Approved),
+                      preserve: true
+                    );
+
+      using var r = q.ExecuteReader();
+
+      var hasMoreRecords = r.Read();
+      
+      while (hasMoreRecords)
+      {
+        var recapRec  = m_schema.GetRecapRecordValue(r);
+        var specRec   = m_schema.GetSpecRecordValue(r);
+        var recCount  = 0U;
+
+        hasMoreRecords = r.Read();
+        // The same grouping as for capitations, keyed on the spec. The yielded count leaves out
+        // the first row, so a spec with a single recap row yields a count of 0.
+        while (hasMoreRecords && m_schema.GetRecapRecordValue(r).ReferencesSameSpec(recapRec))
+        {
+          ++recCount;
+          hasMoreRecords = r.Read();
+        }
+
+        yield return (specRec, recapRec, recCount);
+      }
+    }
+
+    public void UpdateInvoiceNumberLock(InvoiceRecord rec)
+    {
+      try
+      {
+        // The invoice number lock needs an invoice that already exists. A temporary record throws
+        // before any SQL runs.
+        if (rec.IsTemporaryRecord)
+          throw new UnexpectedException("UpdateInvoiceNumberLock");
+
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.UpdateInvoiceNumberLockSql,
+                        db:       m_db,
+                        input:    Schema.GetUpdateInvoiceNumberLockParams(rec),
+                        preserve: true
+                      );
+
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public void UpdateInvoiceSendingStatus(InvoiceRecord rec, DateTime sendingDtm, string? invoiceBrokerId)
+    {
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.UpdateInvoiceSendingStatusSql,
+                        db:       m_db,
+                        input:    Schema.GetUpdateInvoiceSendingStatusParams(rec, sendingDtm, invoiceBrokerId),
+                        preserve: true
+                      );
+
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public void UpdateLastCapitRequestSucceeded(CapitResult rec)
+    {
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.UpdateRequestSuccededSql,
+                        db:       m_db,
+                        input:    Schema.GetUpdateCapitRequestSuccededParams(m_invoiceSourceCounter!, rec),
+                        preserve: true
+                      );
+
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+
+        // The counter is started only after the success row is written. Records inserted
+        // afterwards are numbered from 1 under this request index.
+        m_invoiceSourceCounter!.Start();
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public void UpdateLastRequestFailed(Exception exFail)
+    {
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.UpdateRecapRequestFailedSql,
+                        db:       m_db,
+                        input:    m_schema.GetUpdateRequestFailedParams(m_invoiceSourceCounter!, exFail),
+                        preserve: true
+                      );
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    public void UpdateLastRecapRequestSucceeded(RecapResult rec)
+    {
+      try
+      {
+        using var q = OleDbHelper.CreateCommand
+                      (
+                        sql:      Schema.UpdateRequestSuccededSql,
+                        db:       m_db,
+                        input:    Schema.GetUpdateRecapRequestSuccededParams(m_invoiceSourceCounter!, rec),
+                        preserve: true
+                      );
+        var res = q.ExecuteNonQuery();
+        if (1 != res)
+          throw new InvalidUpdateRecordCountException();
+
+        // Same as for capitations: numbering from 1 begins only once the request is marked
+        // succeeded.
+        m_invoiceSourceCounter!.Start();
+      }
+      catch (InvoiceSourceException) { throw; }
+      catch (Exception ex)
+      {
+        throw new InvoiceSourceException(m_schema, ex);
+      }
+    }
+
+    /// <summary>
+    /// Opens the practice database and reads the org-unit profile and its invoicing devices. If any
+    /// step fails, the connection is closed before the wrapped exception is thrown, so the caller
+    /// gets either an open connection with a complete profile or nothing.
+    /// </summary>
+    private static OleDbConnection OpenDatabase(HeraSettings settings, Schema schema, string institutionCode, out OrgUnitProfile profile, out List<InvoicingDevice> invoicingDevices)
+    {
+      var db = OleDbHelper.OpenDatabase(settings.OleDbProvider, settings.GetDatabasePath(schema.SchemaName), false);
+      try
+      {
+        using (var q = OleDbHelper.CreateCommand(sql: schema.SelectOrgUnitProfileSql, db: db))
+        {
+          using var r = q.ExecuteReader(CommandBehavior.SingleRow);
+          // A database without a profile row is a configuration error. Only the first row is read.
+          if (!r.Read())
+            throw new HeraConfigRecordMissingException(schema.SchemaName);
+
+          profile = schema.GetOrgUnitProfileValue(r, institutionCode);
+        }
+
+        // The device query is filtered by the unit code from the profile that was just read, so
+        // the profile query must run first.
+        using (var q = OleDbHelper.CreateCommand(sql: schema.SelectInvoicingDevicesSql, db: db, input: Schema.GetSelectInvoicingDevicesParams(profile.HzzoUnitId)))
+        {
+          using var r = q.ExecuteReader();
+
+          invoicingDevices = new List<InvoicingDevice>();
+          while (r.Read())
+            invoicingDevices.Add(Schema.GetInvoicingDeviceValue(r));
+        }
+      }
+      catch (Exception ex)
+      {
+        OleDbHelper.CloseDatabase(db);
+        throw new InvoiceSourceException(schema, ex);
+      }
+
+      return db;
+    }
+
+
+
+
+    /// <summary>
+    /// Numbers the records saved under one request. RecordNo 0 means not started, Start sets it to
+    /// 1, and each Take hands out the current number and then adds one, giving 1, 2, 3 and so on.
+    /// The counter is rebuilt for each new request row.
+    /// </summary>
+    private class InvoiceSourceCounter
+    {
+      private InvoiceSourceRef m_current;
+
+
+      public InvoiceSourceCounter(int requestIndex)
+      {
+        m_current = new(requestIndex, 0);
+      }
+
+
+      public void Start()
+      {
+        // Start may be called only once for a counter. A second call finds a valid reference and
+        // throws.
+        if (m_current.IsValid)
+          throw new UnexpectedException("Start");
+        m_current = new InvoiceSourceRef(m_current.RequestIndex, 1);
+      }
+
+      public InvoiceSourceRef Take()
+      {
+        var ret = m_current;
+        if (!ret.IsValid)
+          throw new UnexpectedException("Take");
+
+        m_current = new InvoiceSourceRef(m_current.RequestIndex, m_current.RecordNo + 1);
+        return ret;
+      }
+
+      /// <summary>
+      /// Allows the counter to be passed where an InvoiceSourceRef is expected. The conversion
+      /// reads the current value and does not move the counter on.
+      /// </summary>
+      public static implicit operator InvoiceSourceRef(InvoiceSourceCounter counter)
+      {
+        return counter.m_current;
+      }
+    }
+
+
+    public abstract class Schema : SchemaBase
+    {
+      private const ushort  ResponseMessage_Size    = 200;
+      private const ushort  HealthcareInstitutionCode_Size = 9;
+      private const ushort  FIQ_ERROR_Size          = 200;
+      private const ushort  BT10_Size               = 50;
+      private const ushort  UnitCode_Size           = 50;
+      private const ushort  BT23_Size               = 100;
+      private const ushort  Status_Size             = 20;
+
+      
+      
+      // **************************************************************************************
+      //             Capit specific
+      // **************************************************************************************
+
+      internal static string InsertCapitSql                 => Sql.InsertCapit;
+      internal static OleDbHelper.Par[] GetInsertCapitParams(InvoiceSourceRef invoiceSourceRef, CapitRecord rec)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FIQ_INDEX",               pValue: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(pName: "p_FIQ_ORDER",               pValue: invoiceSourceRef.RecordNo),
+          new OleDbHelper.Par(pName: "p_BT10",                    pValue: rec.BT10,                     pSize: BT10_Size),
+          new OleDbHelper.Par(pName: "p_BT23",                    pValue: rec.BT23,                     pSize: BT23_Size),
+          new OleDbHelper.Par(pName: "p_ControlDate",             pValue: rec.ControlDate.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_CalculationMonth",        pValue: rec.Month),
+          new OleDbHelper.Par(pName: "p_CalculationYear",         pValue: rec.Year),
+          new OleDbHelper.Par(pName: "p_CalculationTypeCode",     pValue: rec.CalculationTypeCode,       pSize: 10),
+          new OleDbHelper.Par(pName: "p_CalculationDateFrom",     pValue: rec.CalculationDateFrom.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_CalculationDateTo",       pValue: rec.CalculationDateTo.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_MedicalActivityCode",     pValue: rec.MedicalActivityCode,       pSize: 10),
+          new OleDbHelper.Par(pName: "p_Amount",                  pValue: rec.Amount)
+        ];
+      }
+
+      internal static string InsertCapitRequestSql          => Sql.InsertCapitRequest;
+      internal static OleDbHelper.Par[] GetInsertCapitRequestParams(DateTime now, CapitRequest req)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FIQ_DTM",                 pValue: now),
+          new OleDbHelper.Par(pName: "p_FIQ_DT_FROM",             pValue: req.ControlDateFrom.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_FIQ_DT_TO",               pValue: req.ControlDateTo.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: req.HzzoUnitId.InstCode)
+        ];
+      }
+      
+      internal virtual string SelectCapitsForInvoicingSql   => Sql.SelectCapitsForInvoicing;      
+      internal static OleDbHelper.Par[] GetSelectCapitsForInvoicingParams(DateTime dateFrom, DateTime dateTo, short? month, short? year)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_DateFrom",                pValue: dateFrom.ToStartOfDaySec()),
+          new OleDbHelper.Par(pName: "p_DateTo",                  pValue: dateTo.ToEndOfDaySec()),
+          new OleDbHelper.Par(pName: "p_Month",                   pValue: month),
+          new OleDbHelper.Par(pName: "p_Year",                    pValue: year)
+        ];
+      }
+
+      internal CapitRecord GetCapitRecordValue(OleDbDataReader r)
+      {
+        return new CapitRecord
+        (
+          Index:                NonNull<int>(r, "FIC_INDEX"),
+          SourceIndex:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
+          HzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
+          BT10:                 NonBlank(r, "BT10"),
+          BT23:                 OleDbHelper.GetStringOpt(r, "BT23"),
+          ControlDate:          NonNull<DateTime>(r, "ControlDate"),
+          Month:                NonNull<short>(r, "CalculationMonth"),
+          Year:                 NonNull<short>(r, "CalculationYear"),
+          CalculationTypeCode:  NonBlank(r, "CalculationTypeCode"),
+          CalculationDateFrom:  NonNull<DateTime>(r, "CalculationDateFrom"),
+          CalculationDateTo:    NonNull<DateTime>(r, "CalculationDateTo"),
+          MedicalActivityCode:  NonBlank(r, "MedicalActivityCode"),
+          Amount:               NonNull<decimal>(r, "Amount"),
+          RecordIndex:          OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX")
+        );
+      }
+
+
+      // **************************************************************************************
+      //             Invoice specific
+      // **************************************************************************************
+
+      internal static string InsertInvoiceSql               => Sql.InsertInvoice;
+      internal static OleDbHelper.Par[] GetInsertInvoiceSqlParams(InvoiceRecord r)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FSI_INV_DTM",           pValue: r.InvoiceDateTime.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_FSI_BUSPRM",            pValue: r.InvoiceNumber.Device.UnitCode),
+          new OleDbHelper.Par(pName: "p_FSI_INV_NUM",           pValue: r.InvoiceNumber.NumberValue),
+          new OleDbHelper.Par(pName: "p_FSI_TERMNL",            pValue: r.InvoiceNumber.Device.Terminal),
+          new OleDbHelper.Par(pName: "p_FSI_INV_SEP",           pValue: r.InvoiceNumberPartSeparator),
+          new OleDbHelper.Par(pName: "p_FSO_HANDLE",            pValue: r.FisOperatorHandle),
+          new OleDbHelper.Par(pName: "p_FSI_PAYER",             pValue: ((char)r.PayerCode).ToString()),
+          new OleDbHelper.Par(pName: "p_BT10",                  pValue: r.InvoiceRecap.BT10),
+          new OleDbHelper.Par(pName: "p_BT23",                  pValue: r.InvoiceRecap.BT23),
+          new OleDbHelper.Par(pName: "p_BT72",                  pValue: r.InvoiceRecap.BT72.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_FSI_AMOUNT",            pValue: r.InvoiceRecap.Amount),
+          new OleDbHelper.Par(pName: "p_FSI_GROSS",             pValue: r.InvoiceRecap.GrossAmount),
+          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: r.SourceRef.RequestIndex),
+          new OleDbHelper.Par(pName: "p_FIQ_ORDER",             pValue: r.SourceRef.RecordNo)
+        ];
+      }
+                  
+      internal static string InsertInvoiceCapitSql          => Sql.InsertInvoiceCapit;
+      internal static OleDbHelper.Par[] GetInsertInvoiceCapitSqlParams(InvoiceRecord r)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_BT10",                  pValue: r.InvoiceRecap.BT10),
+          new OleDbHelper.Par(pName: "p_FSI_INDEX",             pValue: r.RecordIndex)
+        ];
+      }
+
+      internal static string SelectInvoicesForSendingSql    => Sql.SelectInvoicesForSending;
+      internal static OleDbHelper.Par[] GetSelectInvoicesForSendingParams(DateTime dateFrom, DateTime dateTo, DocumentNumber invoiceNumber)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_DateFrom",              pValue: dateFrom.ToStartOfDaySec()),
+          new OleDbHelper.Par(pName: "p_DateTo",                pValue: dateTo.ToEndOfDaySec()),
+          new OleDbHelper.Par(pName: "p_FSI_BUSPRM",            pValue: invoiceNumber.Valid ? invoiceNumber.Device.UnitCode : null),
+          new OleDbHelper.Par(pName: "p_FSI_INV_NUM",           pValue: invoiceNumber.Valid ? invoiceNumber.NumberValue : null),
+          new OleDbHelper.Par(pName: "p_FSI_TERMNL",            pValue: invoiceNumber.Valid ? invoiceNumber.Device.Terminal : null),
+        ];
+      }
+
+      internal InvoiceRecord GetInvoiceRecordValue(OleDbDataReader r, string institutionCode)
+      {
+        // Column 0 is read by position as the invoice index. The selecting SQL must keep that
+        // column first.
+        var invoicingRef  = r.GetInt32(0);
+
+        var docNumberPartSep = NonBlank(r, "FSI_INV_SEP");
+        // The separator column must hold exactly one character, because only its first character
+        // is kept.
+        if (1 != docNumberPartSep.Length)
+          throw new HeraInvalidDocumentNumberPartSeparatorException(docNumberPartSep, SchemaName);
+
+        var invoiceRecap = new InvoiceRecap
+                           (
+                            BT10:      NonBlank(r, "BT10"),
+                            BT23:      NonBlank(r, "BT23"),
+                            BT72:      NonNull<DateTime>(r, "BT72"),
+                            Amount:    NonNull<decimal>(r, "FSI_AMOUNT"),
+                            GrossAmount: NonNull<decimal>(r, "FSI_GROSS")
+                           );
+
+        var invoiceNumber = new DocumentNumber
+                            (
+                              NumberValue:  NonNull<int>(r, "FSI_INV_NUM"),
+                              Device:       new InvoicingDevice
+                                            (
+                                              UnitCode:  NonBlank(r, "FSI_BUSPRM"),
+                                              Terminal:  checked((ushort)NonNull<short>(r, "FSI_TERMNL")),
+                                              Fiscal:    true
+                                            )
+                           );
+
+        return new InvoiceRecord
+                (
+                  RecordIndex:              invoicingRef,
+                  InvoiceDateTime:          NonNull<DateTime>(r, "FSI_INV_DTM"),
+                  InvoiceNumber:            invoiceNumber,
+                  InvoiceNumberPartSeparator: docNumberPartSep[0],
+                  FisOperatorHandle:        OleDbHelper.GetStringOpt(r, "FSO_HANDLE"),
+                  PayerCode:                ParseEnumChar<PayerCode>(r, "FSI_PAYER"),
+                  InvoiceRecap:             invoiceRecap,
+                  SourceRef:                new InvoiceSourceRef
+                                            (
+                                              NonNull<int>(r, "FIQ_INDEX"),
+                                              NonNull<int>(r, "FIQ_ORDER")
+                                            )
+                );
+      }
+
+
+      internal abstract string SelectInvoicingDevicesSql    { get; }
+      internal static OleDbHelper.Par[] GetSelectInvoicingDevicesParams(HzzoUnitId hzzoUnitId)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_UnitCode",            pValue: hzzoUnitId.UnitCode),
+        ];
+      }
+
+      internal static InvoicingDevice GetInvoicingDeviceValue(OleDbDataReader r)
+      {
+        var retDev  = new InvoicingDevice
+        (
+          UnitCode:   OleDbHelper.GetStringOpt(r, "SpecUnitCode")?.Trim(),
+          Terminal:   OleDbHelper.GetStringOpt(r, "Terminal")?.Trim(),
+          Fiscal:     false
+        );
+        return retDev;
+      }
+
+      // **************************************************************************************
+      //             Recap specific
+      // **************************************************************************************
+
+      internal static string InsertRecapSql                 => Sql.InsertRecap;
+      internal static OleDbHelper.Par[] GetInsertRecapParams(InvoiceSourceRef invoiceSourceRef, RecapRecord rec)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FIR_STATUS",            pValue: ((char)rec.StatusCode).ToString()),
+          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(pName: "p_FIQ_ORDER",             pValue: invoiceSourceRef.RecordNo),
+          new OleDbHelper.Par(pName: "p_BT10",                  pValue: rec.BT10,                      pSize: BT10_Size),
+          new OleDbHelper.Par(pName: "p_InvoiceType",           pValue: rec.InvoiceType),
+          new OleDbHelper.Par(pName: "p_UnitCode",              pValue: rec.HzzoUnitId.UnitCode,        pSize: UnitCode_Size),
+          new OleDbHelper.Par(pName: "p_DocumentDate",          pValue: rec.DocumentDate.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_DateReceived",          pValue: rec.DateReceived),
+          new OleDbHelper.Par(pName: "p_BT23",                  pValue: rec.BT23,                      pSize: BT23_Size),
+          new OleDbHelper.Par(pName: "p_Status",                pValue: rec.Status,                    pSize: Status_Size),
+          new OleDbHelper.Par(pName: "p_Amount1",               pValue: rec.Amount1),
+          new OleDbHelper.Par(pName: "p_VatRate2",              pValue: rec.VatRecap[0].VatRate),
+          new OleDbHelper.Par(pName: "p_NetAmount2",            pValue: rec.VatRecap[0].NetAmount),
+          new OleDbHelper.Par(pName: "p_VatAmount2",            pValue: rec.VatRecap[0].VatAmount),
+          new OleDbHelper.Par(pName: "p_GrossAmount2",          pValue: rec.VatRecap[0].GrossAmount),
+          new OleDbHelper.Par(pName: "p_VatRate3",              pValue: rec.VatRecap[1].VatRate),
+          new OleDbHelper.Par(pName: "p_NetAmount3",            pValue: rec.VatRecap[1].NetAmount),
+          new OleDbHelper.Par(pName: "p_VatAmount3",            pValue: rec.VatRecap[1].VatAmount),
+          new OleDbHelper.Par(pName: "p_GrossAmount3",          pValue: rec.VatRecap[1].GrossAmount),
+          new OleDbHelper.Par(pName: "p_VatRate4",              pValue: rec.VatRecap[2].VatRate),
+          new OleDbHelper.Par(pName: "p_NetAmount4",            pValue: rec.VatRecap[2].NetAmount),
+          new OleDbHelper.Par(pName: "p_VatAmount4",            pValue: rec.VatRecap[2].VatAmount),
+          new OleDbHelper.Par(pName: "p_GrossAmount4",          pValue: rec.VatRecap[2].GrossAmount),
+          new OleDbHelper.Par(pName: "p_VatRate5",              pValue: rec.VatRecap[3].VatRate),
+          new OleDbHelper.Par(pName: "p_NetAmount5",            pValue: rec.VatRecap[3].NetAmount),
+          new OleDbHelper.Par(pName: "p_VatAmount5",            pValue: rec.VatRecap[3].VatAmount),
+          new OleDbHelper.Par(pName: "p_GrossAmount5",          pValue: rec.VatRecap[3].GrossAmount),
+          new OleDbHelper.Par(pName: "p_GrossAmountAll",        pValue: rec.GrossAmountAll),
+          new OleDbHelper.Par(pName: "p_Errors",                pValue: rec.Errors)
+        ];
+      }
+                  
+      internal static string InsertRecapRequestSql          => Sql.InsertRecapRequest;
+      internal static OleDbHelper.Par[] GetInsertRecapRequestParams(DateTime now, RecapRequest rec)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FIQ_DTM",               pValue: now),
+          new OleDbHelper.Par(pName: "p_FIQ_DT_FROM",           pValue: rec.DateReceivedFrom.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_FIQ_DT_TO",             pValue: rec.DateReceivedTo.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: rec.HzzoUnitId.InstCode),
+          new OleDbHelper.Par(pName: "p_InvoiceNumber",         pValue: rec.SpecNumber),
+          new OleDbHelper.Par(pName: "p_InvoiceType",           pValue: null)
+        ];
+      }
+
+      internal abstract string SelectRecapsForInvoicingSql  { get; }
+      internal static OleDbHelper.Par[] GetSelectRecapsForInvoicingParams(DateTime dateFrom, DateTime dateTo, string specNumber, RecapStatus recapStatus)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_DateFrom",              pValue: dateFrom.ToStartOfDaySec()),
+          new OleDbHelper.Par(pName: "p_DateTo",                pValue: dateTo.ToEndOfDaySec()),
+          new OleDbHelper.Par(pName: "p_SpecNumber",            pValue: specNumber),
+          new OleDbHelper.Par(pName: "p_FIR_STATUS",            pValue: ((char)recapStatus).ToString())
+        ];
+      }
+            
+      internal SpecRecord GetSpecRecordValue(OleDbDataReader r)
+      {
+        // Column 0 is read by position as the spec index. The recap query must keep that column
+        // first.
+        var recapOrd  = r.GetInt32(0);
+
+        var specNumberCI  = OleDbHelper.GetStringOpt(r, "SpecNumberCI");
+        var specNumberSI  = OleDbHelper.GetStringOpt(r, "SpecNumberSI");
+        var bT10          = NonBlank(r, "BT10");
+
+        // Both spec numbers being equal would make the cost allocation ambiguous. Two nulls also
+        // count as equal and throw.
+        if (StringComparer.Ordinal.Equals(specNumberCI, specNumberSI))
+          throw new CostAllocationSpecNumbersEqualException(recapOrd, SchemaName);
+
+        // BT10 picks the allocation: it matches the basic number or the supplemental number. A
+        // BT10 that matches neither throws.
+        var costAllocation = StringComparer.Ordinal.Equals(bT10, specNumberCI) ? CostAllocation.BasicInsurance :
+                             StringComparer.Ordinal.Equals(bT10, specNumberSI) ? CostAllocation.SupplementalInsurance :
+                             throw new UnexpectedException("GetSpecRecordValue");
+
+        // Each allocation keeps its invoice reference in its own column. The column read here must
+        // match the update statement that InsertInvoiceForRecap chooses.
+        var  invoiceRef = costAllocation switch
+        {
+          CostAllocation.BasicInsurance       => OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX"),
+          CostAllocation.SupplementalInsurance=> OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX_DO"),
+          _ => throw new UnexpectedException("GetSpecRecordValue")
+        };
+
+        // A PZZ_TIP_RAC value of 6 selects the ministry as payer. Every other value selects the
+        // insurance fund.
+        var payerCode = 6 == NonNull<short>(r, "PZZ_TIP_RAC")
+                        ? PayerCode.MinistryOfHealth : PayerCode.HealthInsuranceFund; 
+
+        return new SpecRecord
+        (
+          SpecIndex:          recapOrd,
+          CostAllocation:     costAllocation,
+          PayerCode:          payerCode,
+          BT10:               bT10,
+          SpecDate:           NonNull<DateTime>(r, "SpecDate"),
+          TotalGrossAmount:   ParseDecimal(r, "TotalGrossAmount"),
+          GrossAmountSI:      ParseDecimal(r, "GrossAmountSI"),
+          InvoiceIndex:       invoiceRef
+        );
+      }
+
+      internal RecapRecord GetRecapRecordValue(OleDbDataReader r)
+      {
+        return new RecapRecord
+        (
+          Index:                NonNull<int>(r, "FIR_INDEX"),
+          SourceIndex:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
+          StatusCode:           ParseEnumChar<RecapStatus>(r, "FIR_STATUS"),
+          BT10:                 NonBlank(r, "BT10"),
+          InvoiceType:          ParseEnum<short, RecapInvoiceType>(r, "InvoiceType", RecapInvoiceType.NoType),
+          InvoiceTypeCode:      OleDbHelper.GetValueOpt<short>(r, "InvoiceType"),
+          HzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
+          DocumentDate:         NonNull<DateTime>(r, "DocumentDate"),
+          DateReceived:         NonNull<DateTime>(r, "DateReceived"),
+          BT23:                 OleDbHelper.GetStringOpt(r, "BT23"),
+          Status:               OleDbHelper.GetStringOpt(r, "Status"),
+          Amount1:              OleDbHelper.GetValueOpt<decimal>(r, "Amount1"),
+          VatRecap:             [
+                                  new VatRecap(
+                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate2"),
+                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount2"),
+                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount2"),
+                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount2")
+                                  ),
+                                  new VatRecap(
+                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate3"),
+                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount3"),
+                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount3"),
+                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount3")
+                                  ),
+                                  new VatRecap(
+                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate4"),
+                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount4"),
+                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount4"),
+                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount4")
+                                  ),
+                                  new VatRecap(
+                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate5"),
+                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount5"),
+                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount5"),
+                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount5")
+                                  )
+                               ],
+          GrossAmountAll:       OleDbHelper.GetValueOpt<decimal>(r, "GrossAmountAll"),
+          Errors:               NonNull<int>(r, "Errors")
+        );
+      }
+
+      internal abstract string UpdateSpecBasicInvoiceRefSql        { get; }
+      internal abstract string UpdateSpecSupplementalInvoiceRefSql { get; }
+      internal static OleDbHelper.Par[] GetUpdateSpecInvoiceRefParams(InvoiceRecord inv, SpecRecord spec)
+      {
+        if (inv.IsTemporaryRecord)
+          throw new UnexpectedException("GetUpdateSpecInvoiceRefParams");
+
+        return
+        [
+          new OleDbHelper.Par(pName: "p_SpecRecordIndex",             pValue: spec.RecordIndex),
+          new OleDbHelper.Par(pName: "p_InvoiceRecordIndex",          pValue: inv.RecordIndex),
+        ];
+      }
+
+
+
+      // **************************************************************************************
+      //             UpdateRequest
+      // **************************************************************************************      
+
+      internal static string UpdateRequestSuccededSql       => Sql.UpdateRequestSucceded;
+
+      internal static OleDbHelper.Par[] GetUpdateCapitRequestSuccededParams(InvoiceSourceRef invoiceSourceRef, CapitResult rec)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(pName: "p_ResponseCode",          pValue: rec.ResponseCode),
+          new OleDbHelper.Par(pName: "p_ResponseMessage",       pValue: rec.ResponseMessage,           pSize: ResponseMessage_Size),
+          new OleDbHelper.Par(pName: "p_RequestedOn",           pValue: rec.RequestedOn.TrimToSecOpt()),
+          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: rec.HealthcareInstitutionCode, pSize: HealthcareInstitutionCode_Size),
+          new OleDbHelper.Par(pName: "p_Records",               pValue: rec.Capits)
+        ];
+      }
+            
+      internal static OleDbHelper.Par[] GetUpdateRecapRequestSuccededParams(InvoiceSourceRef invoiceSourceRef, RecapResult rec)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(pName: "p_ResponseCode",          pValue: rec.ResponseCode),
+          new OleDbHelper.Par(pName: "p_ResponseMessage",       pValue: rec.ResponseMessage,           pSize: ResponseMessage_Size),
+          new OleDbHelper.Par(pName: "p_RequestedOn",           pValue: rec.RequestedOn.TrimToSecOpt()),
+          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: rec.HealthcareInstitutionCode, pSize: HealthcareInstitutionCode_Size),
+          new OleDbHelper.Par(pName: "p_Records",               pValue: rec.Recaps)
+        ];
+      }
+            
+      internal static string UpdateRecapRequestFailedSql    => Sql.UpdateRequestFailed;
+      internal OleDbHelper.Par[] GetUpdateRequestFailedParams(InvoiceSourceRef invoiceSourceRef, Exception ex)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FIQ_INDEX",           pValue: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(pName: "P_FIQ_ERROR",           pValue: ex.Message,                     pSize: FIQ_ERROR_Size)
+        ];        
+      }
+      
+      
+      // **************************************************************************************
+      //             UpdateInvoiceNumberLock
+      // **************************************************************************************
+
+      internal static OleDbHelper.Par[] GetUpdateInvoiceNumberLockParams(InvoiceRecord r)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FSI_INDEX",           pValue: r.RecordIndex)
+        ];
+      }
+
+      internal static string UpdateInvoiceNumberLockSql     => Sql.UpdateInvoiceNumberLock;
+
+            
+      // **************************************************************************************
+      //             UpdateInvoiceSendingStatus
+      // **************************************************************************************
+
+      internal static OleDbHelper.Par[] GetUpdateInvoiceSendingStatusParams(InvoiceRecord rec, DateTime sendingDateTime, string? invoiceBrokerId)
+      {
+        // Null means no broker id. An empty or whitespace id is rejected so that it cannot be
+        // stored in place of null.
+        if (invoiceBrokerId != null && string.IsNullOrWhiteSpace(invoiceBrokerId))
+          throw new ArgumentException(nameof(invoiceBrokerId));
+
+        return
+        [
+          new OleDbHelper.Par(pName: "p_FSI_INDEX",           pValue: rec.RecordIndex),
+          new OleDbHelper.Par(pName: "p_FSI_SND_DTM",         pValue: sendingDateTime.TrimToSec()),
+          new OleDbHelper.Par(pName: "p_FSI_SND_ID",          pValue: invoiceBrokerId)
+        ];
+      }
+      
+      internal static string UpdateInvoiceSendingStatusSql  => Sql.UpdateInvoiceSendingStatus;
+      
+
+      
+      
+      // **************************************************************************************
+      //             SelectOldestNonRecapedSpecDate
+      // **************************************************************************************
+
+      internal static OleDbHelper.Par[] GetSelectOldestNonRecapedSpecDateParams(DateTime minDate)
+      {
+        return
+        [
+          new OleDbHelper.Par(pName: "p_MinDate",                 pValue: minDate.ToStartOfDaySec()),
+        ];
+      }
+
+      internal abstract string SelectOldestNonRecapedSpecDateSql { get; }
+
+      internal static DateTime? GetSelectOldestNonRecapedSpecDateValue(OleDbCommand q)
+      {
+        return OleDbHelper.DbCast<DateTime>(q.ExecuteScalar());
+      }
+      
+      
+      
+      // **************************************************************************************
+      //             GetOrgUnitGeneralProfile
+      // **************************************************************************************
+
+    internal abstract string SelectOrgUnitProfileSql { get; }
+
+    internal OrgUnitProfile GetOrgUnitProfileValue(OleDbDataReader r, string institutionCode)
+    {
+      #pragma warning disable IDE0055
+      // The separator must be exactly one character. The office code must be plain digits that fit
+      // a ushort: NumberStyles.None rejects signs and whitespace, so " 12" fails.
+      var docNumberPartSep  = NonBlank(r, "SpecNumberPartSeparator");   if (1 != docNumberPartSep.Length)  throw new HeraInvalidDocumentNumberPartSeparatorException(docNumberPartSep, SchemaName);
+      var hzzoOfficeCode    = NonBlank(r, "HzzoInvoiceOfficeCode"); if (! ushort.TryParse(hzzoOfficeCode, NumberStyles.None, NumberFormatInfo.InvariantInfo, out var hzzoOfficeCodeNum))  throw new HeraInvalidHzzoOfficeCodeException(hzzoOfficeCode, SchemaName);
+
+      var profile = new OrgUnitProfile
+      (
+        HzzoUnitId:         new HzzoUnitId(instCode: institutionCode, unitCode: NonBlank(r, "UnitCode").Trim()),
+        MedicalActivityCode:NonBlank(r, "MedicalActivityCode").Trim(),
+                            NonBlank(r, "SpecUnitCode").Trim(),
+        PaymentAccountId:   NonBlank(r, "PaymentAccountId").Trim(),
+          DocNumberPartSep: docNumberPartSep[0],
+          HzzoOfficeCode:   hzzoOfficeCodeNum
+      );
+      #pragma warning restore IDE0055
+
+      return profile;    
+    }
+            
+      protected Schema()
+      {
+      }
+    }
+
+
+    public class PzzSchema : Schema
+    {
+      public override string   SchemaName                   => "PZZ_04";
+
+      internal override string SelectOldestNonRecapedSpecDateSql => Sql.SelectOldestNonRecapedSpecDatePzz;
+      internal override string SelectOrgUnitProfileSql           => Sql.SelectOrgUnitProfilePzz;
+      internal override string SelectInvoicingDevicesSql         => Sql.SelectInvoicingDevicesPzz;
+      internal override string SelectRecapsForInvoicingSql       => Sql.SelectRecapsForInvoicingPzz;
+      internal override string UpdateSpecBasicInvoiceRefSql        => Sql.UpdateSpecBasicInvoiceRefPzz;
+      internal override string UpdateSpecSupplementalInvoiceRefSql => Sql.UpdateSpecSupplementalInvoiceRefPzz;
+      protected override (string tbl, string[] flds)[] SchemaTables
+                                                            =>
+                                                            [
+                                                              (tbl:"PZZ_POD", flds: ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_BRJ_NUR_H", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
+                                                              (tbl:"PZZ_PRM", flds: ["PZZ_BRZU",  "PZZ_BRDO", "PZZ_DOBR", "PZZ_UKIZ", "PZZ_INDO"]) 
+                                                            ];
+    }
+
+    public class SkzSchema : Schema
+    {
+      public override string   SchemaName                   => "SKZZ_03";
+
+      internal override string SelectOldestNonRecapedSpecDateSql   => Sql.SelectOldestNonRecapedSpecDateSkz;
+      internal override string SelectOrgUnitProfileSql             => Sql.SelectOrgUnitProfileSkz;
+      internal override string SelectInvoicingDevicesSql           => Sql.SelectInvoicingDevicesSkz;
+      internal override string SelectRecapsForInvoicingSql         => Sql.SelectRecapsForInvoicingSkz;
+      internal override string UpdateSpecBasicInvoiceRefSql        => Sql.UpdateSpecBasicInvoiceRefSkz;
+      internal override string UpdateSpecSupplementalInvoiceRefSql => Sql.UpdateSpecSupplementalInvoiceRefSkz;
+      protected override (string tbl, string[] flds)[] SchemaTables
+                                                            =>
+                                                            [
+                                                              (tbl:"SKZ_POD", flds: ["SKZ_SIFRA", "SKZ_ZRN","RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
+                                                              (tbl:"SKZ_PRM", flds: ["SKZ_BRZU",  "SKZ_BRDO", "SKZ_DOBR", "SKZ_UKIZ", "SKZ_INDO"]) 
+                                                            ];
+    }
+
+    
+    /// <summary>
+    /// Uses the Pzz queries except for the device query, and checks a shorter set of fields.
+    /// </summary>
+    public class ZzrSchema : PzzSchema
+    {
+      public override string SchemaName                     => "ZZRP_08";
+      
+      internal override string SelectInvoicingDevicesSql    => Sql.SelectInvoicingDevicesZzr;
+      protected override (string tbl, string[] flds)[] SchemaTables
+                                                            =>
+                                                            [ 
+                                                              (tbl:"PZZ_POD", flds: ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ"]),
+                                                              (tbl:"PZZ_PRM", flds: ["PZZ_BRZU",  "PZZ_BRDO", "PZZ_DOBR", "PZZ_UKIZ", "PZZ_INDO"]) 
+                                                            ];
+    }
+  }
+}
+
+#nullable disable
