@@ -48,7 +48,7 @@ public sealed class AdminSource : DataSourceBase
 	{
 		public override string SchemaName => "FinBase";
 
-		internal static string InsertBuyerProfileSql => Data.Sql.InsertBuyerProfile;
+		internal static string InsertBuyerProfileSql => Sql.InsertBuyerProfile;
 
 		internal static OleDbHelper.Par[] GetInsertBuyerProfileParams(Data.BuyerProfile profile)
 			=> new OleDbHelper.Par[]
@@ -67,7 +67,7 @@ public sealed class AdminSource : DataSourceBase
                   new    OleDbHelper.Par ("p_FSB_BT54",     profile.CountryCode)
 			};
 
-		internal static string InsertNextBranchInvoiceCounterSql => Data.Sql.InsertNextBranchInvoiceCounter;
+		internal static string InsertNextBranchInvoiceCounterSql => Sql.InsertNextBranchInvoiceCounter;
 
         /// <summary>
         /// The year is taken as short and the counter start as int; the caller range-checks both
@@ -88,7 +88,7 @@ public sealed class AdminSource : DataSourceBase
             };
 		}
 
-		internal static string SelectBranchInvoiceNumberSql => Data.Sql.SelectBranchInvoiceNumber;
+		internal static string SelectBranchInvoiceNumberSql => Sql.SelectBranchInvoiceNumber;
 
 		internal static OleDbHelper.Par[] GetSelectBranchInvoiceNumberParams(int recordIndex) 
 			=> new OleDbHelper.Par[] { new OleDbHelper.Par ("P_FSN_INDEX", recordIndex) };
@@ -100,7 +100,7 @@ public sealed class AdminSource : DataSourceBase
 			return ret.Value;
 		}
 
-		internal static string SelectSellerProfileSql => Data.Sql.SelectSellerProfile;
+		internal static string SelectSellerProfileSql => Sql.SelectSellerProfile;
 
 		internal Data.SellerProfile GetSellerProfileValue(OleDbDataReader r, char invoiceNumberPartSeparator)
 		{
@@ -125,10 +125,10 @@ public sealed class AdminSource : DataSourceBase
 			return new(instituteCode, oib, vatExempt, vatExemptionReason,
 				invoiceBranchCode, tradingName,
 				streetName, houseNumber, city, postCode, 
-				invoiceNumberPartSeparator, (uint)invoiceStartNumber);
+				invoiceNumberPartSeparator, (uint)invoiceStartNumber, null);
 		}
 
-		internal static string SelectWellKnownPayerProfileSql => Data.Sql.SelectWellKnownPayerProfile;
+		internal static string SelectWellKnownPayerProfileSql => Sql.SelectWellKnownPayerProfile;
 
 		internal static OleDbHelper.Par[] GetSelectWellKnownPayerProfileParams(PayerCode payerCode) 
 			=> new OleDbHelper.Par[] { new OleDbHelper.Par ("p_FSB_PAYER", ((char) payerCode).ToString() ) };
@@ -146,7 +146,16 @@ public sealed class AdminSource : DataSourceBase
 				};
 	}
 
+	public AdminSource(HeraSettings settings, Schema schema)
+		: this(OpenDatabase(settings, schema, out var profile), profile, schema) {}
+
 	// -- INTERNALS --
+
+	AdminSource(OleDbConnection db, Data.SellerProfile profile, Schema schema) : base(db)
+	{
+		m_sellerProfile = profile;
+		m_schema = schema;
+	}
 
 	readonly Data.SellerProfile m_sellerProfile;
 	

@@ -1,6 +1,6 @@
 namespace SYSARO.HzzoAgentLib
 {
-public class Auxiliary
+public static class Auxiliary
 {
 	// Max total length for rtput includintg ellipsis
 	public static string Cut(string s, ushort maxLen)
@@ -46,16 +46,16 @@ public class Auxiliary
 
 	// -- Do not use when all resolution must be preserved, e.g. when processing measurements with ts: --
 
-	public static DateTime TrimToSec(DateTime dtm)
+	public static DateTime TrimToSec(this DateTime dtm)
 		=> new DateTime(dtm.Year, dtm.Month, dtm.Day, dtm.Hour, dtm.Minute, dtm.Second);
 	
-	public static DateTime? TrimToSecOpt(DateTime? dtm)
+	public static DateTime? TrimToSecOpt(this DateTime? dtm)
 		=> dtm is null ? null : TrimToSec(dtm.Value);
 
 	/// <summary>
 	/// The end of the day is 23:59:59 at whole-second resolution, with ticks and Kind dropped.
 	/// </summary>
-	public static DateTime ToEndOfDaySec(DateTime dtm) => new DateTime(dtm.Year, dtm.Month, dtm.Day, 23, 59, 59);
-	public static DateTime ToStartOfDaySec(DateTime dtm) => new DateTime(dtm.Year, dtm.Month, dtm.Day, 0, 0, 0);
+	public static DateTime ToEndOfDaySec(this DateTime dtm) => new DateTime(dtm.Year, dtm.Month, dtm.Day, 23, 59, 59);
+	public static DateTime ToStartOfDaySec(this DateTime dtm) => new DateTime(dtm.Year, dtm.Month, dtm.Day, 0, 0, 0);
 }
 }

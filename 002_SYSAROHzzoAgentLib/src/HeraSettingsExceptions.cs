@@ -1,6 +1,19 @@
 namespace SYSARO.HzzoAgentLib
 {
 /// <summary>
+/// The base of the errors in the program's surroundings: Hera's registry and folders, the settings
+/// file and the databases' configuration records.
+/// </summary>
+public class EnvironmentException : Exception
+{
+	public EnvironmentException(string message)
+		:base(message) {}
+
+	public EnvironmentException(string message, Exception innerException)
+		:base(message, innerException) {}
+}
+
+/// <summary>
 /// The messages are in Croatian because they reach the user; keep the localized text when adding
 /// new ones.
 /// </summary>
@@ -60,6 +73,15 @@ internal class AppSettingsFileMissingException : EnvironmentException
 {
 	public AppSettingsFileMissingException(string fileName)
 		:base($"U izvršnom direktoriju programa ne postoji ili nije dostupna datoteka s postavkama '{fileName}'.") {}
+}
+
+internal class AppSettingsInvalidException : EnvironmentException
+{
+	public AppSettingsInvalidException(string fileName)
+		:base($"Neispravne su postavke u datoteci '{fileName}'.") {}
+
+	public AppSettingsInvalidException(string fileName, Exception innerException)
+		:base($"Neispravne su postavke u datoteci '{fileName}'.", innerException) {}
 }
 
 // -- OLEDB / INSTITUTE --

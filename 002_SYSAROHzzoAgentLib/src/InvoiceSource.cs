@@ -28,6 +28,19 @@ namespace SYSARO.HzzoAgentLib
     private InvoiceSourceCounter? m_invoiceSourceCounter;
 
 
+    public InvoiceSource(string institutionCode, HeraSettings settings, Schema schema)
+      : this(OpenDatabase(settings, schema, institutionCode, out var profile, out var devices), profile, devices, schema)
+    {
+    }
+
+    private InvoiceSource(OleDbConnection db, OrgUnitProfile profile, List<InvoicingDevice> devices, Schema schema) : base(db)
+    {
+      m_orgUnitProfile   = profile;
+      m_invoicingDevices = devices;
+      m_schema           = schema;
+    }
+
+
     public bool IsOrgUnit(HzzoUnitId hzzoUnitId)
     {
       return HzzoUnitId.Comparer.Equals(hzzoUnitId, m_orgUnitProfile.HzzoUnitId);
@@ -44,10 +57,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.InsertCapitSql,
-                        db:       m_db,
-                        input:    Schema.GetInsertCapitParams(m_invoiceSourceCounter!, rec),
-                        preserve: true
+                        queryText:      Schema.InsertCapitSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetInsertCapitParams(m_invoiceSourceCounter!, rec),
+                        noBlankStrings: true
                       );
 
         var res = q.ExecuteNonQuery();
@@ -76,10 +89,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.InsertCapitRequestSql,
-                        db:       m_db,
-                        input:    Schema.GetInsertCapitRequestParams(now, rec),
-                        preserve: true
+                        queryText:      Schema.InsertCapitRequestSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetInsertCapitRequestParams(now, rec),
+                        noBlankStrings: true
                       );
 
         var res = q.ExecuteNonQuery();
@@ -112,10 +125,10 @@ namespace SYSARO.HzzoAgentLib
         {
           using var q1 = OleDbHelper.CreateCommand
                         (
-                          sql:      Schema.InsertInvoiceSql,
-                          db:       m_db,
-                          input:    Schema.GetInsertInvoiceSqlParams(rec),
-                          preserve: true
+                          queryText:      Schema.InsertInvoiceSql,
+                          connection:       m_db,
+                          parameters:    Schema.GetInsertInvoiceSqlParams(rec),
+                          noBlankStrings: true
                         );
 
           q1.Transaction = transaction;
@@ -131,10 +144,10 @@ namespace SYSARO.HzzoAgentLib
 
           using var q2 = OleDbHelper.CreateCommand
                         (
-                          sql:      Schema.InsertInvoiceCapitSql,
-                          db:       m_db,
-                          input:    Schema.GetInsertInvoiceCapitSqlParams(invoiceRecord),
-                          preserve: false
+                          queryText:      Schema.InsertInvoiceCapitSql,
+                          connection:       m_db,
+                          parameters:    Schema.GetInsertInvoiceCapitSqlParams(invoiceRecord),
+                          noBlankStrings: false
                         );
 
           q2.Transaction = transaction;
@@ -177,10 +190,10 @@ namespace SYSARO.HzzoAgentLib
         {
           using var q1 = OleDbHelper.CreateCommand
                         (
-                          sql:      Schema.InsertInvoiceSql,
-                          db:       m_db,
-                          input:    Schema.GetInsertInvoiceSqlParams(rec),
-                          preserve: true
+                          queryText:      Schema.InsertInvoiceSql,
+                          connection:       m_db,
+                          parameters:    Schema.GetInsertInvoiceSqlParams(rec),
+                          noBlankStrings: true
                         );
 
           q1.Transaction = transaction;
@@ -214,10 +227,10 @@ namespace SYSARO.HzzoAgentLib
 
           using var q2 = OleDbHelper.CreateCommand
                         (
-                          sql:      sqlSpecInvRef,
-                          db:       m_db,
-                          input:    Schema.GetUpdateSpecInvoiceRefParams(invoiceRecord, spec),
-                          preserve: false
+                          queryText:      sqlSpecInvRef,
+                          connection:       m_db,
+                          parameters:    Schema.GetUpdateSpecInvoiceRefParams(invoiceRecord, spec),
+                          noBlankStrings: false
                         );
 
           q2.Transaction = transaction;
@@ -253,10 +266,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.InsertRecapSql,
-                        db:       m_db,
-                        input:    Schema.GetInsertRecapParams(m_invoiceSourceCounter!, rec),
-                        preserve: true
+                        queryText:      Schema.InsertRecapSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetInsertRecapParams(m_invoiceSourceCounter!, rec),
+                        noBlankStrings: true
                       );
 
         var res = q.ExecuteNonQuery();
@@ -285,10 +298,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.InsertRecapRequestSql,
-                        db:       m_db,
-                        input:    Schema.GetInsertRecapRequestParams(now, rec),
-                        preserve: true
+                        queryText:      Schema.InsertRecapRequestSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetInsertRecapRequestParams(now, rec),
+                        noBlankStrings: true
                       );
 
         var res = q.ExecuteNonQuery();
@@ -310,10 +323,10 @@ namespace SYSARO.HzzoAgentLib
     {
       using var q = OleDbHelper.CreateCommand
                     (
-                      sql:      m_schema.SelectCapitsForInvoicingSql,
-                      db:       m_db,
-                      input:    Schema.GetSelectCapitsForInvoicingParams(dateFrom, dateTo, month, year),
-                      preserve: true
+                      queryText:      m_schema.SelectCapitsForInvoicingSql,
+                      connection:       m_db,
+                      parameters:    Schema.GetSelectCapitsForInvoicingParams(dateFrom, dateTo, month, year),
+                      noBlankStrings: true
                     );
 
       using var r = q.ExecuteReader();
@@ -347,10 +360,10 @@ namespace SYSARO.HzzoAgentLib
     {
       using var q = OleDbHelper.CreateCommand
                     (
-                      sql:      Schema.SelectInvoicesForSendingSql,
-                      db:       m_db,
-                      input:    Schema.GetSelectInvoicesForSendingParams(dateFrom, dateTo, invoiceNumber),
-                      preserve: true
+                      queryText:      Schema.SelectInvoicesForSendingSql,
+                      connection:       m_db,
+                      parameters:    Schema.GetSelectInvoicesForSendingParams(dateFrom, dateTo, invoiceNumber),
+                      noBlankStrings: true
                     );
 
       using var r = q.ExecuteReader();
@@ -365,10 +378,10 @@ namespace SYSARO.HzzoAgentLib
         {
           using var q = OleDbHelper.CreateCommand
                         (
-                          sql: m_schema.SelectOldestNonRecapedSpecDateSql,
-                          db: m_db,
-                          input: Schema.GetSelectOldestNonRecapedSpecDateParams(minDate),
-                          preserve: true
+                          queryText: m_schema.SelectOldestNonRecapedSpecDateSql,
+                          connection: m_db,
+                          parameters: Schema.GetSelectOldestNonRecapedSpecDateParams(minDate),
+                          noBlankStrings: true
                         );
 
           return Schema.GetSelectOldestNonRecapedSpecDateValue(q);
@@ -384,10 +397,10 @@ namespace SYSARO.HzzoAgentLib
     {
       using var q = OleDbHelper.CreateCommand
                     (
-                      sql:      m_schema.SelectRecapsForInvoicingSql,
-                      db:       m_db,
-                      input:    Schema.GetSelectRecapsForInvoicingParams(dateFrom, dateTo, specNumber, RecapStatus.Approved),
-                      preserve: true
+                      queryText:      m_schema.SelectRecapsForInvoicingSql,
+                      connection:       m_db,
+                      parameters:    Schema.GetSelectRecapsForInvoicingParams(dateFrom, dateTo, specNumber, RecapStatus.Approved),
+                      noBlankStrings: true
                     );
 
       using var r = q.ExecuteReader();
@@ -424,10 +437,10 @@ namespace SYSARO.HzzoAgentLib
 
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.UpdateInvoiceNumberLockSql,
-                        db:       m_db,
-                        input:    Schema.GetUpdateInvoiceNumberLockParams(rec),
-                        preserve: true
+                        queryText:      Schema.UpdateInvoiceNumberLockSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetUpdateInvoiceNumberLockParams(rec),
+                        noBlankStrings: true
                       );
 
         var res = q.ExecuteNonQuery();
@@ -447,10 +460,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.UpdateInvoiceSendingStatusSql,
-                        db:       m_db,
-                        input:    Schema.GetUpdateInvoiceSendingStatusParams(rec, sendingDtm, invoiceBrokerId),
-                        preserve: true
+                        queryText:      Schema.UpdateInvoiceSendingStatusSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetUpdateInvoiceSendingStatusParams(rec, sendingDtm, invoiceBrokerId),
+                        noBlankStrings: true
                       );
 
         var res = q.ExecuteNonQuery();
@@ -470,10 +483,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.UpdateRequestSuccededSql,
-                        db:       m_db,
-                        input:    Schema.GetUpdateCapitRequestSuccededParams(m_invoiceSourceCounter!, rec),
-                        preserve: true
+                        queryText:      Schema.UpdateRequestSuccededSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetUpdateCapitRequestSuccededParams(m_invoiceSourceCounter!, rec),
+                        noBlankStrings: true
                       );
 
         var res = q.ExecuteNonQuery();
@@ -497,10 +510,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.UpdateRecapRequestFailedSql,
-                        db:       m_db,
-                        input:    m_schema.GetUpdateRequestFailedParams(m_invoiceSourceCounter!, exFail),
-                        preserve: true
+                        queryText:      Schema.UpdateRecapRequestFailedSql,
+                        connection:       m_db,
+                        parameters:    m_schema.GetUpdateRequestFailedParams(m_invoiceSourceCounter!, exFail),
+                        noBlankStrings: true
                       );
         var res = q.ExecuteNonQuery();
         if (1 != res)
@@ -519,10 +532,10 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        sql:      Schema.UpdateRequestSuccededSql,
-                        db:       m_db,
-                        input:    Schema.GetUpdateRecapRequestSuccededParams(m_invoiceSourceCounter!, rec),
-                        preserve: true
+                        queryText:      Schema.UpdateRequestSuccededSql,
+                        connection:       m_db,
+                        parameters:    Schema.GetUpdateRecapRequestSuccededParams(m_invoiceSourceCounter!, rec),
+                        noBlankStrings: true
                       );
         var res = q.ExecuteNonQuery();
         if (1 != res)
@@ -549,7 +562,7 @@ namespace SYSARO.HzzoAgentLib
       var db = OleDbHelper.OpenDatabase(settings.OleDbProvider, settings.GetDatabasePath(schema.SchemaName), false);
       try
       {
-        using (var q = OleDbHelper.CreateCommand(sql: schema.SelectOrgUnitProfileSql, db: db))
+        using (var q = OleDbHelper.CreateCommand(queryText: schema.SelectOrgUnitProfileSql, connection: db))
         {
           using var r = q.ExecuteReader(CommandBehavior.SingleRow);
           // A database without a profile row is a configuration error. Only the first row is read.
@@ -561,7 +574,7 @@ namespace SYSARO.HzzoAgentLib
 
         // The device query is filtered by the unit code from the profile that was just read, so
         // the profile query must run first.
-        using (var q = OleDbHelper.CreateCommand(sql: schema.SelectInvoicingDevicesSql, db: db, input: Schema.GetSelectInvoicingDevicesParams(profile.HzzoUnitId)))
+        using (var q = OleDbHelper.CreateCommand(queryText: schema.SelectInvoicingDevicesSql, connection: db, parameters: Schema.GetSelectInvoicingDevicesParams(profile.HzzoUnitId)))
         {
           using var r = q.ExecuteReader();
 
@@ -649,18 +662,18 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FIQ_INDEX",               pValue: invoiceSourceRef.RequestIndex),
-          new OleDbHelper.Par(pName: "p_FIQ_ORDER",               pValue: invoiceSourceRef.RecordNo),
-          new OleDbHelper.Par(pName: "p_BT10",                    pValue: rec.BT10,                     pSize: BT10_Size),
-          new OleDbHelper.Par(pName: "p_BT23",                    pValue: rec.BT23,                     pSize: BT23_Size),
-          new OleDbHelper.Par(pName: "p_ControlDate",             pValue: rec.ControlDate.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_CalculationMonth",        pValue: rec.Month),
-          new OleDbHelper.Par(pName: "p_CalculationYear",         pValue: rec.Year),
-          new OleDbHelper.Par(pName: "p_CalculationTypeCode",     pValue: rec.CalculationTypeCode,       pSize: 10),
-          new OleDbHelper.Par(pName: "p_CalculationDateFrom",     pValue: rec.CalculationDateFrom.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_CalculationDateTo",       pValue: rec.CalculationDateTo.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_MedicalActivityCode",     pValue: rec.MedicalActivityCode,       pSize: 10),
-          new OleDbHelper.Par(pName: "p_Amount",                  pValue: rec.Amount)
+          new OleDbHelper.Par(name: "p_FIQ_INDEX",               value: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(name: "p_FIQ_ORDER",               value: invoiceSourceRef.RecordNo),
+          new OleDbHelper.Par(name: "p_BT10",                    value: rec.BT10,                     maxLen: BT10_Size),
+          new OleDbHelper.Par(name: "p_BT23",                    value: rec.BT23,                     maxLen: BT23_Size),
+          new OleDbHelper.Par(name: "p_ControlDate",             value: rec.ControlDate.TrimToSec()),
+          new OleDbHelper.Par(name: "p_CalculationMonth",        value: rec.Month),
+          new OleDbHelper.Par(name: "p_CalculationYear",         value: rec.Year),
+          new OleDbHelper.Par(name: "p_CalculationTypeCode",     value: rec.CalculationTypeCode,       maxLen: 10),
+          new OleDbHelper.Par(name: "p_CalculationDateFrom",     value: rec.CalculationDateFrom.TrimToSec()),
+          new OleDbHelper.Par(name: "p_CalculationDateTo",       value: rec.CalculationDateTo.TrimToSec()),
+          new OleDbHelper.Par(name: "p_MedicalActivityCode",     value: rec.MedicalActivityCode,       maxLen: 10),
+          new OleDbHelper.Par(name: "p_Amount",                  value: rec.Amount)
         ];
       }
 
@@ -669,10 +682,10 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FIQ_DTM",                 pValue: now),
-          new OleDbHelper.Par(pName: "p_FIQ_DT_FROM",             pValue: req.ControlDateFrom.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_FIQ_DT_TO",               pValue: req.ControlDateTo.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: req.HzzoUnitId.InstCode)
+          new OleDbHelper.Par(name: "p_FIQ_DTM",                 value: now),
+          new OleDbHelper.Par(name: "p_FIQ_DT_FROM",             value: req.ControlDateFrom.TrimToSec()),
+          new OleDbHelper.Par(name: "p_FIQ_DT_TO",               value: req.ControlDateTo.TrimToSec()),
+          new OleDbHelper.Par(name: "p_HealthcareInstitutionCode", value: req.HzzoUnitId.InstCode)
         ];
       }
       
@@ -681,10 +694,10 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_DateFrom",                pValue: dateFrom.ToStartOfDaySec()),
-          new OleDbHelper.Par(pName: "p_DateTo",                  pValue: dateTo.ToEndOfDaySec()),
-          new OleDbHelper.Par(pName: "p_Month",                   pValue: month),
-          new OleDbHelper.Par(pName: "p_Year",                    pValue: year)
+          new OleDbHelper.Par(name: "p_DateFrom",                value: dateFrom.ToStartOfDaySec()),
+          new OleDbHelper.Par(name: "p_DateTo",                  value: dateTo.ToEndOfDaySec()),
+          new OleDbHelper.Par(name: "p_Month",                   value: month),
+          new OleDbHelper.Par(name: "p_Year",                    value: year)
         ];
       }
 
@@ -692,20 +705,20 @@ namespace SYSARO.HzzoAgentLib
       {
         return new CapitRecord
         (
-          Index:                NonNull<int>(r, "FIC_INDEX"),
-          SourceIndex:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
-          HzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
-          BT10:                 NonBlank(r, "BT10"),
-          BT23:                 OleDbHelper.GetStringOpt(r, "BT23"),
-          ControlDate:          NonNull<DateTime>(r, "ControlDate"),
-          Month:                NonNull<short>(r, "CalculationMonth"),
-          Year:                 NonNull<short>(r, "CalculationYear"),
-          CalculationTypeCode:  NonBlank(r, "CalculationTypeCode"),
-          CalculationDateFrom:  NonNull<DateTime>(r, "CalculationDateFrom"),
-          CalculationDateTo:    NonNull<DateTime>(r, "CalculationDateTo"),
-          MedicalActivityCode:  NonBlank(r, "MedicalActivityCode"),
-          Amount:               NonNull<decimal>(r, "Amount"),
-          RecordIndex:          OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX")
+          recordIndex:                NonNull<int>(r, "FIC_INDEX"),
+          invoiceSourceRef:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
+          hzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
+          bt10:                 NonBlank(r, "BT10"),
+          bt23:                 OleDbHelper.GetStringOpt(r, "BT23"),
+          controlDate:          NonNull<DateTime>(r, "ControlDate"),
+          month:                NonNull<short>(r, "CalculationMonth"),
+          year:                 NonNull<short>(r, "CalculationYear"),
+          calculationTypeCode:  NonBlank(r, "CalculationTypeCode"),
+          calculationDateFrom:  NonNull<DateTime>(r, "CalculationDateFrom"),
+          calculationDateTo:    NonNull<DateTime>(r, "CalculationDateTo"),
+          medicalActivityCode:  NonBlank(r, "MedicalActivityCode"),
+          amount:               NonNull<decimal>(r, "Amount"),
+          invoiceRecordIndex:          OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX")
         );
       }
 
@@ -719,20 +732,20 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FSI_INV_DTM",           pValue: r.InvoiceDateTime.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_FSI_BUSPRM",            pValue: r.InvoiceNumber.Device.UnitCode),
-          new OleDbHelper.Par(pName: "p_FSI_INV_NUM",           pValue: r.InvoiceNumber.NumberValue),
-          new OleDbHelper.Par(pName: "p_FSI_TERMNL",            pValue: r.InvoiceNumber.Device.Terminal),
-          new OleDbHelper.Par(pName: "p_FSI_INV_SEP",           pValue: r.InvoiceNumberPartSeparator),
-          new OleDbHelper.Par(pName: "p_FSO_HANDLE",            pValue: r.FisOperatorHandle),
-          new OleDbHelper.Par(pName: "p_FSI_PAYER",             pValue: ((char)r.PayerCode).ToString()),
-          new OleDbHelper.Par(pName: "p_BT10",                  pValue: r.InvoiceRecap.BT10),
-          new OleDbHelper.Par(pName: "p_BT23",                  pValue: r.InvoiceRecap.BT23),
-          new OleDbHelper.Par(pName: "p_BT72",                  pValue: r.InvoiceRecap.BT72.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_FSI_AMOUNT",            pValue: r.InvoiceRecap.Amount),
-          new OleDbHelper.Par(pName: "p_FSI_GROSS",             pValue: r.InvoiceRecap.GrossAmount),
-          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: r.SourceRef.RequestIndex),
-          new OleDbHelper.Par(pName: "p_FIQ_ORDER",             pValue: r.SourceRef.RecordNo)
+          new OleDbHelper.Par(name: "p_FSI_INV_DTM",           value: r.InvoiceDateTime.TrimToSec()),
+          new OleDbHelper.Par(name: "p_FSI_BUSPRM",            value: r.InvoiceNumber.Device.UnitCode),
+          new OleDbHelper.Par(name: "p_FSI_INV_NUM",           value: r.InvoiceNumber.NumberValue),
+          new OleDbHelper.Par(name: "p_FSI_TERMNL",            value: r.InvoiceNumber.Device.Terminal),
+          new OleDbHelper.Par(name: "p_FSI_INV_SEP",           value: r.InvoiceNumberPartSeparator),
+          new OleDbHelper.Par(name: "p_FSO_HANDLE",            value: r.FisOperatorHandle),
+          new OleDbHelper.Par(name: "p_FSI_PAYER",             value: ((char)r.PayerCode).ToString()),
+          new OleDbHelper.Par(name: "p_BT10",                  value: r.InvoiceRecap.BT10),
+          new OleDbHelper.Par(name: "p_BT23",                  value: r.InvoiceRecap.BT23),
+          new OleDbHelper.Par(name: "p_BT72",                  value: r.InvoiceRecap.BT72.TrimToSec()),
+          new OleDbHelper.Par(name: "p_FSI_AMOUNT",            value: r.InvoiceRecap.Amount),
+          new OleDbHelper.Par(name: "p_FSI_GROSS",             value: r.InvoiceRecap.GrossAmount),
+          new OleDbHelper.Par(name: "p_FIQ_INDEX",             value: r.SourceRef.RequestIndex),
+          new OleDbHelper.Par(name: "p_FIQ_ORDER",             value: r.SourceRef.RecordNo)
         ];
       }
                   
@@ -741,8 +754,8 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_BT10",                  pValue: r.InvoiceRecap.BT10),
-          new OleDbHelper.Par(pName: "p_FSI_INDEX",             pValue: r.RecordIndex)
+          new OleDbHelper.Par(name: "p_BT10",                  value: r.InvoiceRecap.BT10),
+          new OleDbHelper.Par(name: "p_FSI_INDEX",             value: r.RecordIndex)
         ];
       }
 
@@ -751,11 +764,11 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_DateFrom",              pValue: dateFrom.ToStartOfDaySec()),
-          new OleDbHelper.Par(pName: "p_DateTo",                pValue: dateTo.ToEndOfDaySec()),
-          new OleDbHelper.Par(pName: "p_FSI_BUSPRM",            pValue: invoiceNumber.Valid ? invoiceNumber.Device.UnitCode : null),
-          new OleDbHelper.Par(pName: "p_FSI_INV_NUM",           pValue: invoiceNumber.Valid ? invoiceNumber.NumberValue : null),
-          new OleDbHelper.Par(pName: "p_FSI_TERMNL",            pValue: invoiceNumber.Valid ? invoiceNumber.Device.Terminal : null),
+          new OleDbHelper.Par(name: "p_DateFrom",              value: dateFrom.ToStartOfDaySec()),
+          new OleDbHelper.Par(name: "p_DateTo",                value: dateTo.ToEndOfDaySec()),
+          new OleDbHelper.Par(name: "p_FSI_BUSPRM",            value: invoiceNumber.Valid ? invoiceNumber.Device.UnitCode : null),
+          new OleDbHelper.Par(name: "p_FSI_INV_NUM",           value: invoiceNumber.Valid ? invoiceNumber.NumberValue : null),
+          new OleDbHelper.Par(name: "p_FSI_TERMNL",            value: invoiceNumber.Valid ? invoiceNumber.Device.Terminal : null),
         ];
       }
 
@@ -773,34 +786,34 @@ namespace SYSARO.HzzoAgentLib
 
         var invoiceRecap = new InvoiceRecap
                            (
-                            BT10:      NonBlank(r, "BT10"),
-                            BT23:      NonBlank(r, "BT23"),
-                            BT72:      NonNull<DateTime>(r, "BT72"),
-                            Amount:    NonNull<decimal>(r, "FSI_AMOUNT"),
-                            GrossAmount: NonNull<decimal>(r, "FSI_GROSS")
+                            bt10:      NonBlank(r, "BT10"),
+                            bt23:      NonBlank(r, "BT23"),
+                            bt72:      NonNull<DateTime>(r, "BT72"),
+                            amount:    NonNull<decimal>(r, "FSI_AMOUNT"),
+                            grossAmount: NonNull<decimal>(r, "FSI_GROSS")
                            );
 
         var invoiceNumber = new DocumentNumber
                             (
-                              NumberValue:  NonNull<int>(r, "FSI_INV_NUM"),
-                              Device:       new InvoicingDevice
+                              number:  NonNull<int>(r, "FSI_INV_NUM"),
+                              device:       new InvoicingDevice
                                             (
-                                              UnitCode:  NonBlank(r, "FSI_BUSPRM"),
-                                              Terminal:  checked((ushort)NonNull<short>(r, "FSI_TERMNL")),
-                                              Fiscal:    true
+                                              unitCode:  NonBlank(r, "FSI_BUSPRM"),
+                                              terminal:  checked((ushort)NonNull<short>(r, "FSI_TERMNL")),
+                                              isForInvoicing:    true
                                             )
                            );
 
         return new InvoiceRecord
                 (
-                  RecordIndex:              invoicingRef,
-                  InvoiceDateTime:          NonNull<DateTime>(r, "FSI_INV_DTM"),
-                  InvoiceNumber:            invoiceNumber,
-                  InvoiceNumberPartSeparator: docNumberPartSep[0],
-                  FisOperatorHandle:        OleDbHelper.GetStringOpt(r, "FSO_HANDLE"),
-                  PayerCode:                ParseEnumChar<PayerCode>(r, "FSI_PAYER"),
-                  InvoiceRecap:             invoiceRecap,
-                  SourceRef:                new InvoiceSourceRef
+                  recordIndex:              invoicingRef,
+                  invoiceDateTime:          NonNull<DateTime>(r, "FSI_INV_DTM"),
+                  invoiceNumber:            invoiceNumber,
+                  invoiceNumberPartSeparator: docNumberPartSep[0],
+                  fisOperatorHandle:        OleDbHelper.GetStringOpt(r, "FSO_HANDLE"),
+                  payerCode:                ParseEnumChar<PayerCode>(r, "FSI_PAYER"),
+                  invoiceRecap:             invoiceRecap,
+                  sourceRef:                new InvoiceSourceRef
                                             (
                                               NonNull<int>(r, "FIQ_INDEX"),
                                               NonNull<int>(r, "FIQ_ORDER")
@@ -814,7 +827,7 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_UnitCode",            pValue: hzzoUnitId.UnitCode),
+          new OleDbHelper.Par(name: "p_UnitCode",            value: hzzoUnitId.UnitCode),
         ];
       }
 
@@ -822,9 +835,9 @@ namespace SYSARO.HzzoAgentLib
       {
         var retDev  = new InvoicingDevice
         (
-          UnitCode:   OleDbHelper.GetStringOpt(r, "SpecUnitCode")?.Trim(),
-          Terminal:   OleDbHelper.GetStringOpt(r, "Terminal")?.Trim(),
-          Fiscal:     false
+          unitCode:   OleDbHelper.GetStringOpt(r, "SpecUnitCode")?.Trim(),
+          terminal:   OleDbHelper.GetStringOpt(r, "Terminal")?.Trim(),
+          isForInvoicing:     false
         );
         return retDev;
       }
@@ -838,35 +851,35 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FIR_STATUS",            pValue: ((char)rec.StatusCode).ToString()),
-          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: invoiceSourceRef.RequestIndex),
-          new OleDbHelper.Par(pName: "p_FIQ_ORDER",             pValue: invoiceSourceRef.RecordNo),
-          new OleDbHelper.Par(pName: "p_BT10",                  pValue: rec.BT10,                      pSize: BT10_Size),
-          new OleDbHelper.Par(pName: "p_InvoiceType",           pValue: rec.InvoiceType),
-          new OleDbHelper.Par(pName: "p_UnitCode",              pValue: rec.HzzoUnitId.UnitCode,        pSize: UnitCode_Size),
-          new OleDbHelper.Par(pName: "p_DocumentDate",          pValue: rec.DocumentDate.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_DateReceived",          pValue: rec.DateReceived),
-          new OleDbHelper.Par(pName: "p_BT23",                  pValue: rec.BT23,                      pSize: BT23_Size),
-          new OleDbHelper.Par(pName: "p_Status",                pValue: rec.Status,                    pSize: Status_Size),
-          new OleDbHelper.Par(pName: "p_Amount1",               pValue: rec.Amount1),
-          new OleDbHelper.Par(pName: "p_VatRate2",              pValue: rec.VatRecap[0].VatRate),
-          new OleDbHelper.Par(pName: "p_NetAmount2",            pValue: rec.VatRecap[0].NetAmount),
-          new OleDbHelper.Par(pName: "p_VatAmount2",            pValue: rec.VatRecap[0].VatAmount),
-          new OleDbHelper.Par(pName: "p_GrossAmount2",          pValue: rec.VatRecap[0].GrossAmount),
-          new OleDbHelper.Par(pName: "p_VatRate3",              pValue: rec.VatRecap[1].VatRate),
-          new OleDbHelper.Par(pName: "p_NetAmount3",            pValue: rec.VatRecap[1].NetAmount),
-          new OleDbHelper.Par(pName: "p_VatAmount3",            pValue: rec.VatRecap[1].VatAmount),
-          new OleDbHelper.Par(pName: "p_GrossAmount3",          pValue: rec.VatRecap[1].GrossAmount),
-          new OleDbHelper.Par(pName: "p_VatRate4",              pValue: rec.VatRecap[2].VatRate),
-          new OleDbHelper.Par(pName: "p_NetAmount4",            pValue: rec.VatRecap[2].NetAmount),
-          new OleDbHelper.Par(pName: "p_VatAmount4",            pValue: rec.VatRecap[2].VatAmount),
-          new OleDbHelper.Par(pName: "p_GrossAmount4",          pValue: rec.VatRecap[2].GrossAmount),
-          new OleDbHelper.Par(pName: "p_VatRate5",              pValue: rec.VatRecap[3].VatRate),
-          new OleDbHelper.Par(pName: "p_NetAmount5",            pValue: rec.VatRecap[3].NetAmount),
-          new OleDbHelper.Par(pName: "p_VatAmount5",            pValue: rec.VatRecap[3].VatAmount),
-          new OleDbHelper.Par(pName: "p_GrossAmount5",          pValue: rec.VatRecap[3].GrossAmount),
-          new OleDbHelper.Par(pName: "p_GrossAmountAll",        pValue: rec.GrossAmountAll),
-          new OleDbHelper.Par(pName: "p_Errors",                pValue: rec.Errors)
+          new OleDbHelper.Par(name: "p_FIR_STATUS",            value: ((char)rec.StatusCode).ToString()),
+          new OleDbHelper.Par(name: "p_FIQ_INDEX",             value: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(name: "p_FIQ_ORDER",             value: invoiceSourceRef.RecordNo),
+          new OleDbHelper.Par(name: "p_BT10",                  value: rec.BT10,                      maxLen: BT10_Size),
+          new OleDbHelper.Par(name: "p_InvoiceType",           value: rec.InvoiceType),
+          new OleDbHelper.Par(name: "p_UnitCode",              value: rec.HzzoUnitId.UnitCode,        maxLen: UnitCode_Size),
+          new OleDbHelper.Par(name: "p_DocumentDate",          value: rec.DocumentDate.TrimToSec()),
+          new OleDbHelper.Par(name: "p_DateReceived",          value: rec.DateReceived),
+          new OleDbHelper.Par(name: "p_BT23",                  value: rec.BT23,                      maxLen: BT23_Size),
+          new OleDbHelper.Par(name: "p_Status",                value: rec.Status,                    maxLen: Status_Size),
+          new OleDbHelper.Par(name: "p_Amount1",               value: rec.Amount1),
+          new OleDbHelper.Par(name: "p_VatRate2",              value: rec.VatRecap[0].VatRate),
+          new OleDbHelper.Par(name: "p_NetAmount2",            value: rec.VatRecap[0].NetAmount),
+          new OleDbHelper.Par(name: "p_VatAmount2",            value: rec.VatRecap[0].VatAmount),
+          new OleDbHelper.Par(name: "p_GrossAmount2",          value: rec.VatRecap[0].GrossAmount),
+          new OleDbHelper.Par(name: "p_VatRate3",              value: rec.VatRecap[1].VatRate),
+          new OleDbHelper.Par(name: "p_NetAmount3",            value: rec.VatRecap[1].NetAmount),
+          new OleDbHelper.Par(name: "p_VatAmount3",            value: rec.VatRecap[1].VatAmount),
+          new OleDbHelper.Par(name: "p_GrossAmount3",          value: rec.VatRecap[1].GrossAmount),
+          new OleDbHelper.Par(name: "p_VatRate4",              value: rec.VatRecap[2].VatRate),
+          new OleDbHelper.Par(name: "p_NetAmount4",            value: rec.VatRecap[2].NetAmount),
+          new OleDbHelper.Par(name: "p_VatAmount4",            value: rec.VatRecap[2].VatAmount),
+          new OleDbHelper.Par(name: "p_GrossAmount4",          value: rec.VatRecap[2].GrossAmount),
+          new OleDbHelper.Par(name: "p_VatRate5",              value: rec.VatRecap[3].VatRate),
+          new OleDbHelper.Par(name: "p_NetAmount5",            value: rec.VatRecap[3].NetAmount),
+          new OleDbHelper.Par(name: "p_VatAmount5",            value: rec.VatRecap[3].VatAmount),
+          new OleDbHelper.Par(name: "p_GrossAmount5",          value: rec.VatRecap[3].GrossAmount),
+          new OleDbHelper.Par(name: "p_GrossAmountAll",        value: rec.GrossAmountAll),
+          new OleDbHelper.Par(name: "p_Errors",                value: rec.Errors)
         ];
       }
                   
@@ -875,12 +888,12 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FIQ_DTM",               pValue: now),
-          new OleDbHelper.Par(pName: "p_FIQ_DT_FROM",           pValue: rec.DateReceivedFrom.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_FIQ_DT_TO",             pValue: rec.DateReceivedTo.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: rec.HzzoUnitId.InstCode),
-          new OleDbHelper.Par(pName: "p_InvoiceNumber",         pValue: rec.SpecNumber),
-          new OleDbHelper.Par(pName: "p_InvoiceType",           pValue: null)
+          new OleDbHelper.Par(name: "p_FIQ_DTM",               value: now),
+          new OleDbHelper.Par(name: "p_FIQ_DT_FROM",           value: rec.DateReceivedFrom.TrimToSec()),
+          new OleDbHelper.Par(name: "p_FIQ_DT_TO",             value: rec.DateReceivedTo.TrimToSec()),
+          new OleDbHelper.Par(name: "p_HealthcareInstitutionCode", value: rec.HzzoUnitId.InstCode),
+          new OleDbHelper.Par(name: "p_InvoiceNumber",         value: rec.SpecNumber),
+          new OleDbHelper.Par(name: "p_InvoiceType",           value: null)
         ];
       }
 
@@ -889,10 +902,10 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_DateFrom",              pValue: dateFrom.ToStartOfDaySec()),
-          new OleDbHelper.Par(pName: "p_DateTo",                pValue: dateTo.ToEndOfDaySec()),
-          new OleDbHelper.Par(pName: "p_SpecNumber",            pValue: specNumber),
-          new OleDbHelper.Par(pName: "p_FIR_STATUS",            pValue: ((char)recapStatus).ToString())
+          new OleDbHelper.Par(name: "p_DateFrom",              value: dateFrom.ToStartOfDaySec()),
+          new OleDbHelper.Par(name: "p_DateTo",                value: dateTo.ToEndOfDaySec()),
+          new OleDbHelper.Par(name: "p_SpecNumber",            value: specNumber),
+          new OleDbHelper.Par(name: "p_FIR_STATUS",            value: ((char)recapStatus).ToString())
         ];
       }
             
@@ -933,14 +946,14 @@ namespace SYSARO.HzzoAgentLib
 
         return new SpecRecord
         (
-          SpecIndex:          recapOrd,
-          CostAllocation:     costAllocation,
-          PayerCode:          payerCode,
-          BT10:               bT10,
-          SpecDate:           NonNull<DateTime>(r, "SpecDate"),
-          TotalGrossAmount:   ParseDecimal(r, "TotalGrossAmount"),
-          GrossAmountSI:      ParseDecimal(r, "GrossAmountSI"),
-          InvoiceIndex:       invoiceRef
+          recordIndex:          recapOrd,
+          costAllocation:     costAllocation,
+          payerCode:          payerCode,
+          specNumber:               bT10,
+          specDate:           NonNull<DateTime>(r, "SpecDate"),
+          totalGrossAmount:   ParseDecimal(r, "TotalGrossAmount"),
+          grossAmountSI:      ParseDecimal(r, "GrossAmountSI"),
+          invoiceRecordIndex:       invoiceRef
         );
       }
 
@@ -948,46 +961,46 @@ namespace SYSARO.HzzoAgentLib
       {
         return new RecapRecord
         (
-          Index:                NonNull<int>(r, "FIR_INDEX"),
-          SourceIndex:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
-          StatusCode:           ParseEnumChar<RecapStatus>(r, "FIR_STATUS"),
-          BT10:                 NonBlank(r, "BT10"),
-          InvoiceType:          ParseEnum<short, RecapInvoiceType>(r, "InvoiceType", RecapInvoiceType.NoType),
-          InvoiceTypeCode:      OleDbHelper.GetValueOpt<short>(r, "InvoiceType"),
-          HzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
-          DocumentDate:         NonNull<DateTime>(r, "DocumentDate"),
-          DateReceived:         NonNull<DateTime>(r, "DateReceived"),
-          BT23:                 OleDbHelper.GetStringOpt(r, "BT23"),
-          Status:               OleDbHelper.GetStringOpt(r, "Status"),
-          Amount1:              OleDbHelper.GetValueOpt<decimal>(r, "Amount1"),
-          VatRecap:             [
+          recordIndex:                NonNull<int>(r, "FIR_INDEX"),
+          invoiceSourceRef:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
+          statusCode:           ParseEnumChar<RecapStatus>(r, "FIR_STATUS"),
+          bt10:                 NonBlank(r, "BT10"),
+          invoiceTypeCode:          ParseEnum<short, RecapInvoiceType>(r, "InvoiceType", RecapInvoiceType.Unexpected),
+          invoiceType:      OleDbHelper.GetValueOpt<short>(r, "InvoiceType"),
+          hzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
+          documentDate:         NonNull<DateTime>(r, "DocumentDate"),
+          dateReceived:         NonNull<DateTime>(r, "DateReceived"),
+          bt23:                 OleDbHelper.GetStringOpt(r, "BT23"),
+          status:               OleDbHelper.GetStringOpt(r, "Status"),
+          amount1:              OleDbHelper.GetValueOpt<decimal>(r, "Amount1"),
+          vatRecap:             [
                                   new VatRecap(
-                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate2"),
-                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount2"),
-                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount2"),
-                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount2")
+                                    vatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate2"),
+                                    netAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount2"),
+                                    vatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount2"),
+                                    grossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount2")
                                   ),
                                   new VatRecap(
-                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate3"),
-                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount3"),
-                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount3"),
-                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount3")
+                                    vatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate3"),
+                                    netAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount3"),
+                                    vatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount3"),
+                                    grossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount3")
                                   ),
                                   new VatRecap(
-                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate4"),
-                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount4"),
-                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount4"),
-                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount4")
+                                    vatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate4"),
+                                    netAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount4"),
+                                    vatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount4"),
+                                    grossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount4")
                                   ),
                                   new VatRecap(
-                                    VatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate5"),
-                                    NetAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount5"),
-                                    VatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount5"),
-                                    GrossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount5")
+                                    vatRate:      OleDbHelper.GetValueOpt<short>(r, "VatRate5"),
+                                    netAmount:    OleDbHelper.GetValueOpt<decimal>(r, "NetAmount5"),
+                                    vatAmount:    OleDbHelper.GetValueOpt<decimal>(r, "VatAmount5"),
+                                    grossAmount:  OleDbHelper.GetValueOpt<decimal>(r, "GrossAmount5")
                                   )
                                ],
-          GrossAmountAll:       OleDbHelper.GetValueOpt<decimal>(r, "GrossAmountAll"),
-          Errors:               NonNull<int>(r, "Errors")
+          grossAmountAll:       OleDbHelper.GetValueOpt<decimal>(r, "GrossAmountAll"),
+          errors:               NonNull<int>(r, "Errors")
         );
       }
 
@@ -1000,8 +1013,8 @@ namespace SYSARO.HzzoAgentLib
 
         return
         [
-          new OleDbHelper.Par(pName: "p_SpecRecordIndex",             pValue: spec.RecordIndex),
-          new OleDbHelper.Par(pName: "p_InvoiceRecordIndex",          pValue: inv.RecordIndex),
+          new OleDbHelper.Par(name: "p_SpecRecordIndex",             value: spec.RecordIndex),
+          new OleDbHelper.Par(name: "p_InvoiceRecordIndex",          value: inv.RecordIndex),
         ];
       }
 
@@ -1017,12 +1030,12 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: invoiceSourceRef.RequestIndex),
-          new OleDbHelper.Par(pName: "p_ResponseCode",          pValue: rec.ResponseCode),
-          new OleDbHelper.Par(pName: "p_ResponseMessage",       pValue: rec.ResponseMessage,           pSize: ResponseMessage_Size),
-          new OleDbHelper.Par(pName: "p_RequestedOn",           pValue: rec.RequestedOn.TrimToSecOpt()),
-          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: rec.HealthcareInstitutionCode, pSize: HealthcareInstitutionCode_Size),
-          new OleDbHelper.Par(pName: "p_Records",               pValue: rec.Capits)
+          new OleDbHelper.Par(name: "p_FIQ_INDEX",             value: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(name: "p_ResponseCode",          value: rec.ResponseCode),
+          new OleDbHelper.Par(name: "p_ResponseMessage",       value: rec.ResponseMessage,           maxLen: ResponseMessage_Size),
+          new OleDbHelper.Par(name: "p_RequestedOn",           value: rec.RequestedOn.TrimToSecOpt()),
+          new OleDbHelper.Par(name: "p_HealthcareInstitutionCode", value: rec.HealthcareInstitutionCode, maxLen: HealthcareInstitutionCode_Size),
+          new OleDbHelper.Par(name: "p_Records",               value: rec.Capits)
         ];
       }
             
@@ -1030,12 +1043,12 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FIQ_INDEX",             pValue: invoiceSourceRef.RequestIndex),
-          new OleDbHelper.Par(pName: "p_ResponseCode",          pValue: rec.ResponseCode),
-          new OleDbHelper.Par(pName: "p_ResponseMessage",       pValue: rec.ResponseMessage,           pSize: ResponseMessage_Size),
-          new OleDbHelper.Par(pName: "p_RequestedOn",           pValue: rec.RequestedOn.TrimToSecOpt()),
-          new OleDbHelper.Par(pName: "p_HealthcareInstitutionCode", pValue: rec.HealthcareInstitutionCode, pSize: HealthcareInstitutionCode_Size),
-          new OleDbHelper.Par(pName: "p_Records",               pValue: rec.Recaps)
+          new OleDbHelper.Par(name: "p_FIQ_INDEX",             value: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(name: "p_ResponseCode",          value: rec.ResponseCode),
+          new OleDbHelper.Par(name: "p_ResponseMessage",       value: rec.ResponseMessage,           maxLen: ResponseMessage_Size),
+          new OleDbHelper.Par(name: "p_RequestedOn",           value: rec.RequestedOn.TrimToSecOpt()),
+          new OleDbHelper.Par(name: "p_HealthcareInstitutionCode", value: rec.HealthcareInstitutionCode, maxLen: HealthcareInstitutionCode_Size),
+          new OleDbHelper.Par(name: "p_Records",               value: rec.Recaps)
         ];
       }
             
@@ -1044,8 +1057,8 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FIQ_INDEX",           pValue: invoiceSourceRef.RequestIndex),
-          new OleDbHelper.Par(pName: "P_FIQ_ERROR",           pValue: ex.Message,                     pSize: FIQ_ERROR_Size)
+          new OleDbHelper.Par(name: "p_FIQ_INDEX",           value: invoiceSourceRef.RequestIndex),
+          new OleDbHelper.Par(name: "P_FIQ_ERROR",           value: ex.Message,                     maxLen: FIQ_ERROR_Size)
         ];        
       }
       
@@ -1058,7 +1071,7 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_FSI_INDEX",           pValue: r.RecordIndex)
+          new OleDbHelper.Par(name: "p_FSI_INDEX",           value: r.RecordIndex)
         ];
       }
 
@@ -1078,9 +1091,9 @@ namespace SYSARO.HzzoAgentLib
 
         return
         [
-          new OleDbHelper.Par(pName: "p_FSI_INDEX",           pValue: rec.RecordIndex),
-          new OleDbHelper.Par(pName: "p_FSI_SND_DTM",         pValue: sendingDateTime.TrimToSec()),
-          new OleDbHelper.Par(pName: "p_FSI_SND_ID",          pValue: invoiceBrokerId)
+          new OleDbHelper.Par(name: "p_FSI_INDEX",           value: rec.RecordIndex),
+          new OleDbHelper.Par(name: "p_FSI_SND_DTM",         value: sendingDateTime.TrimToSec()),
+          new OleDbHelper.Par(name: "p_FSI_SND_ID",          value: invoiceBrokerId)
         ];
       }
       
@@ -1097,7 +1110,7 @@ namespace SYSARO.HzzoAgentLib
       {
         return
         [
-          new OleDbHelper.Par(pName: "p_MinDate",                 pValue: minDate.ToStartOfDaySec()),
+          new OleDbHelper.Par(name: "p_MinDate",                 value: minDate.ToStartOfDaySec()),
         ];
       }
 
@@ -1126,12 +1139,12 @@ namespace SYSARO.HzzoAgentLib
 
       var profile = new OrgUnitProfile
       (
-        HzzoUnitId:         new HzzoUnitId(instCode: institutionCode, unitCode: NonBlank(r, "UnitCode").Trim()),
-        MedicalActivityCode:NonBlank(r, "MedicalActivityCode").Trim(),
+        hzzoUnitId:         new HzzoUnitId(instCode: institutionCode, unitCode: NonBlank(r, "UnitCode").Trim()),
+        medicalActivityCode:NonBlank(r, "MedicalActivityCode").Trim(),
                             NonBlank(r, "SpecUnitCode").Trim(),
-        PaymentAccountId:   NonBlank(r, "PaymentAccountId").Trim(),
-          DocNumberPartSep: docNumberPartSep[0],
-          HzzoOfficeCode:   hzzoOfficeCodeNum
+        paymentAccountId:   NonBlank(r, "PaymentAccountId").Trim(),
+          specNumberPartSeparator: docNumberPartSep[0],
+          hzzoOfficeCode:   hzzoOfficeCodeNum
       );
       #pragma warning restore IDE0055
 
@@ -1154,7 +1167,7 @@ namespace SYSARO.HzzoAgentLib
       internal override string SelectRecapsForInvoicingSql       => Sql.SelectRecapsForInvoicingPzz;
       internal override string UpdateSpecBasicInvoiceRefSql        => Sql.UpdateSpecBasicInvoiceRefPzz;
       internal override string UpdateSpecSupplementalInvoiceRefSql => Sql.UpdateSpecSupplementalInvoiceRefPzz;
-      protected override (string tbl, string[] flds)[] SchemaTables
+      protected override (string Table, string[] Columns)[] SchemaTables
                                                             =>
                                                             [
                                                               (tbl:"PZZ_POD", flds: ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_BRJ_NUR_H", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
@@ -1172,7 +1185,7 @@ namespace SYSARO.HzzoAgentLib
       internal override string SelectRecapsForInvoicingSql         => Sql.SelectRecapsForInvoicingSkz;
       internal override string UpdateSpecBasicInvoiceRefSql        => Sql.UpdateSpecBasicInvoiceRefSkz;
       internal override string UpdateSpecSupplementalInvoiceRefSql => Sql.UpdateSpecSupplementalInvoiceRefSkz;
-      protected override (string tbl, string[] flds)[] SchemaTables
+      protected override (string Table, string[] Columns)[] SchemaTables
                                                             =>
                                                             [
                                                               (tbl:"SKZ_POD", flds: ["SKZ_SIFRA", "SKZ_ZRN","RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
@@ -1189,7 +1202,7 @@ namespace SYSARO.HzzoAgentLib
       public override string SchemaName                     => "ZZRP_08";
       
       internal override string SelectInvoicingDevicesSql    => Sql.SelectInvoicingDevicesZzr;
-      protected override (string tbl, string[] flds)[] SchemaTables
+      protected override (string Table, string[] Columns)[] SchemaTables
                                                             =>
                                                             [ 
                                                               (tbl:"PZZ_POD", flds: ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ"]),

@@ -80,7 +80,7 @@ internal static class OleDbHelper
                     }
                     else if (par.MaxLen != null)
                     {
-                        val = Auxiliary.Cut(vstr, (int)par.MaxLen);
+                        val = Auxiliary.Cut(vstr, par.MaxLen.Value);
                     }
                     else
                     {

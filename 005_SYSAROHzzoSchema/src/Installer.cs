@@ -1,6 +1,7 @@
 using SYSARO.HzzoAgentLib;
 using SYSARO.HzzoAgentLib.Data;
 using SYSARO.HzzoSchema.Schemas;
+using Schema = SYSARO.HzzoAgentLib.Schema;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +27,7 @@ internal sealed class Installer
         // processed.
         m_schemas =
         [
-            ( new AdminSource.Schema(), new Schemas.Admin(settings.KnownPayers), ab.Schema.GetValueOrDefault() != default ),
+            ( new AdminSource.Schema(), new Schemas.Admin(settings.KnownPayers), ab.Schema.HasValue ),
             ( new InvoiceSource.PzzSchema(), new Schemas.PzzSchema(), (ab.Schema ?? Schema.Pzz) != Schema.Pzz ),
             ( new InvoiceSource.ZzrSchema(), new Schemas.ZzrSchema(), (ab.Schema ?? Schema.Zzr) != Schema.Zzr ),
             ( new InvoiceSource.SkzSchema(), new Schemas.SkzSchema(), (ab.Schema ?? Schema.Skz) != Schema.Skz )
@@ -79,7 +80,7 @@ internal sealed class Installer
         // Listing statements changes no files, so it counts as already confirmed and the prompt is
         // skipped.
         var commitChanges = ab.ListDDLs ? Terminal.YesNo.Yes :
-            ab.CommitChanges ? Terminal.YesNo.Yes : Terminal.YesNo.Undefined;
+            ab.CommitChanges ? Terminal.YesNo.Yes : Terminal.YesNo.Unknown;
         List<FileCopy> modifiedFiles = new();
         try
         {
@@ -122,9 +123,9 @@ internal sealed class Installer
                     file.Succeeded = true;
                 }
             }
-            if (commitChanges == Terminal.YesNo.Undefined)
+            if (commitChanges == Terminal.YesNo.Unknown)
             {
-                commitChanges = Terminal.ReadYesNo("Baze su nadograđene. Zamijeniti originale (DA/NE)?", "DA", "NE", exit: false);
+                commitChanges = Terminal.ReadYesNo("Baze su nadograđene. Zamijeniti originale (DA/NE)?", "DA", "NE", onceOnly: false);
             }
             // Refusing the replacement is raised as an exception so that it goes through the same
             // cleanup as a failure.
@@ -220,7 +221,7 @@ internal sealed class Installer
     private static string InvoiceSequencingModeDisplay(InvoiceSequencingModes mode) =>
             mode switch
             {
-                InvoiceSequencingModes.ByBusinessUnit => "PO POSLOVNOM PROSTORU",
+                InvoiceSequencingModes.ByOrgUnit => "PO POSLOVNOM PROSTORU",
                 InvoiceSequencingModes.ByTerminal => "PO NAPLATNOM UREĐAJU",
                 _ => "(nepoznato)"
             };
@@ -245,7 +246,7 @@ internal sealed class Installer
         // Prints a sample number built from fixed values so the configured separator and unit code
         // can be checked by eye.
         DocumentNumber invoiceNumber = new DocumentNumber("1234",
-                new InvoicingDevice(seller.FisUnitCode, 1, isTerminal: true));
+                new InvoicingDevice(seller.FisUnitCode, 1, isForInvoicing: true));
         Terminal.WriteLine($"Primjer broja računa               : {invoiceNumber.ToString(seller.InvoiceNumberPartSeparator)}");
     }
 
@@ -258,7 +259,7 @@ internal sealed class Installer
         Terminal.WriteLine($"Separator dijelova broja specifik. : {profile.SpecNumberPartSeparator}");
         Terminal.WriteLine($"Brojevi naplatnih uređaja          : {string.Join(", ", devices.Select(d => d.Terminal))}");
         DocumentNumber invoiceNumber = new DocumentNumber("1234",
-                new InvoicingDevice(profile.SpecUnitCode, 1, isTerminal: false));
+                new InvoicingDevice(profile.SpecUnitCode, 1, isForInvoicing: false));
         Terminal.WriteLine($"Primjer broja specifikacije        : {invoiceNumber.ToString(profile.SpecNumberPartSeparator)}");
     }
 }

@@ -1,5 +1,6 @@
 using System.CommandLine;
 using System.CommandLine.Parsing;
+using SYSARO.HzzoAgentLib;
 
 namespace SYSARO.HzzoSchema;
 

@@ -1,4 +1,5 @@
 using System.CommandLine;
+using SYSARO.HzzoAgentLib;
 
 namespace SYSARO.HzzoSchema;
 
