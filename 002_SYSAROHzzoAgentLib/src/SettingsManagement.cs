@@ -39,7 +39,8 @@ public static class SettingsManagement
 /// </summary>
 public static void LoadSettings<T>(string? settingsName, Action<T>? validateFn, out T settings) where T: class
     {
-        string filename = (settingsName ?? Path.GetFileNameWithoutExtension(ProcessPath)) + '.' + SETTINGS_EXT;
+        // Only a Windows executable has an extension; elsewhere the dots belong to the name.
+        string filename = (settingsName ?? (OperatingSystem.IsWindows() ? Path.GetFileNameWithoutExtension(ProcessPath) : Path.GetFileName(ProcessPath))) + '.' + SETTINGS_EXT;
         try
         {
             if (!Auxiliary.ReadTextFile(Path.Combine(Path.GetDirectoryName(ProcessPath)!, filename), out var json))

@@ -68,7 +68,7 @@ internal sealed class Installer
                 var schema = s.b;
                 if (s.excluded) continue;
                 using var source = new DataSource(settings, schema, true);
-                schemaOK = schemaOK && ValidateShemaAndReport(source);
+                schemaOK = ValidateShemaAndReport(source) && schemaOK;
             }
             if (!schemaOK)
             {
