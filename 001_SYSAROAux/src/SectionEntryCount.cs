@@ -170,7 +170,7 @@ public class SectionEntryCount
             sw.SpinOnce();
             // Yields so the wait does not block its thread; cancellation surfaces as
             // TaskCanceledException.
-            await Task.Delay(0, cancellationToken);
+            await Task.Delay(1, cancellationToken);
         }
     }
 
