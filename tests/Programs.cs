@@ -34,6 +34,54 @@ static class Programs
         return (process.ExitCode, stdout, stderr.Result);
     }
 
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Writes a settings file beside a program's executable, for its --settings option; disposing
+    /// deletes it.
+    /// </summary>
+    public sealed class Settings : IDisposable
+    {
+        public readonly string Name = "test-" + Guid.NewGuid().ToString("N");
+        private readonly string m_path;
+
+        public Settings(string folder, string json)
+        {
+            m_path = Path.Combine(Path.GetDirectoryName(Exe(folder, "x"))!, Name + ".settings.json");
+            File.WriteAllText(m_path, json);
+        }
+
+        public void Dispose() => File.Delete(m_path);
+    }
+
+    /// <summary>
+    /// Starts a stand-in server and waits for the line it prints once it listens; disposing stops it.
+    /// </summary>
+    public sealed class Server : IDisposable
+    {
+        private readonly Process m_process;
+
+        public Server(string exe, string arguments)
+        {
+            m_process = Process.Start(new ProcessStartInfo(exe, arguments) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+            m_process.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            m_process.Kill(true);
+            m_process.WaitForExit();
+            m_process.Dispose();
+        }
+    }
+
     private static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);

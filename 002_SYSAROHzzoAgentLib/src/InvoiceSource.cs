@@ -664,6 +664,7 @@ namespace SYSARO.HzzoAgentLib
         [
           new OleDbHelper.Par(name: "p_FIQ_INDEX",               value: invoiceSourceRef.RequestIndex),
           new OleDbHelper.Par(name: "p_FIQ_ORDER",               value: invoiceSourceRef.RecordNo),
+          new OleDbHelper.Par(name: "p_UnitCode",                value: rec.HzzoUnitId.UnitCode,      maxLen: UnitCode_Size),
           new OleDbHelper.Par(name: "p_BT10",                    value: rec.BT10,                     maxLen: BT10_Size),
           new OleDbHelper.Par(name: "p_BT23",                    value: rec.BT23,                     maxLen: BT23_Size),
           new OleDbHelper.Par(name: "p_ControlDate",             value: rec.ControlDate.TrimToSec()),

@@ -134,7 +134,7 @@ public sealed class OleDbParameterCollection : List<OleDbParameter>
 
 public sealed class OleDbCommand : IDisposable
 {
-    private static readonly Regex s_parameter = new(@"'[^']*'|""[^""]*""|(@\w+)");
+    private static readonly Regex s_parameter = new(@"'[^']*'|""[^""]*""|(@@?\w+)");
     private static readonly Regex s_addNotNullColumn = new(@"^\s*ALTER\s+TABLE\s+(\w+)\s+ADD\s+COLUMN\s+(.*\bNOT\s+NULL\b.*?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly (Regex, string)[] s_jet =
     [
@@ -195,9 +195,9 @@ public sealed class OleDbCommand : IDisposable
         var cmd = m_connection.Open_().CreateCommand();
         cmd.CommandText = Translate(m_commandText);
         cmd.Transaction = Transaction?.Sqlite;
-        var names = s_parameter.Matches(m_commandText).Select(m => m.Groups[1].Value).Where(n => n != "" && n != "@@IDENTITY").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var names = s_parameter.Matches(m_commandText).Select(m => m.Groups[1].Value).Where(n => n != "" && !n.StartsWith("@@")).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (Parameters.Count < names.Count)
-            throw new InvalidOperationException("Nije zadana vrijednost jednog ili više parametara.");
+            throw new InvalidOperationException("Nije zadana vrijednost jednog ili više parametara: " + string.Join(", ", names.Skip(Parameters.Count)) + ".");
         for (int i = 0; i < names.Count; ++i)
             cmd.Parameters.AddWithValue(names[i], Parameters[i].Value switch { null => DBNull.Value, char c => c.ToString(), var v => v });
         return cmd;
