@@ -10,13 +10,14 @@ namespace SYSARO.Tests;
 /// </summary>
 sealed class FinSite : IDisposable
 {
-    public readonly HeraSite Hera = new HeraSite().Installed();
+    public readonly HeraSite Hera;
     public readonly int Port = Programs.FreePort();
     private readonly Programs.Settings m_settings;
     private readonly Programs.Server? m_service;
 
-    public FinSite(bool serviceRunning = true, int maxSpecAgeInMonths = 3)
+    public FinSite(bool serviceRunning = true, int maxSpecAgeInMonths = 3, int invoiceStartNumber = 1)
     {
+        Hera = new HeraSite().Installed(invoiceStartNumber);
         m_settings = new("003_SYSAROHzzoFinAgent", $$"""
             { "FinService": { "ProdAddress": "http://127.0.0.1:1/", "TestAddress": "http://127.0.0.1:{{Port}}/finance" },
               "FinClient": { "RequestRetryDelayInSec": 0 }, "MaxQueryIntervalInDays": 31, "MaxSpecAgeInMonths": {{maxSpecAgeInMonths}} }

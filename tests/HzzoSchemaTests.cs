@@ -16,7 +16,7 @@ public class HzzoSchemaTests
         Assert.Contains("Zamijeniti originale (DA/NE)?", result.Out);
         Assert.Equal(8, DataFiles(hera).Length);
         Assert.Equal(4, DataFiles(hera).Count(f => f.EndsWith(".bak.mdb")));
-        Assert.Equal(2L, hera.Scalar("FinBase", "SELECT count(*) FROM FSC_BUY"));
+        Assert.Equal(3L, hera.Scalar("FinBase", "SELECT count(*) FROM FSC_BUY"));
         Assert.Equal(0L, hera.Scalar("SKZZ_03", "SELECT count(*) FROM FIN_REQ"));
         Assert.Equal(0L, hera.Scalar("PZZ_04", "SELECT count(FSI_INDEX_DO) FROM PZZ_PRM"));
     }
@@ -113,8 +113,12 @@ public class HzzoSchemaTests
         Assert.Contains("Nedostupan je Herin ključ 'SOFTWARE\\WOW6432Node\\SYSARO\\Hera\\01001'.", hera.Schema("--commit").Err);
         Assert.Contains("'nema.settings.json'", hera.Schema("--hera 02002 --settings nema --commit").Err);
 
-        var result = hera.Schema("--hera 02002 --settings SYSARO.HzzoSchema --commit");
+        using var settings = new Programs.Settings("005_SYSAROHzzoSchema", """
+            { "KnownPayers": [ { "PayerCode": "MinistryOfHealth", "Oib": "1", "BuyerName": "M", "StreetName": "S", "HouseNumber": "1",
+                "City": "C", "PostCode": "1", "CountryCode": "HR" } ] }
+            """);
+        var result = hera.Schema($"--hera 02002 --settings {settings.Name} --commit");
         Assert.Contains("Instalira se shema FinBase", result.Out);
-        Assert.Equal(2L, hera.Scalar("FinBase", "SELECT count(*) FROM FSC_BUY"));
+        Assert.Equal("M", hera.Scalar("FinBase", "SELECT group_concat(FSB_PAYER) FROM FSC_BUY"));
     }
 }

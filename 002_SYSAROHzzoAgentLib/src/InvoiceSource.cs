@@ -41,6 +41,11 @@ namespace SYSARO.HzzoAgentLib
     }
 
 
+    /// <summary>
+    /// Numbers invoices per year, unit and terminal, following the invoices already in this database.
+    /// </summary>
+    public IInvoiceCounter GetTerminalInvoiceCounter() => new TerminalInvoiceCounter(m_db, m_schema);
+
     public bool IsOrgUnit(HzzoUnitId hzzoUnitId)
     {
       return HzzoUnitId.Comparer.Equals(hzzoUnitId, m_orgUnitProfile.HzzoUnitId);
@@ -641,6 +646,53 @@ namespace SYSARO.HzzoAgentLib
     }
 
 
+    /// <summary>
+    /// The next number is the last one of the year, unit and terminal plus one; it is taken when its
+    /// invoice is inserted, so each call must be followed by Commit before the next.
+    /// </summary>
+    private sealed class TerminalInvoiceCounter : IInvoiceCounter
+    {
+      private readonly OleDbConnection m_db;
+      private readonly Schema          m_schema;
+      private bool                     m_scheduled;
+
+      public TerminalInvoiceCounter(OleDbConnection db, Schema schema)
+      {
+        m_db     = db;
+        m_schema = schema;
+      }
+
+      public DocumentNumber GetNextInvoiceNumber(int year, InvoicingDevice device)
+      {
+        if (m_scheduled || !device.IsForInvoicing)
+          throw new UnexpectedException("GetNextInvoiceNumber");
+
+        try
+        {
+          using var q = OleDbHelper.CreateCommand(Schema.SelectLastTerminalInvoiceNumberSql, m_db, Schema.GetSelectLastTerminalInvoiceNumberParams(year, device), true);
+          var last = OleDbHelper.DbCast<int>(q.ExecuteScalar() ?? DBNull.Value);
+          m_scheduled = true;
+          return new DocumentNumber((last ?? 0) + 1, device);
+        }
+        catch (Exception ex)
+        {
+          throw new InvoiceSourceException(m_schema, ex);
+        }
+      }
+
+      public void Commit()
+      {
+        if (!m_scheduled)
+          throw new UnexpectedException("Commit");
+        m_scheduled = false;
+      }
+
+      public void Dispose()
+      {
+      }
+    }
+
+
     public abstract class Schema : SchemaBase
     {
       private const ushort  ResponseMessage_Size    = 200;
@@ -757,6 +809,18 @@ namespace SYSARO.HzzoAgentLib
         [
           new OleDbHelper.Par(name: "p_BT10",                  value: r.InvoiceRecap.BT10),
           new OleDbHelper.Par(name: "p_FSI_INDEX",             value: r.RecordIndex)
+        ];
+      }
+
+      internal static string SelectLastTerminalInvoiceNumberSql => Sql.SelectLastTerminalInvoiceNumber;
+      internal static OleDbHelper.Par[] GetSelectLastTerminalInvoiceNumberParams(int year, InvoicingDevice device)
+      {
+        return
+        [
+          new OleDbHelper.Par(name: "p_FSI_BUSPRM",             value: device.UnitCode),
+          new OleDbHelper.Par(name: "p_FSI_TERMNL",             value: device.Terminal),
+          new OleDbHelper.Par(name: "p_DateFrom",               value: new DateTime(year, 1, 1).ToStartOfDaySec()),
+          new OleDbHelper.Par(name: "p_DateTo",                 value: new DateTime(year, 12, 31).ToEndOfDaySec())
         ];
       }
 

@@ -233,6 +233,12 @@ internal class Sql {
     ///  &lt;parameter name=&quot;#{Error}&quot;&gt;SERIALIZED_DataSourceBase.Invoice+SendingStatus_Error&lt;/parameter&gt;
     ///&lt;/query&gt;.
     /// </summary>
+    internal static string SelectLastTerminalInvoiceNumber {
+        get {
+            return ResourceManager.GetString("SelectLastTerminalInvoiceNumber", resourceCulture);
+        }
+    }
+    
     internal static string SelectInvoicesForSending {
         get {
             return ResourceManager.GetString("SelectInvoicesForSending", resourceCulture);

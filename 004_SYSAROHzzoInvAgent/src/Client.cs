@@ -99,7 +99,12 @@ namespace SYSARO.HzzoInvAgent
 		/// </summary>
 		public async Task<string> SendAsync(Invoice invoice, CancellationToken cancellation)
 		{
-			var resp = await m_client.SendEInvoiceAsync(Produce(invoice));
+			var eInvoice = Produce(invoice);
+			if (m_ublDir != null)
+			{
+				ExportUbl(invoice.DocumentNumber.ToString('-'), m_factory, eInvoice, m_ublDir);
+			}
+			var resp = await m_client.SendEInvoiceAsync(eInvoice);
 
 			return ThrowIfFailed(resp);
 		}

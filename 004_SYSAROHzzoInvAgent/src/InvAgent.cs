@@ -80,8 +80,8 @@ namespace SYSARO.HzzoInvAgent
 
             using IInvoiceCounter? invoiceCounter = this.m_sources.Admin.SellerProfile.InvoiceSequencingMode switch
             {
-                Data.InvoiceSequencingModes.ReturningBranch => this.m_sources.Admin.GettBranchInvoiceCounter(),
-                Data.InvoiceSequencingModes.Terminal => agent.GetTerminalInvoiceCounter(),
+                Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GettBranchInvoiceCounter(),
+                Data.InvoiceSequencingModes.ByTerminal => agent.GetTerminalInvoiceCounter(),
                 _ => throw new UnexpectedException(nameof(MakeInvoicesForRecapsAsync)),
             };
 
@@ -172,8 +172,8 @@ namespace SYSARO.HzzoInvAgent
 
             using IInvoiceCounter? invoiceCounter = this.m_sources.Admin.SellerProfile.InvoiceSequencingMode switch
             {
-                Data.InvoiceSequencingModes.ReturningBranch => this.m_sources.Admin.GettBranchInvoiceCounter(),
-                Data.InvoiceSequencingModes.Terminal => agent.GetTerminalInvoiceCounter(),
+                Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GettBranchInvoiceCounter(),
+                Data.InvoiceSequencingModes.ByTerminal => agent.GetTerminalInvoiceCounter(),
                 _ => throw new UnexpectedException(nameof(MakeInvoicesForCapitsAsync)),
             };
 
@@ -279,7 +279,7 @@ namespace SYSARO.HzzoInvAgent
                         Data.BuyerProfile buyerProfile = this.m_sources.Admin.GetWellKnownPayerProfile(record.PayerCode, this.m_settings.Invoicing.SellerContact);
                         // Only the HZZO payer gets the BT-13 reference: "ZZ" plus the office code
                         // padded to three digits. Office 7 gives "ZZ007".
-                        string? referenceBT13_HZZO = buyerProfile.PayerCode == Data.PayerCode.HZZO ? $"ZZ{agent.OrgUnitProfile.HzzoOfficeCode:D3}" : null;
+                        string? referenceBT13_HZZO = buyerProfile.PayerCode == Data.PayerCode.HealthInsuranceFund ? $"ZZ{agent.OrgUnitProfile.HzzoOfficeCode:D3}" : null;
 
                         var invoice = new Invoice(record, this.m_sources.Admin.SellerProfile, agent.OrgUnitProfile, buyerProfile, referenceBT13_HZZO, fisOperator, this.m_settings.Invoicing);
 
@@ -342,6 +342,7 @@ namespace SYSARO.HzzoInvAgent
                 switch (this.m_options.Operation)
                 {
                     case Operation.Recap:
+                    case Operation.Send:
                         periodFrom = new DateTime(year.Value, 1, 1);
                         // The whole calendar year: year 2024 gives 1 Jan 2024 to 31 Dec 2024.
                         periodTo = new DateTime(year.Value + 1, 1, 1).AddDays(-1);

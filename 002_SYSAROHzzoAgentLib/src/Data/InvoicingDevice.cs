@@ -28,7 +28,7 @@ public readonly struct InvoicePartyContact
 /// <summary>
 /// Values are character codes, e.g. (ushort)'H' is 72.
 /// </summary>
-public enum PayerCode : ushort { HealthInsuranceFund = 'H', MinistryOfHealth = 'M' }
+public enum PayerCode : ushort { HealthInsuranceFund = 'H', MinistryOfHealth = 'M', CapitationCobis = 'C' }
 
 
 /// <summary>
