@@ -52,9 +52,13 @@ namespace SYSARO.HzzoFinAgent
                     }
                     else
                     {
-                        var period = agent.DefaultRecapPeriod( DateTime.Today );
-                        await agent.FetchRecapsAsync( parseResult.GetValue( dateFrom ) ?? period.From, parseResult.GetValue( dateTo ) ?? period.To,
-                            parseResult.GetValue( docNumber ), cancellationToken );
+                        var (from, to) = (parseResult.GetValue( dateFrom ), parseResult.GetValue( dateTo ));
+                        if ( from is null || to is null )
+                        {
+                            var period = agent.DefaultRecapPeriod( DateTime.Today );
+                            (from, to) = (from ?? period.From, to ?? period.To);
+                        }
+                        await agent.FetchRecapsAsync( from.Value, to.Value, parseResult.GetValue( docNumber ), cancellationToken );
                     }
                 }
                 catch ( OperationCanceledException ) { }

@@ -17,7 +17,8 @@ if (args.Length >= 2 && args[0] == "set")
     using var db = Open(Path.Combine(args[1], "data", "FinBase.mdb"));
     foreach (var assignment in args.Skip(2))
     {
-        var (column, value) = (assignment.Split('=', 2)[0], assignment.Split('=', 2).ElementAtOrDefault(1) ?? "");
+        var parts = assignment.Split('=', 2);
+        var (column, value) = (parts[0], parts.ElementAtOrDefault(1) ?? "");
         var known = Query(db, "SELECT count(*) FROM pragma_table_info('PRJ_POD') WHERE name = $p0", column);
         if (known == 0)
         {
