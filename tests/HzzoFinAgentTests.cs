@@ -70,8 +70,8 @@ public class HzzoFinAgentTests
         site.Agent("recap --schema Pzz");
         Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd 00:00:00"), site.Hera.Scalar("PZZ_04", "SELECT FIQ_DT_FROM FROM FIN_REQ ORDER BY FIQ_INDEX DESC LIMIT 1"));
 
-        Assert.Equal("", site.Agent("recap --schema Zzr --doc 1/Z1/1 --from 2026-11-01 --to 2026-11-30").Err);
-        Assert.Equal("I1/Z1/1|1/Z1/1", site.Hera.Scalar("ZZRP_08", "SELECT FIR_STATUS || R.BT10 || '|' || Q.InvoiceNumber FROM FIN_RCP R JOIN FIN_REQ Q ON Q.FIQ_INDEX = R.FIQ_INDEX"));
+        Assert.Equal("", site.Agent("recap --schema Zzr --doc 1/Z1/3 --from 2026-11-01 --to 2026-11-30").Err);
+        Assert.Equal("I1/Z1/3|1/Z1/3", site.Hera.Scalar("ZZRP_08", "SELECT FIR_STATUS || R.BT10 || '|' || Q.InvoiceNumber FROM FIN_RCP R JOIN FIN_REQ Q ON Q.FIQ_INDEX = R.FIQ_INDEX"));
     }
 
     [Fact]

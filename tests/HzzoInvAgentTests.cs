@@ -42,8 +42,14 @@ sealed class InvSite : IDisposable
     public (int Code, string Out, string Err) Agent(string arguments)
         => Programs.Run(Programs.Exe("004_SYSAROHzzoInvAgent", "SYSARO.HzzoInvAgent"), $"{arguments} --test --settings {m_settings.Name}", Hera.Environment);
 
-    public object? Invoices(string what = "FSI_INV_NUM || '/' || FSI_BUSPRM || '/' || FSI_TERMNL || ' ' || BT10")
-        => Hera.Scalar("PZZ_04", $"SELECT group_concat({what}, ', ') FROM (SELECT * FROM FSC_INV ORDER BY FSI_INDEX)");
+    public object? Invoices(string what = "FSI_INV_NUM || '/' || FSI_BUSPRM || '/' || FSI_TERMNL || ' ' || BT10", string database = "PZZ_04")
+        => Hera.Scalar(database, $"SELECT group_concat({what}, ', ') FROM (SELECT * FROM FSC_INV ORDER BY FSI_INDEX)");
+
+    /// <summary>
+    /// Invoices are dated today, so they are sent for the current year.
+    /// </summary>
+    public (int Code, string Out, string Err) Send(string arguments)
+        => Agent($"send {arguments} --from {DateTime.Today.Year}-01-01 --to {DateTime.Today.Year}-12-31");
 
     public void Dispose()
     {
@@ -104,7 +110,7 @@ public class HzzoInvAgentTests
         site.Agent("recap --schema Pzz --from 2026-11-01 --to 2026-11-30 --max 2");
         var ubl = Directory.CreateDirectory(Path.Combine(site.Hera.Folder, "ubl")).FullName;
         var log = Directory.CreateDirectory(Path.Combine(site.Hera.Folder, "log")).FullName;
-        var result = site.Agent($"send --schema Pzz --from 2026-01-01 --to 2026-12-31 --ubl \"{ubl}\" --log \"{log}\"");
+        var result = site.Send($"--schema Pzz --ubl \"{ubl}\" --log \"{log}\"");
 
         Assert.Equal("", result.Err);
         Assert.Contains("Poslano računa: 2", result.Out);
@@ -117,7 +123,7 @@ public class HzzoInvAgentTests
         Assert.Equal(["1-DZ1-1.xml", "2-DZ1-1.xml"], Directory.GetFiles(ubl).Select(Path.GetFileName).Order());
         Assert.Contains("POST", File.ReadAllText(Assert.Single(Directory.GetFiles(log))));
 
-        Assert.Contains("Poslano računa: 0", site.Agent("send --schema Pzz --doc 1/DZ1/1 --year 2026").Out);
+        Assert.Contains("Poslano računa: 0", site.Agent($"send --schema Pzz --doc 1/DZ1/1 --year {DateTime.Today.Year}").Out);
     }
 
     [Fact]
@@ -125,10 +131,10 @@ public class HzzoInvAgentTests
     {
         using var site = new InvSite();
         site.Agent("recap --schema Pzz --from 2026-11-01 --to 2026-11-30 --max 1");
-        site.Agent("send --schema Pzz --doc 1/DZ1/1 --year 2026");
+        site.Agent($"send --schema Pzz --doc 1/DZ1/1 --year {DateTime.Today.Year}");
         site.Hera.Execute("PZZ_04", "UPDATE FSC_INV SET FSI_SND_ID = NULL");
 
-        var result = site.Agent("send --schema Pzz --from 2026-01-01 --to 2026-12-31");
+        var result = site.Send("--schema Pzz");
         Assert.Contains("1. rbr. 1/DZ1/1 iznosa 100... Pogreška.", result.Out);
         Assert.Contains("409: Račun broj 1/DZ1/1 je već zaprimljen.", result.Err);
         Assert.Equal(1L, site.Hera.Scalar("PZZ_04", "SELECT count(*) FROM FSC_INV WHERE FSI_SND_ID IS NULL AND FSI_SND_DTM IS NOT NULL"));
@@ -140,9 +146,18 @@ public class HzzoInvAgentTests
         using var site = new InvSite(invoiceStartNumber: 0);
         site.Agent("recap --schema Pzz --from 2026-11-01 --to 2026-11-30");
         site.Agent("capit --schema Pzz --doc 10 --year 2026");
+        site.Fin.Agent("recap --schema Zzr --from 2026-11-01 --to 2026-11-30");
+        site.Agent("recap --schema Zzr --from 2026-11-01 --to 2026-11-30");
 
         Assert.Equal("1/DZ1/1 1/P1/1, 2/DZ1/1 2/P1/1, 1/DZ1/2 3/P1/2, 2/DZ1/2 4/P1/2, 3/DZ1/1 GL-0100001-2026-10, 4/DZ1/1 PP-0100001-2026-10", site.Invoices());
+        Assert.Equal("1/DZ1/3 2/Z1/3", site.Invoices(database: "ZZRP_08"));
         Assert.Equal(0L, site.Hera.Scalar("FinBase", "SELECT count(*) FROM FSC_NUM"));
+
+        // Each database's terminals are its own, so the broker takes the invoices of both.
+        Assert.Contains("Poslano računa: 6", site.Send("--schema Pzz").Out);
+        var zzr = site.Send("--schema Zzr");
+        Assert.Equal("", zzr.Err);
+        Assert.Contains("Poslano računa: 1", zzr.Out);
     }
 
     [Fact]

@@ -57,10 +57,10 @@ MakeInvoiceDatabase(data, "PZZ_04", "PZZ", hasSecondTerminal: true, ("0100001", 
     ("1/P1/1", "2/P1/1", "2026-11-03", "150.00", "50.00", 1),
     ("3/P1/2", "4/P1/2", "2026-11-17", "200.00", "40.00", 6),
     ("5/P1/1", "6/P1/1", "2026-12-01", "120.00", "20.00", 1));
-MakeInvoiceDatabase(data, "ZZRP_08", "PZZ", hasSecondTerminal: false, ("0100002", "1020101", "Z1", "1", null, "/"),
-    ("1/Z1/1", "2/Z1/1", "2026-11-05", "90.00", "30.00", 1));
-MakeInvoiceDatabase(data, "SKZZ_03", "SKZ", hasSecondTerminal: false, ("0100003", "2010101", "S1", "1", null, "-"),
-    ("1-S1-1", "2-S1-1", "2026-11-10", "300.00", "100.00", 1));
+MakeInvoiceDatabase(data, "ZZRP_08", "PZZ", hasSecondTerminal: false, ("0100002", "1020101", "Z1", "3", null, "/"),
+    ("1/Z1/3", "2/Z1/3", "2026-11-05", "90.00", "30.00", 1));
+MakeInvoiceDatabase(data, "SKZZ_03", "SKZ", hasSecondTerminal: false, ("0100003", "2010101", "S1", "4", null, "-"),
+    ("1-S1-4", "2-S1-4", "2026-11-10", "300.00", "100.00", 1));
 
 Console.WriteLine($"Hera {verKey} je u {root}. Za agente: export REGISTRY_ROOT={Path.Combine(root, "registry")}");
 return 0;
