@@ -63,8 +63,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.InsertCapitSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetInsertCapitParams(m_invoiceSourceCounter!, rec),
+                        connection:     m_db,
+                        parameters:     Schema.GetInsertCapitParams(m_invoiceSourceCounter!, rec),
                         noBlankStrings: true
                       );
 
@@ -95,8 +95,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.InsertCapitRequestSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetInsertCapitRequestParams(now, rec),
+                        connection:     m_db,
+                        parameters:     Schema.GetInsertCapitRequestParams(now, rec),
                         noBlankStrings: true
                       );
 
@@ -131,8 +131,8 @@ namespace SYSARO.HzzoAgentLib
           using var q1 = OleDbHelper.CreateCommand
                         (
                           queryText:      Schema.InsertInvoiceSql,
-                          connection:       m_db,
-                          parameters:    Schema.GetInsertInvoiceSqlParams(rec),
+                          connection:     m_db,
+                          parameters:     Schema.GetInsertInvoiceSqlParams(rec),
                           noBlankStrings: true
                         );
 
@@ -150,8 +150,8 @@ namespace SYSARO.HzzoAgentLib
           using var q2 = OleDbHelper.CreateCommand
                         (
                           queryText:      Schema.InsertInvoiceCapitSql,
-                          connection:       m_db,
-                          parameters:    Schema.GetInsertInvoiceCapitSqlParams(invoiceRecord),
+                          connection:     m_db,
+                          parameters:     Schema.GetInsertInvoiceCapitSqlParams(invoiceRecord),
                           noBlankStrings: false
                         );
 
@@ -196,8 +196,8 @@ namespace SYSARO.HzzoAgentLib
           using var q1 = OleDbHelper.CreateCommand
                         (
                           queryText:      Schema.InsertInvoiceSql,
-                          connection:       m_db,
-                          parameters:    Schema.GetInsertInvoiceSqlParams(rec),
+                          connection:     m_db,
+                          parameters:     Schema.GetInsertInvoiceSqlParams(rec),
                           noBlankStrings: true
                         );
 
@@ -233,8 +233,8 @@ namespace SYSARO.HzzoAgentLib
           using var q2 = OleDbHelper.CreateCommand
                         (
                           queryText:      sqlSpecInvRef,
-                          connection:       m_db,
-                          parameters:    Schema.GetUpdateSpecInvoiceRefParams(invoiceRecord, spec),
+                          connection:     m_db,
+                          parameters:     Schema.GetUpdateSpecInvoiceRefParams(invoiceRecord, spec),
                           noBlankStrings: false
                         );
 
@@ -272,8 +272,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.InsertRecapSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetInsertRecapParams(m_invoiceSourceCounter!, rec),
+                        connection:     m_db,
+                        parameters:     Schema.GetInsertRecapParams(m_invoiceSourceCounter!, rec),
                         noBlankStrings: true
                       );
 
@@ -304,8 +304,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.InsertRecapRequestSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetInsertRecapRequestParams(now, rec),
+                        connection:     m_db,
+                        parameters:     Schema.GetInsertRecapRequestParams(now, rec),
                         noBlankStrings: true
                       );
 
@@ -329,8 +329,8 @@ namespace SYSARO.HzzoAgentLib
       using var q = OleDbHelper.CreateCommand
                     (
                       queryText:      m_schema.SelectCapitsForInvoicingSql,
-                      connection:       m_db,
-                      parameters:    Schema.GetSelectCapitsForInvoicingParams(dateFrom, dateTo, month, year),
+                      connection:     m_db,
+                      parameters:     Schema.GetSelectCapitsForInvoicingParams(dateFrom, dateTo, month, year),
                       noBlankStrings: true
                     );
 
@@ -366,8 +366,8 @@ namespace SYSARO.HzzoAgentLib
       using var q = OleDbHelper.CreateCommand
                     (
                       queryText:      Schema.SelectInvoicesForSendingSql,
-                      connection:       m_db,
-                      parameters:    Schema.GetSelectInvoicesForSendingParams(dateFrom, dateTo, invoiceNumber),
+                      connection:     m_db,
+                      parameters:     Schema.GetSelectInvoicesForSendingParams(dateFrom, dateTo, invoiceNumber),
                       noBlankStrings: true
                     );
 
@@ -403,8 +403,8 @@ namespace SYSARO.HzzoAgentLib
       using var q = OleDbHelper.CreateCommand
                     (
                       queryText:      m_schema.SelectRecapsForInvoicingSql,
-                      connection:       m_db,
-                      parameters:    Schema.GetSelectRecapsForInvoicingParams(dateFrom, dateTo, specNumber, RecapStatus.Approved),
+                      connection:     m_db,
+                      parameters:     Schema.GetSelectRecapsForInvoicingParams(dateFrom, dateTo, specNumber, RecapStatus.Approved),
                       noBlankStrings: true
                     );
 
@@ -443,8 +443,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.UpdateInvoiceNumberLockSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetUpdateInvoiceNumberLockParams(rec),
+                        connection:     m_db,
+                        parameters:     Schema.GetUpdateInvoiceNumberLockParams(rec),
                         noBlankStrings: true
                       );
 
@@ -466,8 +466,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.UpdateInvoiceSendingStatusSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetUpdateInvoiceSendingStatusParams(rec, sendingDtm, invoiceBrokerId),
+                        connection:     m_db,
+                        parameters:     Schema.GetUpdateInvoiceSendingStatusParams(rec, sendingDtm, invoiceBrokerId),
                         noBlankStrings: true
                       );
 
@@ -489,8 +489,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.UpdateRequestSuccededSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetUpdateCapitRequestSuccededParams(m_invoiceSourceCounter!, rec),
+                        connection:     m_db,
+                        parameters:     Schema.GetUpdateCapitRequestSuccededParams(m_invoiceSourceCounter!, rec),
                         noBlankStrings: true
                       );
 
@@ -516,8 +516,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.UpdateRecapRequestFailedSql,
-                        connection:       m_db,
-                        parameters:    m_schema.GetUpdateRequestFailedParams(m_invoiceSourceCounter!, exFail),
+                        connection:     m_db,
+                        parameters:     m_schema.GetUpdateRequestFailedParams(m_invoiceSourceCounter!, exFail),
                         noBlankStrings: true
                       );
         var res = q.ExecuteNonQuery();
@@ -538,8 +538,8 @@ namespace SYSARO.HzzoAgentLib
         using var q = OleDbHelper.CreateCommand
                       (
                         queryText:      Schema.UpdateRequestSuccededSql,
-                        connection:       m_db,
-                        parameters:    Schema.GetUpdateRecapRequestSuccededParams(m_invoiceSourceCounter!, rec),
+                        connection:     m_db,
+                        parameters:     Schema.GetUpdateRecapRequestSuccededParams(m_invoiceSourceCounter!, rec),
                         noBlankStrings: true
                       );
         var res = q.ExecuteNonQuery();
@@ -669,7 +669,14 @@ namespace SYSARO.HzzoAgentLib
 
         try
         {
-          using var q = OleDbHelper.CreateCommand(Schema.SelectLastTerminalInvoiceNumberSql, m_db, Schema.GetSelectLastTerminalInvoiceNumberParams(year, device), true);
+          using var q = OleDbHelper.CreateCommand
+                        (
+                          queryText:      Schema.SelectLastTerminalInvoiceNumberSql,
+                          connection:     m_db,
+                          parameters:     Schema.GetSelectLastTerminalInvoiceNumberParams(year, device),
+                          noBlankStrings: true
+                        );
+
           var last = OleDbHelper.DbCast<int>(q.ExecuteScalar() ?? DBNull.Value);
           m_scheduled = true;
           return new DocumentNumber((last ?? 0) + 1, device);
@@ -758,8 +765,8 @@ namespace SYSARO.HzzoAgentLib
       {
         return new CapitRecord
         (
-          recordIndex:                NonNull<int>(r, "FIC_INDEX"),
-          invoiceSourceRef:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
+          recordIndex:          NonNull<int>(r, "FIC_INDEX"),
+          invoiceSourceRef:     new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
           hzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
           bt10:                 NonBlank(r, "BT10"),
           bt23:                 OleDbHelper.GetStringOpt(r, "BT23"),
@@ -771,7 +778,7 @@ namespace SYSARO.HzzoAgentLib
           calculationDateTo:    NonNull<DateTime>(r, "CalculationDateTo"),
           medicalActivityCode:  NonBlank(r, "MedicalActivityCode"),
           amount:               NonNull<decimal>(r, "Amount"),
-          invoiceRecordIndex:          OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX")
+          invoiceRecordIndex:   OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX")
         );
       }
 
@@ -860,12 +867,12 @@ namespace SYSARO.HzzoAgentLib
 
         var invoiceNumber = new DocumentNumber
                             (
-                              number:  NonNull<int>(r, "FSI_INV_NUM"),
+                              number:       NonNull<int>(r, "FSI_INV_NUM"),
                               device:       new InvoicingDevice
                                             (
-                                              unitCode:  NonBlank(r, "FSI_BUSPRM"),
-                                              terminal:  checked((ushort)NonNull<short>(r, "FSI_TERMNL")),
-                                              isForInvoicing:    true
+                                              unitCode:       NonBlank(r, "FSI_BUSPRM"),
+                                              terminal:       checked((ushort)NonNull<short>(r, "FSI_TERMNL")),
+                                              isForInvoicing: true
                                             )
                            );
 
@@ -900,9 +907,9 @@ namespace SYSARO.HzzoAgentLib
       {
         var retDev  = new InvoicingDevice
         (
-          unitCode:   OleDbHelper.GetStringOpt(r, "SpecUnitCode")?.Trim(),
-          terminal:   OleDbHelper.GetStringOpt(r, "Terminal")?.Trim(),
-          isForInvoicing:     false
+          unitCode:       OleDbHelper.GetStringOpt(r, "SpecUnitCode")?.Trim(),
+          terminal:       OleDbHelper.GetStringOpt(r, "Terminal")?.Trim(),
+          isForInvoicing: false
         );
         return retDev;
       }
@@ -1011,14 +1018,14 @@ namespace SYSARO.HzzoAgentLib
 
         return new SpecRecord
         (
-          recordIndex:          recapOrd,
+          recordIndex:        recapOrd,
           costAllocation:     costAllocation,
           payerCode:          payerCode,
-          specNumber:               bT10,
+          specNumber:         bT10,
           specDate:           NonNull<DateTime>(r, "SpecDate"),
           totalGrossAmount:   ParseDecimal(r, "TotalGrossAmount"),
           grossAmountSI:      ParseDecimal(r, "GrossAmountSI"),
-          invoiceRecordIndex:       invoiceRef
+          invoiceRecordIndex: invoiceRef
         );
       }
 
@@ -1026,12 +1033,12 @@ namespace SYSARO.HzzoAgentLib
       {
         return new RecapRecord
         (
-          recordIndex:                NonNull<int>(r, "FIR_INDEX"),
-          invoiceSourceRef:          new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
+          recordIndex:          NonNull<int>(r, "FIR_INDEX"),
+          invoiceSourceRef:     new InvoiceSourceRef(NonNull<int>(r, "FIQ_INDEX"), NonNull<int>(r, "FIQ_ORDER")),
           statusCode:           ParseEnumChar<RecapStatus>(r, "FIR_STATUS"),
           bt10:                 NonBlank(r, "BT10"),
-          invoiceTypeCode:          ParseEnum<short, RecapInvoiceType>(r, "InvoiceType", RecapInvoiceType.Unexpected),
-          invoiceType:      OleDbHelper.GetValueOpt<short>(r, "InvoiceType"),
+          invoiceTypeCode:      ParseEnum<short, RecapInvoiceType>(r, "InvoiceType", RecapInvoiceType.Unexpected),
+          invoiceType:          OleDbHelper.GetValueOpt<short>(r, "InvoiceType"),
           hzzoUnitId:           new HzzoUnitId(instCode: NonBlank(r, "HealthcareInstitutionCode"), unitCode: NonBlank(r, "UnitCode")),
           documentDate:         NonNull<DateTime>(r, "DocumentDate"),
           dateReceived:         NonNull<DateTime>(r, "DateReceived"),
@@ -1204,12 +1211,12 @@ namespace SYSARO.HzzoAgentLib
 
       var profile = new OrgUnitProfile
       (
-        hzzoUnitId:         new HzzoUnitId(instCode: institutionCode, unitCode: NonBlank(r, "UnitCode").Trim()),
-        medicalActivityCode:NonBlank(r, "MedicalActivityCode").Trim(),
-                            NonBlank(r, "SpecUnitCode").Trim(),
-        paymentAccountId:   NonBlank(r, "PaymentAccountId").Trim(),
+        hzzoUnitId:                new HzzoUnitId(instCode: institutionCode, unitCode: NonBlank(r, "UnitCode").Trim()),
+        medicalActivityCode:       NonBlank(r, "MedicalActivityCode").Trim(),
+                                   NonBlank(r, "SpecUnitCode").Trim(),
+        paymentAccountId:          NonBlank(r, "PaymentAccountId").Trim(),
           specNumberPartSeparator: docNumberPartSep[0],
-          hzzoOfficeCode:   hzzoOfficeCodeNum
+          hzzoOfficeCode:          hzzoOfficeCodeNum
       );
       #pragma warning restore IDE0055
 

@@ -233,12 +233,6 @@ internal class Sql {
     ///  &lt;parameter name=&quot;#{Error}&quot;&gt;SERIALIZED_DataSourceBase.Invoice+SendingStatus_Error&lt;/parameter&gt;
     ///&lt;/query&gt;.
     /// </summary>
-    internal static string SelectLastTerminalInvoiceNumber {
-        get {
-            return ResourceManager.GetString("SelectLastTerminalInvoiceNumber", resourceCulture);
-        }
-    }
-    
     internal static string SelectInvoicesForSending {
         get {
             return ResourceManager.GetString("SelectInvoicesForSending", resourceCulture);
@@ -284,6 +278,16 @@ internal class Sql {
     internal static string SelectInvoicingDevicesZzr {
         get {
             return ResourceManager.GetString("SelectInvoicingDevicesZzr", resourceCulture);
+        }
+    }
+    
+    /// <summary>
+    ///   Looks up a localized string similar to SELECT Max(FSI_INV_NUM) FROM FSC_INV
+    ///WHERE FSI_BUSPRM = @p_FSI_BUSPRM AND FSI_TERMNL = @p_FSI_TERMNL AND FSI_INV_DTM &gt;= @p_DateFrom AND FSI_INV_DTM &lt;= @p_DateTo.
+    /// </summary>
+    internal static string SelectLastTerminalInvoiceNumber {
+        get {
+            return ResourceManager.GetString("SelectLastTerminalInvoiceNumber", resourceCulture);
         }
     }
     
