@@ -52,11 +52,11 @@ namespace SYSARO.HzzoFinAgent
                 var result = ( await CallAsync( () => m_service.GetCapitationCalculationsAsync(
                     new( unit.InstCode, unit.UnitCode, Format( partFrom ), Format( partTo ) ) ), cancellationToken ) ).GetCapitationCalculationsResult;
                 var calculations = result.Calculations ?? [];
-                var instCode = result.HealthcareInstitutionCode ?? unit.InstCode;
+                var instCode = result.HealthcareInstitutionCode!;
 
                 m_source.UpdateLastCapitRequestSucceeded( new CapitResult( result.ResponseCode, result.ResponseMessage ?? "", ParseOpt( result.RequestedOn ), instCode, calculations.Length ) );
                 foreach ( var c in calculations )
-                    m_source.InsertCapit( new CapitRecord( new HzzoUnitId( instCode, c.UnitCode ?? unit.UnitCode ), c.BT10!, c.BT23!, Parse( c.ControlDate ),
+                    m_source.InsertCapit( new CapitRecord( new HzzoUnitId( instCode, c.UnitCode! ), c.BT10!, c.BT23!, Parse( c.ControlDate ),
                         c.CalculationMonth, c.CalculationYear, c.CalculationTypeCode!, Parse( c.CalculationDateFrom ), Parse( c.CalculationDateTo ),
                         c.MedicalActivityCode!, c.Amount, null ) );
                 Terminal.WriteLine( $"{calculations.Length}." );
@@ -75,13 +75,13 @@ namespace SYSARO.HzzoFinAgent
                 var result = ( await CallAsync( () => m_service.GetSpecificationForInvoiceRecapAsync(
                     new( unit.InstCode, unit.UnitCode, Format( partFrom ), Format( partTo ), null!, specNumber! ) ), cancellationToken ) ).GetSpecificationForInvoiceRecapResult;
                 var recaps = result.Invoices ?? [];
-                var instCode = result.HealthcareInstitutionCode ?? unit.InstCode;
+                var instCode = result.HealthcareInstitutionCode!;
 
                 m_source.UpdateLastRecapRequestSucceeded( new RecapResult( result.ResponseCode, result.ResponseMessage ?? "", ParseOpt( result.RequestedOn ), instCode, recaps.Length ) );
                 foreach ( var r in recaps )
                     m_source.InsertRecap( new RecapRecord( ToRecapStatus( r.Status ), r.BT10!,
                         r.InvoiceType is short type ? ( Enum.IsDefined( (RecapInvoiceType)type ) ? (RecapInvoiceType)type : RecapInvoiceType.Unexpected ) : null,
-                        r.InvoiceType, new HzzoUnitId( instCode, r.UnitCode ?? unit.UnitCode ), Parse( r.DocumentDate ), Parse( r.DateReceived ), r.BT23!, r.Status!, r.Amount1,
+                        r.InvoiceType, new HzzoUnitId( instCode, r.UnitCode! ), Parse( r.DocumentDate ), Parse( r.DateReceived ), r.BT23!, r.Status!, r.Amount1,
                         [
                             new VatRecap( r.VatRate2, r.NetAmount2, r.VatAmount2, r.GrossAmount2 ),
                             new VatRecap( r.VatRate3, r.NetAmount3, r.VatAmount3, r.GrossAmount3 ),

@@ -36,8 +36,6 @@ namespace SYSARO.HzzoInvAgent
 			var dontValidate = new Option<bool>("--no-validate") { Description = "Ne provjerava rekapitulacije prije izrade računa." };
 			var heraVerKey = new Option<string>("--hera") { Description = "Herin podključ verzije u reg. bazi.", DefaultValueFactory = _ => "01001" };
 			var settingsName = new Option<string?>("--settings") { Description = "Naziv programskih postavki." };
-			ublDir.AcceptExistingOnly();
-			logDir.AcceptExistingOnly();
 
 			RootCommand root = new("Izrada i slanje e-računa HZZO-u preko informacijskog posrednika.")
 			{

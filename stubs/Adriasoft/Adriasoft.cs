@@ -2,7 +2,7 @@
 // agent's InvClient calls. Its client talks HTTP to InitModel.BaseUrl: GET ping, and POST of the
 // invoice as UBL 2.1 XML (the same XML that SaveEInvoiceAsUblInvoice21 writes) to invoices; the
 // broker answers the id it gave the invoice, or its error code and text, which come back as an
-// unsuccessful response. The licence owner and software id are carried to the broker as headers.
+// unsuccessful response.
 using System.Globalization;
 using System.Text.Json;
 using System.Xml.Linq;
@@ -189,7 +189,7 @@ namespace Adriasoft.EInvoice
         public void SetLoggerWrapper(ILoggerWrapper logger) => m_logger = logger;
 
         public IEInvoiceClient CreateClient(EInvoiceAgentEnum agent)
-            => new Client(this, agent, m_model ?? throw new InvalidOperationException("InitModel is not set."), m_logger);
+            => new Client(this, m_model ?? throw new InvalidOperationException("InitModel is not set."), m_logger);
 
         public TaxCategory GetTaxCategory(TaxCategoryCodeEnum code)
             => code switch { TaxCategoryCodeEnum.Exempted => new TaxCategory { Code = "E", Percent = 0 }, _ => throw new ArgumentOutOfRangeException(nameof(code)) };
@@ -254,7 +254,7 @@ namespace Adriasoft.EInvoice
                         Cbc("BaseQuantity", i.UnitPrice.BaseQuantity.ToString(CultureInfo.InvariantCulture), new XAttribute("unitCode", i.UnitPrice.BaseQuantityUnitCode ?? "")))))));
         }
 
-        private sealed class Client(EInvoiceClientFactory factory, EInvoiceAgentEnum agent, InitModel model, ILoggerWrapper? logger) : IEInvoiceClient
+        private sealed class Client(EInvoiceClientFactory factory, InitModel model, ILoggerWrapper? logger) : IEInvoiceClient
         {
             private readonly HttpClient m_http = new() { BaseAddress = new Uri((model.BaseUrl ?? "").TrimEnd('/') + "/") };
 
@@ -272,9 +272,6 @@ namespace Adriasoft.EInvoice
 
             private async Task<OutStringResponse> ExchangeAsync(HttpRequestMessage request)
             {
-                request.Headers.Add("X-Agent", agent.ToString());
-                request.Headers.Add("X-Software-Id", model.SoftwareId ?? "");
-                request.Headers.Add("X-Licence-Owner", model.LicenseOwnerIdentifier ?? "");
                 logger?.Log($"{request.Method} {m_http.BaseAddress}{request.RequestUri}");
                 try
                 {

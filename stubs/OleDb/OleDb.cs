@@ -109,15 +109,12 @@ public sealed class OleDbTransaction : IDisposable
     public void Dispose() => Sqlite.Dispose();
 }
 
+/// <summary>
+/// Parameters bind by position, so only the value is kept.
+/// </summary>
 public sealed class OleDbParameter
 {
-    public OleDbParameter(string name, object? value)
-    {
-        ParameterName = name;
-        Value = value;
-    }
-
-    public string ParameterName { get; }
+    public OleDbParameter(object? value) => Value = value;
 
     public object? Value { get; }
 }
@@ -126,7 +123,7 @@ public sealed class OleDbParameterCollection : List<OleDbParameter>
 {
     public OleDbParameter AddWithValue(string parameterName, object? value)
     {
-        var parameter = new OleDbParameter(parameterName, value);
+        var parameter = new OleDbParameter(value);
         Add(parameter);
         return parameter;
     }
@@ -255,8 +252,6 @@ public sealed class OleDbDataReader : IDisposable
         m_reader = command.ExecuteReader();
     }
 
-    public int FieldCount => m_reader.FieldCount;
-
     public bool Read() => m_reader.Read();
 
     public int GetOrdinal(string name) => m_reader.GetOrdinal(name);
@@ -288,8 +283,6 @@ public sealed class OleDbDataReader : IDisposable
             _ => m_reader.GetString(ordinal),
         };
     }
-
-    public void Close() => m_reader.Close();
 
     public void Dispose()
     {

@@ -39,9 +39,7 @@ namespace SYSARO.HzzoFinAgent.FinServiceReference {
         
         private static System.ServiceModel.BasicHttpBinding CreateBinding(string address, string? certThumbprint) {
             var https = address.StartsWith("https:", System.StringComparison.OrdinalIgnoreCase);
-            var binding = new System.ServiceModel.BasicHttpBinding(https ? System.ServiceModel.BasicHttpSecurityMode.Transport : System.ServiceModel.BasicHttpSecurityMode.None) {
-                MaxReceivedMessageSize = int.MaxValue,
-            };
+            var binding = new System.ServiceModel.BasicHttpBinding(https ? System.ServiceModel.BasicHttpSecurityMode.Transport : System.ServiceModel.BasicHttpSecurityMode.None);
             if (https && !string.IsNullOrWhiteSpace(certThumbprint)) {
                 binding.Security.Transport.ClientCredentialType = System.ServiceModel.HttpClientCredentialType.Certificate;
             }
@@ -66,9 +64,6 @@ namespace SYSARO.HzzoFinAgent.FinServiceReference {
         
         [System.Xml.Serialization.XmlElementAttribute(IsNullable=true, Order=4)]
         public string? ResponseMessage { get; set; }
-        
-        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.w3.org/2000/09/xmldsig#", Order=5)]
-        public SignatureType? Signature { get; set; }
     }
     
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://e-usluge.hzzo.hr/ews/finance")]
