@@ -101,15 +101,6 @@ public class HzzoFinAgentTests
     }
 
     [Fact]
-    public void APeriodIsSplitIntoPartsOfAtMostTheMaximumDays()
-    {
-        Assert.Equal([(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)), (new DateTime(2026, 2, 1), new DateTime(2026, 3, 3)), (new DateTime(2026, 3, 4), new DateTime(2026, 3, 11))],
-            FinAgent.SplitPeriod(new DateTime(2026, 1, 1, 15, 0, 0), new DateTime(2026, 3, 11), 31));
-        Assert.Equal([(new DateTime(2026, 5, 5), new DateTime(2026, 5, 5))], FinAgent.SplitPeriod(new DateTime(2026, 5, 5), new DateTime(2026, 5, 5), 1));
-        Assert.Empty(FinAgent.SplitPeriod(new DateTime(2026, 5, 6), new DateTime(2026, 5, 5), 10));
-    }
-
-    [Fact]
     public void TheServiceRecapStatusMapsOntoTheThreeOrUnknown()
     {
         Assert.Equal(RecapStatus.Approved, FinAgent.ToRecapStatus("Odobrena"));

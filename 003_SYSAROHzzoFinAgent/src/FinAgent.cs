@@ -27,7 +27,7 @@ namespace SYSARO.HzzoFinAgent
         /// <summary>
         /// Parts of at most maxDays whole days; e.g. 1 to 70 January by 31 gives 1-31, 1 Feb-3 Mar, 4-11 Mar.
         /// </summary>
-        public static IEnumerable<(DateTime From, DateTime To)> SplitPeriod( DateTime from, DateTime to, ushort maxDays )
+        private static IEnumerable<(DateTime From, DateTime To)> SplitPeriod( DateTime from, DateTime to, ushort maxDays )
         {
             for ( var start = from.Date; start <= to.Date; start = start.AddDays( maxDays ) )
                 yield return (start, start.AddDays( maxDays - 1 ) < to.Date ? start.AddDays( maxDays - 1 ) : to.Date);
