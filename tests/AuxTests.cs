@@ -63,9 +63,9 @@ public class ErrorReporterTests
         Assert.Equal($"AuxTests ({line}), {nameof(AReportCarriesItsSourceAndDataUnderTheKeys)}", source.Message);
         Assert.Equal(["a", 1], (IEnumerable<object>)ex.Data[ErrorReporter.DefaultErrorDataKey]!);
 
-        // The same exception again already holds the keys, so its report is dropped.
+        // The same exception reported again is reported, with its new source.
         reporter.Report<ErrorReporterTests>(ex);
-        Assert.Single(reporter.Reports);
+        Assert.Equal(2, reporter.Reports.Count);
     }
 
     [Fact]

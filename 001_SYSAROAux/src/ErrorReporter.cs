@@ -67,12 +67,11 @@ public abstract class ErrorReporter
     {
         try
         {
-            // A reused exception whose Data already holds either key makes Add throw, and then the
-            // report is silently dropped.
             ex ??= new ReportedErrorException();
 
-            ex.Data.Add(m_errorSourceKey, source);
-            ex.Data.Add(m_errorDataKey, data);
+            // An exception reported again keeps the latest source and data.
+            ex.Data[m_errorSourceKey] = source;
+            ex.Data[m_errorDataKey] = data;
 
             Report(ex);
         }
