@@ -31,6 +31,10 @@ public class HzzoSchemaTests
         Assert.Contains("Briše se radna datoteka", result.Out);
         Assert.Equal(["FinBase.mdb", "PZZ_04.mdb", "SKZZ_03.mdb", "ZZRP_08.mdb"], DataFiles(hera));
         Assert.Equal(0L, hera.Scalar("FinBase", "SELECT count(*) FROM sqlite_master WHERE name = 'FSC_BUY'"));
+
+        // Input that ends without an answer cancels as well.
+        Assert.Contains("Instalacija je otkazana.", hera.Schema("").Err);
+        Assert.Equal(["FinBase.mdb", "PZZ_04.mdb", "SKZZ_03.mdb", "ZZRP_08.mdb"], DataFiles(hera));
     }
 
     [Fact]

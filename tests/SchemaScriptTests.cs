@@ -15,6 +15,7 @@ public class DocumentNumberTests
         Assert.True(number.Device.IsForInvoicing);
         Assert.Equal("15-POS1-2", number.ToString('-'));
         Assert.True(DocumentNumber.Comparer.Equals(number, new DocumentNumber(15, new InvoicingDevice("pos1", 2, true))));
+        Assert.Contains(new DocumentNumber(15, new InvoicingDevice("pos1", 2, true)), new HashSet<DocumentNumber>([number], DocumentNumber.Comparer));
     }
 
     [Fact]
@@ -23,8 +24,8 @@ public class DocumentNumberTests
         Assert.False(DocumentNumber.TryParse(true, "15/POS1", '/', out var number));
         Assert.False(number.Valid);
         Assert.False(DocumentNumber.TryParse(true, "15-POS1-2", '/', out _));
-        Assert.ThrowsAny<ArgumentException>(() => DocumentNumber.TryParse(true, "15/POS1/02", '/', out _));
-        Assert.ThrowsAny<ArgumentException>(() => DocumentNumber.TryParse(true, "15/POS1/0", '/', out _));
+        Assert.False(DocumentNumber.TryParse(true, "15/POS1/02", '/', out _));
+        Assert.False(DocumentNumber.TryParse(true, "15/POS1/0", '/', out _));
         Assert.ThrowsAny<InvalidOperationException>(() => new DocumentNumber("1A", new InvoicingDevice("POS1", 1, true)).NumberValue);
     }
 }

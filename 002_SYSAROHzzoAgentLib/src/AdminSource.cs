@@ -228,6 +228,7 @@ public sealed class AdminSource : DataSourceBase
 			{
 				// The state is cleared even when Commit throws, so the next GetNextInvoiceNumber
 				// can start a new transaction.
+				m_tran.Dispose();
 				m_tran = null;
 				m_recordIndex = null;
 		}	}
@@ -259,14 +260,14 @@ public sealed class AdminSource : DataSourceBase
 			if( m_tran is not null )
 				throw new UnexpectedException();
 			
-			// The transaction begins before the argument checks, so when a check throws, m_tran
-			// remains set until Commit or Dispose.
-			m_tran = m_db.BeginTransaction();
-
 			if( year < 2026 || Int16.MaxValue < year )
 				throw new ArgumentOutOfRangeException(nameof(year));
 			if( !device.IsForInvoicing )
 				throw new UnexpectedException();
+
+			// The transaction begins after the argument checks, and a failure below rolls it back,
+			// so a failed call leaves no number scheduled.
+			m_tran = m_db.BeginTransaction();
 
 			try
 			{
@@ -287,7 +288,13 @@ public sealed class AdminSource : DataSourceBase
 					q.Transaction = m_tran;
  					return new DocumentNumber(Schema.GetBranchInvoiceNumberValue(q), device);
 			}	}
-			catch( Exception e ) {throw new InvoiceSourceException(m_schema, e);}
+			catch( Exception e )
+			{
+				m_tran.Dispose();
+				m_tran = null;
+				m_recordIndex = null;
+				throw new InvoiceSourceException(m_schema, e);
+			}
 		}
 
 		// Parameters:

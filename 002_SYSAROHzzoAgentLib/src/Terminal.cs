@@ -53,7 +53,7 @@ public static class Terminal
     /// <summary>
     /// Matching ignores case and must be exact, with no trimming. With onceOnly, one unmatched
     /// answer returns Unknown; otherwise it asks again until it gets a match. A null from end of
-    /// input also counts as Unknown.
+    /// input returns Unknown at once, as there is nothing more to ask.
     /// </summary>
     public static YesNo ReadYesNo(string prompt, string yes, string no, bool onceOnly)
     {
@@ -62,6 +62,10 @@ public static class Terminal
         {
             Console.Write(prompt + ' ');
             string? response = Console.ReadLine();
+            if (response == null)
+            {
+                break;
+            }
 
             if (StringComparer.OrdinalIgnoreCase.Equals(response, yes))
             {

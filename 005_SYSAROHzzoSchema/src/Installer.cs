@@ -127,9 +127,9 @@ internal sealed class Installer
             {
                 commitChanges = Terminal.ReadYesNo("Baze su nadograđene. Zamijeniti originale (DA/NE)?", "DA", "NE", onceOnly: false);
             }
-            // Refusing the replacement is raised as an exception so that it goes through the same
-            // cleanup as a failure.
-            if (Terminal.YesNo.No == commitChanges)
+            // Refusing the replacement, or input ending without an answer, is raised as an exception
+            // so that it goes through the same cleanup as a failure.
+            if (Terminal.YesNo.Yes != commitChanges)
             {
                 throw new Exception("Instalacija je otkazana.");
             }

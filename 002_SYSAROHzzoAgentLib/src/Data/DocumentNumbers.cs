@@ -70,9 +70,8 @@ public readonly struct DocumentNumber
 
 	
 	/// <summary>
-	/// Reverses ToString(char): exactly three parts, each trimmed. Any other part count yields Nil
-	/// and false. A bad terminal throws from the InvoicingDevice constructor instead of returning
-	/// false.
+	/// Reverses ToString(char): exactly three parts, each trimmed. Any other part count, a blank unit
+	/// or a bad terminal yields Nil and false.
 	/// </summary>
 	public static bool TryParse ( bool isForInvoicing, string number, char sep, out DocumentNumber parsedNumber )
 	{
@@ -83,10 +82,17 @@ public readonly struct DocumentNumber
 		}
 		else
 		{
-			parsedNumber = new DocumentNumber( parts[ 0 ].Trim(),
-															   new InvoicingDevice( parts[ 1 ].Trim(),
-																					  parts[ 2 ].Trim(),
-																					  isForInvoicing ) );
+			try
+			{
+				parsedNumber = new DocumentNumber( parts[ 0 ].Trim(),
+																   new InvoicingDevice( parts[ 1 ].Trim(),
+																						  parts[ 2 ].Trim(),
+																						  isForInvoicing ) );
+			}
+			catch ( ArgumentException )
+			{
+				parsedNumber = Nil;
+			}
 		}
 		return parsedNumber.Valid;
 	}
@@ -96,8 +102,8 @@ public readonly struct DocumentNumber
 	public static readonly IEqualityComparer<DocumentNumber> Comparer = new EqualityComparer();
 
 	/// <summary>
-	/// Hash is case-sensitive while Comparer ignores case; this throws for Nil only if Number is
-	/// null, which Nil avoids by using "".
+	/// Hash is case-sensitive, as the default Equals; Comparer hashes without regard to case. This
+	/// throws for Nil only if Number is null, which Nil avoids by using "".
 	/// </summary>
 	public override int GetHashCode ()
 	{
@@ -123,7 +129,7 @@ public readonly struct DocumentNumber
 
 		public int GetHashCode ( DocumentNumber obj )
 		{
-			return obj.GetHashCode();
+			return StringComparer.OrdinalIgnoreCase.GetHashCode( obj.Number ) ^ InvoicingDevice.Comparer.GetHashCode( obj.Device );
 		}
 	}
 }

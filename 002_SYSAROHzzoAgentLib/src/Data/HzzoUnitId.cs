@@ -47,7 +47,7 @@ public readonly struct HzzoUnitId
 
 		public int GetHashCode ( HzzoUnitId obj )
 		{
-			return obj.GetHashCode();
+			return StringComparer.OrdinalIgnoreCase.GetHashCode( obj.InstCode ) ^ StringComparer.OrdinalIgnoreCase.GetHashCode( obj.UnitCode );
 		}
 	}
 }

@@ -60,6 +60,9 @@ public readonly struct InvoicingDevice
 
 	public InvoicingDevice ( string unitCode, string terminal, bool isForInvoicing )
 	{
+		if ( String.IsNullOrWhiteSpace( unitCode ) )
+			throw new MissingInvoicingUnitCode( nameof( unitCode ) );
+
 		// Leading zeros are rejected so each terminal has one text form: "02" throws while "2"
 		// gives 2.
 		if ( 0 < terminal.Length && '0' == terminal[ 0 ] )
@@ -75,7 +78,6 @@ public readonly struct InvoicingDevice
 			throw new InvalidInvoicingTerminalNumber( terminal, nameof( terminal ) );
 
 
-		// Unlike the ushort overload, this one does not check that unitCode is blank.
 		this.UnitCode			  = unitCode;
 		this.Terminal			  = number;
 		this.IsForInvoicing = isForInvoicing;
@@ -101,8 +103,8 @@ public readonly struct InvoicingDevice
 
 	public override int GetHashCode ()
 	{
-		// Hash is case-sensitive while Comparer ignores case; this throws for a default instance
-		// because UnitCode is null.
+		// Hash is case-sensitive, as the default Equals; Comparer hashes without regard to case.
+		// This throws for a default instance because UnitCode is null.
 		return UnitCode.GetHashCode() ^ Terminal.GetHashCode();
 	}
 
@@ -121,7 +123,7 @@ public readonly struct InvoicingDevice
 
 		public int GetHashCode ( InvoicingDevice obj )
 		{
-			return obj.GetHashCode();
+			return StringComparer.OrdinalIgnoreCase.GetHashCode( obj.UnitCode ) ^ obj.Terminal.GetHashCode();
 		}
 	}
 }

@@ -17,6 +17,7 @@ public readonly struct SellerProfile
 	public readonly string          AccUnitcode;
 	public readonly string          InstitutionName   = "";
 	public readonly string          StreetName        = "";
+	public readonly string          HouseNo           = "";
 	public readonly string          PostCode          = "";
 	public readonly string          City              = "";
 	public readonly uint            InvoiceStartNumber;
@@ -58,6 +59,7 @@ public readonly struct SellerProfile
 		// House number is added after the street name; if either is blank, the trim removes the
 		// leftover space, e.g. "Ilica" + "" gives "Ilica".
 		StreetName			        = (streetName + " " + houseNo).Trim();
+		HouseNo				        = houseNo;
 		PostCode			        = postCode;
 		City					    = city;
 		InvoiceNumberPartSeparator  = invoiceNumberPartSeparator;
