@@ -60,6 +60,7 @@ public class HzzoSchemaTests
 
         Assert.Contains("  => ALTER TABLE PRJ_POD ADD COLUMN FSK_START INTEGER ;", result.Out);
         Assert.Contains("  => ALTER TABLE SKZ_PRM ADD COLUMN FSI_INDEX_DO INTEGER ;", result.Out);
+        Assert.Contains("  => ALTER TABLE FSC_INV_CAP ADD CONSTRAINT FSC_INV_CAP_AK2 UNIQUE (FSI_INDEX);", result.Out);
         Assert.DoesNotContain("Zamijeniti", result.Out);
         Assert.Equal(["FinBase.mdb", "PZZ_04.mdb", "SKZZ_03.mdb", "ZZRP_08.mdb"], DataFiles(hera));
         Assert.Equal(0L, hera.Scalar("PZZ_04", "SELECT count(*) FROM sqlite_master WHERE name = 'FIN_REQ'"));

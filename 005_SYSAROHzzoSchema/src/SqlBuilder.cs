@@ -118,9 +118,9 @@ internal static class SqlBuilder
                 return Q(new string((char)value, 1));
 
             case TypeCode.DateTime:
-                // The month-first pattern is fixed because the date literal is read in US order,
-                // whatever the local culture.
-                return $"#{(DateTime)value:MM/dd/yyyy HH:mm:ss}#";
+                // The month-first pattern and its separators are fixed because the date literal is
+                // read in US order, whatever the local culture.
+                return FormattableString.Invariant($"#{(DateTime)value:MM/dd/yyyy HH:mm:ss}#");
 
             case TypeCode.Decimal:
                 return ((decimal)value).ToString(CultureInfo.InvariantCulture);

@@ -93,7 +93,8 @@ internal class CommonInvoiceSchema:Schema
 		()=>Schema.Create(FSC_INV_CAP.Table,FSC_INV_CAP.FSC_INDEX),
 		()=>Schema.Create(FSC_INV_CAP.Table,FSC_INV_CAP.BT10),
 		()=>Schema.Create(FSC_INV_CAP.Table,FSC_INV_CAP.FSI_INDEX),
-		()=>Schema.Create(FSC_INV_CAP.Table,FSC_INV_CAP.AK1)
+		()=>Schema.Create(FSC_INV_CAP.Table,FSC_INV_CAP.AK1),
+		()=>Schema.Create(FSC_INV_CAP.Table,FSC_INV_CAP.AK2)
 	];
 	/// <summary>
 	/// Request rows. FIQ_INDEX is the counter here; FIN_RCP, FIN_CAP and FSC_INV each carry a plain
