@@ -18,7 +18,7 @@ sealed class FinSite : IDisposable
     public FinSite(bool serviceRunning = true, int maxSpecAgeInMonths = 3, int invoiceStartNumber = 1)
     {
         Hera = new HeraSite().Installed(invoiceStartNumber);
-        m_settings = new("003_SYSAROHzzoFinAgent", $$"""
+        m_settings = new("SYSARO.HzzoFinAgent", $$"""
             { "FinService": { "ProdAddress": "http://127.0.0.1:1/", "TestAddress": "http://127.0.0.1:{{Port}}/finance" },
               "FinClient": { "RequestRetryDelayInSec": 0 }, "MaxQueryIntervalInDays": 31, "MaxSpecAgeInMonths": {{maxSpecAgeInMonths}} }
             """);
@@ -27,7 +27,7 @@ sealed class FinSite : IDisposable
     }
 
     public (int Code, string Out, string Err) Agent(string arguments)
-        => Programs.Run(Programs.Exe("003_SYSAROHzzoFinAgent", "SYSARO.HzzoFinAgent"), $"{arguments} --test --settings {m_settings.Name}", Hera.Environment);
+        => Programs.Run(Programs.Exe("SYSARO.HzzoFinAgent", "SYSARO.HzzoFinAgent"), $"{arguments} --test --settings {m_settings.Name}", Hera.Environment);
 
     public void Dispose()
     {
@@ -90,10 +90,10 @@ public class HzzoFinAgentTests
     public void InvalidSettingsEndInTheErrorReportNamingTheMembers()
     {
         using var hera = new HeraSite();
-        using var settings = new Programs.Settings("003_SYSAROHzzoFinAgent", """
+        using var settings = new Programs.Settings("SYSARO.HzzoFinAgent", """
             { "FinService": { "ProdAddress": "" }, "FinClient": { "RequestRetryDelayInSec": 99 }, "MaxQueryIntervalInDays": 4, "MaxSpecAgeInMonths": 1 }
             """);
-        var result = Programs.Run(Programs.Exe("003_SYSAROHzzoFinAgent", "SYSARO.HzzoFinAgent"), $"capit --schema Pzz --settings {settings.Name}", hera.Environment);
+        var result = Programs.Run(Programs.Exe("SYSARO.HzzoFinAgent", "SYSARO.HzzoFinAgent"), $"capit --schema Pzz --settings {settings.Name}", hera.Environment);
 
         Assert.Contains($"Neispravne su postavke u datoteci '{settings.Name}.settings.json'.", result.Err);
         Assert.Contains("FinService.ProdAddress:", result.Err);

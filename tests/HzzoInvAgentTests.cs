@@ -20,7 +20,7 @@ sealed class InvSite : IDisposable
         Fin = new FinSite(invoiceStartNumber: invoiceStartNumber);
         Assert.Equal("", Fin.Agent("capit --schema Pzz --from 2026-11-01 --to 2026-12-31").Err);
         Assert.Equal("", Fin.Agent("recap --schema Pzz --from 2026-11-01 --to 2026-12-31").Err);
-        m_settings = new("004_SYSAROHzzoInvAgent", $$"""
+        m_settings = new("SYSARO.HzzoInvAgent", $$"""
             { "InvClient": {
                 "FinaPrez": { "AppCertThumbprint": "", "Address": "http://127.0.0.1:{{m_port}}/fina", "SoftwareId": "test", "PrezSellerOib": "12345678903" },
                 "AdriasoftClient": { "LicenseeOib": "12345678903" }, "Broker": "FinaB2B" },
@@ -40,7 +40,7 @@ sealed class InvSite : IDisposable
     }
 
     public (int Code, string Out, string Err) Agent(string arguments)
-        => Programs.Run(Programs.Exe("004_SYSAROHzzoInvAgent", "SYSARO.HzzoInvAgent"), $"{arguments} --test --settings {m_settings.Name}", Hera.Environment);
+        => Programs.Run(Programs.Exe("SYSARO.HzzoInvAgent", "SYSARO.HzzoInvAgent"), $"{arguments} --test --settings {m_settings.Name}", Hera.Environment);
 
     public object? Invoices(string what = "FSI_INV_NUM || '/' || FSI_BUSPRM || '/' || FSI_TERMNL || ' ' || BT10", string database = "PZZ_04")
         => Hera.Scalar(database, $"SELECT group_concat({what}, ', ') FROM (SELECT * FROM FSC_INV ORDER BY FSI_INDEX)");

@@ -118,7 +118,7 @@ public class HzzoSchemaTests
         Assert.Contains("Nedostupan je Herin ključ 'SOFTWARE\\WOW6432Node\\SYSARO\\Hera\\01001'.", hera.Schema("--commit").Err);
         Assert.Contains("'nema.settings.json'", hera.Schema("--hera 02002 --settings nema --commit").Err);
 
-        using var settings = new Programs.Settings("005_SYSAROHzzoSchema", """
+        using var settings = new Programs.Settings("SYSARO.HzzoSchema", """
             { "KnownPayers": [ { "PayerCode": "MinistryOfHealth", "Oib": "1", "BuyerName": "M", "StreetName": "S", "HouseNumber": "1",
                 "City": "C", "PostCode": "1", "CountryCode": "HR" } ] }
             """);

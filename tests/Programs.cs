@@ -117,7 +117,7 @@ sealed class HeraSite : IDisposable
     }
 
     public (int Code, string Out, string Err) Schema(string arguments, string? input = null)
-        => Programs.Run(Programs.Exe("005_SYSAROHzzoSchema", "SYSARO.HzzoSchema"), arguments, Environment, input);
+        => Programs.Run(Programs.Exe("SYSARO.HzzoSchema", "SYSARO.HzzoSchema"), arguments, Environment, input);
 
     /// <summary>
     /// Installs every schema and enters the institution's values, as the site does after the install.
