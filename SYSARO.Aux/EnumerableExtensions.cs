@@ -10,7 +10,7 @@ public static class EnumerableExtensions
     /// </summary>
     public static TItem? LexicographicallyLastOrDefault<TItem, TIndex>(this IEnumerable<TItem> items, Func<TItem, TIndex?> indexingFunc, IComparer<TIndex> indexComparer, Action<TItem, TIndex>? otherItemAction, bool favourPrevious, [NotNullWhen(true)] out TIndex? lastIndex)
     {
-        var first = false;
+        var found = false;
         var lastItem = default(TItem);
         lastIndex = default;
         foreach (var item in items)
@@ -18,9 +18,9 @@ public static class EnumerableExtensions
             var index = indexingFunc(item);
             // With favourPrevious an equal index keeps the earlier item (compare must exceed 0);
             // otherwise an equal index replaces it (compare must exceed -1).
-            if (index is not null && (!first || (favourPrevious ? 0 : -1) < indexComparer.Compare(index, lastIndex)))
+            if (index is not null && (!found || (favourPrevious ? 0 : -1) < indexComparer.Compare(index, lastIndex)))
             {       
-                if (first && otherItemAction is not null)
+                if (found && otherItemAction is not null)
                 {
                     // A displaced leader is passed to the action, and failures from the action are
                     // swallowed so one bad callback cannot stop the scan.
@@ -29,7 +29,7 @@ public static class EnumerableExtensions
 
                 lastIndex = index;
                 lastItem = item;
-                first = true;
+                found = true;
             }
             else
             {

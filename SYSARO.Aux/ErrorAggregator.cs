@@ -21,7 +21,7 @@ public abstract class ErrorAggregator
     {
         try
         {
-            return new Facing();
+            return new Collector();
         }
         catch (Exception)
         {
@@ -36,7 +36,7 @@ public abstract class ErrorAggregator
     {
     }
 
-    private class Facing : ErrorAggregator
+    private class Collector : ErrorAggregator
     {
         private readonly List<Exception> m_exceptions = new();
 
