@@ -15,7 +15,7 @@ public sealed class AdminSource : DataSourceBase
 	/// Each counter opens its own connection from this connection string, so its transactions do
 	/// not share the admin source's connection.
 	/// </summary>
-	public IInvoiceCounter GettBranchInvoiceCounter() {return new InvoiceCounter(m_db, m_sellerProfile, m_schema);}
+	public IInvoiceCounter GetBranchInvoiceCounter() {return new InvoiceCounter(m_db, m_sellerProfile, m_schema);}
 
 	public BuyerProfile GetWellKnownPayerProfile(PayerCode payerCode, InvoicePartyContact? sellerContact)
 	{

@@ -86,7 +86,7 @@ public abstract partial class DataSourceBase
 			string v = OleDbHelper.GetStringOpt(r, column);
 			// The single character's code point is the enum value; an empty value, a longer string
 			// or an undefined code fails, even though a default value is passed.
-			if( string.IsNullOrEmpty(v) || v.Length != 1 || !TryToEnum<ushort, E>((ushort)v[0], defaultValue, out E ret) )
+			if( string.IsNullOrEmpty(v) || v.Length != 1 || !TryToEnum<ushort, E>(v[0], defaultValue, out E ret) )
 				throw new InvalidColumnValueException(r.GetInt32(0), column, SchemaName);
 			return ret;
 		}

@@ -56,7 +56,7 @@ namespace SYSARO.HzzoAgentLib
       // Only a record without a database index can be inserted. A record that has already been
       // stored throws here.
       if (!rec.IsTemporaryRecord)
-        throw new UnexpectedException("InsertCapit");
+        throw new UnexpectedException();
 
       try
       {
@@ -121,7 +121,7 @@ namespace SYSARO.HzzoAgentLib
       try
       {
         if (!rec.IsTemporaryRecord)
-          throw new UnexpectedException("InsertInvoiceForCapit");
+          throw new UnexpectedException();
 
         InvoiceRecord invoiceRecord;
 
@@ -161,7 +161,7 @@ namespace SYSARO.HzzoAgentLib
           // A link that does not update exactly one row throws. The catch below then rolls back
           // the invoice row as well, so an invoice is never committed without its capitation link.
           if (1 != res)
-            throw new UnexpectedException("InsertInvoiceForCapit");
+            throw new UnexpectedException();
         }
         catch
         {
@@ -186,7 +186,7 @@ namespace SYSARO.HzzoAgentLib
       try
       {
         if (!rec.IsTemporaryRecord)
-          throw new UnexpectedException("InsertInvoiceForRecap");
+          throw new UnexpectedException();
 
         InvoiceRecord invoiceRecord;
 
@@ -227,7 +227,7 @@ namespace SYSARO.HzzoAgentLib
 
             default:
 
-              throw new UnexpectedException("InsertInvoiceForRecap");
+              throw new UnexpectedException();
           }
 
           using var q2 = OleDbHelper.CreateCommand
@@ -244,7 +244,7 @@ namespace SYSARO.HzzoAgentLib
           // Exactly one spec row must take the reference. Otherwise the invoice insert is undone
           // too.
           if (1 != res)
-            throw new UnexpectedException("InsertInvoiceForRecap");
+            throw new UnexpectedException();
         }
         catch
         {
@@ -265,7 +265,7 @@ namespace SYSARO.HzzoAgentLib
     public RecapRecord InsertRecap(RecapRecord rec)
     {
       if (!rec.IsTemporaryRecord)
-        throw new UnexpectedException("InsertRecap");
+        throw new UnexpectedException();
 
       try
       {
@@ -438,7 +438,7 @@ namespace SYSARO.HzzoAgentLib
         // The invoice number lock needs an invoice that already exists. A temporary record throws
         // before any SQL runs.
         if (rec.IsTemporaryRecord)
-          throw new UnexpectedException("UpdateInvoiceNumberLock");
+          throw new UnexpectedException();
 
         using var q = OleDbHelper.CreateCommand
                       (
@@ -515,7 +515,7 @@ namespace SYSARO.HzzoAgentLib
       {
         using var q = OleDbHelper.CreateCommand
                       (
-                        queryText:      Schema.UpdateRecapRequestFailedSql,
+                        queryText:      Schema.UpdateRequestFailedSql,
                         connection:     m_db,
                         parameters:     m_schema.GetUpdateRequestFailedParams(m_invoiceSourceCounter!, exFail),
                         noBlankStrings: true
@@ -621,7 +621,7 @@ namespace SYSARO.HzzoAgentLib
         // Start may be called only once for a counter. A second call finds a valid reference and
         // throws.
         if (m_current.IsValid)
-          throw new UnexpectedException("Start");
+          throw new UnexpectedException();
         m_current = new InvoiceSourceRef(m_current.RequestIndex, 1);
       }
 
@@ -629,7 +629,7 @@ namespace SYSARO.HzzoAgentLib
       {
         var ret = m_current;
         if (!ret.IsValid)
-          throw new UnexpectedException("Take");
+          throw new UnexpectedException();
 
         m_current = new InvoiceSourceRef(m_current.RequestIndex, m_current.RecordNo + 1);
         return ret;
@@ -665,7 +665,7 @@ namespace SYSARO.HzzoAgentLib
       public DocumentNumber GetNextInvoiceNumber(int year, InvoicingDevice device)
       {
         if (m_scheduled || !device.IsForInvoicing)
-          throw new UnexpectedException("GetNextInvoiceNumber");
+          throw new UnexpectedException();
 
         try
         {
@@ -690,7 +690,7 @@ namespace SYSARO.HzzoAgentLib
       public void Commit()
       {
         if (!m_scheduled)
-          throw new UnexpectedException("Commit");
+          throw new UnexpectedException();
         m_scheduled = false;
       }
 
@@ -848,7 +848,7 @@ namespace SYSARO.HzzoAgentLib
       {
         // Column 0 is read by position as the invoice index. The selecting SQL must keep that
         // column first.
-        var invoicingRef  = r.GetInt32(0);
+        var invoiceIndex  = r.GetInt32(0);
 
         var docNumberPartSep = NonBlank(r, "FSI_INV_SEP");
         // The separator column must hold exactly one character, because only its first character
@@ -878,7 +878,7 @@ namespace SYSARO.HzzoAgentLib
 
         return new InvoiceRecord
                 (
-                  recordIndex:              invoicingRef,
+                  recordIndex:              invoiceIndex,
                   invoiceDateTime:          NonNull<DateTime>(r, "FSI_INV_DTM"),
                   invoiceNumber:            invoiceNumber,
                   invoiceNumberPartSeparator: docNumberPartSep[0],
@@ -905,13 +905,12 @@ namespace SYSARO.HzzoAgentLib
 
       internal static InvoicingDevice GetInvoicingDeviceValue(OleDbDataReader r)
       {
-        var retDev  = new InvoicingDevice
+        return new InvoicingDevice
         (
           unitCode:       OleDbHelper.GetStringOpt(r, "SpecUnitCode")?.Trim(),
           terminal:       OleDbHelper.GetStringOpt(r, "Terminal")?.Trim(),
           isForInvoicing: false
         );
-        return retDev;
       }
 
       // **************************************************************************************
@@ -985,22 +984,22 @@ namespace SYSARO.HzzoAgentLib
       {
         // Column 0 is read by position as the spec index. The recap query must keep that column
         // first.
-        var recapOrd  = r.GetInt32(0);
+        var specIndex = r.GetInt32(0);
 
         var specNumberCI  = OleDbHelper.GetStringOpt(r, "SpecNumberCI");
         var specNumberSI  = OleDbHelper.GetStringOpt(r, "SpecNumberSI");
-        var bT10          = NonBlank(r, "BT10");
+        var bt10          = NonBlank(r, "BT10");
 
         // Both spec numbers being equal would make the cost allocation ambiguous. Two nulls also
         // count as equal and throw.
         if (StringComparer.Ordinal.Equals(specNumberCI, specNumberSI))
-          throw new CostAllocationSpecNumbersEqualException(recapOrd, SchemaName);
+          throw new CostAllocationSpecNumbersEqualException(specIndex, SchemaName);
 
         // BT10 picks the allocation: it matches the basic number or the supplemental number. A
         // BT10 that matches neither throws.
-        var costAllocation = StringComparer.Ordinal.Equals(bT10, specNumberCI) ? CostAllocation.BasicInsurance :
-                             StringComparer.Ordinal.Equals(bT10, specNumberSI) ? CostAllocation.SupplementalInsurance :
-                             throw new UnexpectedException("GetSpecRecordValue");
+        var costAllocation = StringComparer.Ordinal.Equals(bt10, specNumberCI) ? CostAllocation.BasicInsurance :
+                             StringComparer.Ordinal.Equals(bt10, specNumberSI) ? CostAllocation.SupplementalInsurance :
+                             throw new UnexpectedException();
 
         // Each allocation keeps its invoice reference in its own column. The column read here must
         // match the update statement that InsertInvoiceForRecap chooses.
@@ -1008,7 +1007,7 @@ namespace SYSARO.HzzoAgentLib
         {
           CostAllocation.BasicInsurance       => OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX"),
           CostAllocation.SupplementalInsurance=> OleDbHelper.GetValueOpt<int>(r, "FSI_INDEX_DO"),
-          _ => throw new UnexpectedException("GetSpecRecordValue")
+          _ => throw new UnexpectedException()
         };
 
         // A PZZ_TIP_RAC value of 6 selects the ministry as payer. Every other value selects the
@@ -1018,10 +1017,10 @@ namespace SYSARO.HzzoAgentLib
 
         return new SpecRecord
         (
-          recordIndex:        recapOrd,
+          recordIndex:        specIndex,
           costAllocation:     costAllocation,
           payerCode:          payerCode,
-          specNumber:         bT10,
+          specNumber:         bt10,
           specDate:           NonNull<DateTime>(r, "SpecDate"),
           totalGrossAmount:   ParseDecimal(r, "TotalGrossAmount"),
           grossAmountSI:      ParseDecimal(r, "GrossAmountSI"),
@@ -1081,7 +1080,7 @@ namespace SYSARO.HzzoAgentLib
       internal static OleDbHelper.Par[] GetUpdateSpecInvoiceRefParams(InvoiceRecord inv, SpecRecord spec)
       {
         if (inv.IsTemporaryRecord)
-          throw new UnexpectedException("GetUpdateSpecInvoiceRefParams");
+          throw new UnexpectedException();
 
         return
         [
@@ -1124,7 +1123,7 @@ namespace SYSARO.HzzoAgentLib
         ];
       }
             
-      internal static string UpdateRecapRequestFailedSql    => Sql.UpdateRequestFailed;
+      internal static string UpdateRequestFailedSql         => Sql.UpdateRequestFailed;
       internal OleDbHelper.Par[] GetUpdateRequestFailedParams(InvoiceSourceRef invoiceSourceRef, Exception ex)
       {
         return
@@ -1209,7 +1208,7 @@ namespace SYSARO.HzzoAgentLib
       var docNumberPartSep  = NonBlank(r, "SpecNumberPartSeparator");   if (1 != docNumberPartSep.Length)  throw new HeraInvalidDocumentNumberPartSeparatorException(docNumberPartSep, SchemaName);
       var hzzoOfficeCode    = NonBlank(r, "HzzoInvoiceOfficeCode"); if (! ushort.TryParse(hzzoOfficeCode, NumberStyles.None, NumberFormatInfo.InvariantInfo, out var hzzoOfficeCodeNum))  throw new HeraInvalidHzzoOfficeCodeException(hzzoOfficeCode, SchemaName);
 
-      var profile = new OrgUnitProfile
+      return new OrgUnitProfile
       (
         hzzoUnitId:                new HzzoUnitId(instCode: institutionCode, unitCode: NonBlank(r, "UnitCode").Trim()),
         medicalActivityCode:       NonBlank(r, "MedicalActivityCode").Trim(),
@@ -1219,8 +1218,6 @@ namespace SYSARO.HzzoAgentLib
           hzzoOfficeCode:          hzzoOfficeCodeNum
       );
       #pragma warning restore IDE0055
-
-      return profile;    
     }
             
       protected Schema()
@@ -1242,8 +1239,8 @@ namespace SYSARO.HzzoAgentLib
       protected override (string Table, string[] Columns)[] SchemaTables
                                                             =>
                                                             [
-                                                              (tbl:"PZZ_POD", flds: ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_BRJ_NUR_H", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
-                                                              (tbl:"PZZ_PRM", flds: ["PZZ_BRZU",  "PZZ_BRDO", "PZZ_DOBR", "PZZ_UKIZ", "PZZ_INDO"]) 
+                                                              ("PZZ_POD", ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_BRJ_NUR_H", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
+                                                              ("PZZ_PRM", ["PZZ_BRZU",  "PZZ_BRDO", "PZZ_DOBR", "PZZ_UKIZ", "PZZ_INDO"]) 
                                                             ];
     }
 
@@ -1260,8 +1257,8 @@ namespace SYSARO.HzzoAgentLib
       protected override (string Table, string[] Columns)[] SchemaTables
                                                             =>
                                                             [
-                                                              (tbl:"SKZ_POD", flds: ["SKZ_SIFRA", "SKZ_ZRN","RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
-                                                              (tbl:"SKZ_PRM", flds: ["SKZ_BRZU",  "SKZ_BRDO", "SKZ_DOBR", "SKZ_UKIZ", "SKZ_INDO"]) 
+                                                              ("SKZ_POD", ["SKZ_SIFRA", "SKZ_ZRN","RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ", "HZZO_PU_NUMBER"]),
+                                                              ("SKZ_PRM", ["SKZ_BRZU",  "SKZ_BRDO", "SKZ_DOBR", "SKZ_UKIZ", "SKZ_INDO"]) 
                                                             ];
     }
 
@@ -1277,8 +1274,8 @@ namespace SYSARO.HzzoAgentLib
       protected override (string Table, string[] Columns)[] SchemaTables
                                                             =>
                                                             [ 
-                                                              (tbl:"PZZ_POD", flds: ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ"]),
-                                                              (tbl:"PZZ_PRM", flds: ["PZZ_BRZU",  "PZZ_BRDO", "PZZ_DOBR", "PZZ_UKIZ", "PZZ_INDO"]) 
+                                                              ("PZZ_POD", ["PZZ_SIFRA", "PZZ_ZRN", "RAC_OZN_POS", "RAC_BRJ_NUR", "RAC_ZRZ"]),
+                                                              ("PZZ_PRM", ["PZZ_BRZU",  "PZZ_BRDO", "PZZ_DOBR", "PZZ_UKIZ", "PZZ_INDO"]) 
                                                             ];
     }
   }

@@ -140,8 +140,7 @@ internal static class OleDbHelper
     public static bool HasColumn(string tableName, string columnName, OleDbConnection connection)
     {
         using var schema = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, [null, null, tableName, columnName])
-            ?? throw new OleDbUnexpectedException(connection.Database, nameof(HasColumn),
-                @"E:\R\R-DEV-0009\SYSARO.HzzoAgent\SYSARO.HzzoAgentLib\OleDbHelper.cs", 113);
+            ?? throw new OleDbUnexpectedException(connection.Database);
 
         return 1 == schema.Rows.Count;
     }

@@ -83,25 +83,25 @@ public static void LoadSettings<T>(string? settingsName, Action<T>? validateFn, 
     {
         public override JsonTypeInfo GetTypeInfo(Type type, JsonSerializerOptions options)
         {
-            var jtoi = base.GetTypeInfo(type, options);
+            var typeInfo = base.GetTypeInfo(type, options);
 
-            if (jtoi.Kind != JsonTypeInfoKind.Object)
+            if (typeInfo.Kind != JsonTypeInfoKind.Object)
             {
-                return jtoi;
+                return typeInfo;
             }
 
             // Walks backwards so that RemoveAt does not shift the indexes still to be visited.
-            for (int i = jtoi.Properties.Count - 1; i >= 0; --i)
+            for (int i = typeInfo.Properties.Count - 1; i >= 0; --i)
             {
-                var propertyInfo = jtoi.Properties[i];
+                var propertyInfo = typeInfo.Properties[i];
                 if (propertyInfo.AttributeProvider is MemberInfo memberInfo
                     && 0 < memberInfo.GetCustomAttributes(typeof(JsonIgnoreAttribute), true).Length)
                 {
-                    jtoi.Properties.RemoveAt(i);
+                    typeInfo.Properties.RemoveAt(i);
                 }
             }
 
-            return jtoi;
+            return typeInfo;
         }
     }
 }

@@ -80,7 +80,7 @@ namespace SYSARO.HzzoInvAgent
 
             using IInvoiceCounter? invoiceCounter = this.m_sources.Admin.SellerProfile.InvoiceSequencingMode switch
             {
-                Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GettBranchInvoiceCounter(),
+                Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GetBranchInvoiceCounter(),
                 Data.InvoiceSequencingModes.ByTerminal => agent.GetTerminalInvoiceCounter(),
                 _ => throw new UnexpectedException(nameof(MakeInvoicesForRecapsAsync)),
             };
@@ -172,7 +172,7 @@ namespace SYSARO.HzzoInvAgent
 
             using IInvoiceCounter? invoiceCounter = this.m_sources.Admin.SellerProfile.InvoiceSequencingMode switch
             {
-                Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GettBranchInvoiceCounter(),
+                Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GetBranchInvoiceCounter(),
                 Data.InvoiceSequencingModes.ByTerminal => agent.GetTerminalInvoiceCounter(),
                 _ => throw new UnexpectedException(nameof(MakeInvoicesForCapitsAsync)),
             };

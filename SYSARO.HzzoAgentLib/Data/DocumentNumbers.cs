@@ -64,8 +64,7 @@ public readonly struct DocumentNumber
 	/// </summary>
 	public string ToString ( char separator )
 	{
-		string result = Number + separator + Device.UnitCode + separator + Device.Terminal.ToString();
-		return result;
+		return Number + separator + Device.UnitCode + separator + Device.Terminal.ToString();
 	}
 
 	
