@@ -104,9 +104,7 @@ namespace SYSARO.HzzoInvAgent
 			{
 				ExportUbl(invoice.DocumentNumber.ToString('-'), m_factory, eInvoice, m_ublDir);
 			}
-			var resp = await m_client.SendEInvoiceAsync(eInvoice);
-
-			return ThrowIfFailed(resp);
+			return ThrowIfFailed(await m_client.SendEInvoiceAsync(eInvoice));
 		}
 
 		private string ThrowIfFailed(OutStringResponse response)
@@ -180,7 +178,7 @@ namespace SYSARO.HzzoInvAgent
 		/// </summary>
 		private EInvoiceObject Produce(Invoice invoice)
 		{
-			var ret = new EInvoiceObject()
+			return new EInvoiceObject()
 			{
 				Id = invoice.InvoiceNumber,
 				IssueDateTime = invoice.InvoiceIssueDateTime,
@@ -236,7 +234,7 @@ namespace SYSARO.HzzoInvAgent
 						Id = invoice.InvoiceLineId,
 						Quantity = (double)invoice.InvoicedQuantity,
 						UnitCode = invoice.InvoicedQuantityUnitCode,
-						NetoAmount = (double)invoice.InvocedLineNetAmount,
+						NetoAmount = (double)invoice.InvoicedLineNetAmount,
 						UnitPrice = new()
 						{
 							PriceAmount = (double)invoice.ItemNetPrice,
@@ -254,8 +252,6 @@ namespace SYSARO.HzzoInvAgent
 					},
 				},
 			};
-
-			return ret;
 		}
 
 		private static void ExportUbl(string fileBaseName, EInvoiceClientFactory factory, EInvoiceObject invoice, System.IO.DirectoryInfo dirInfo)
@@ -330,7 +326,7 @@ namespace SYSARO.HzzoInvAgent
 		public readonly string InvoiceLineId = "1";
 		public readonly decimal InvoicedQuantity = 1;
 		public readonly string InvoicedQuantityUnitCode = "H87";
-		public readonly decimal InvocedLineNetAmount;
+		public readonly decimal InvoicedLineNetAmount;
 		public readonly decimal ItemNetPrice;
 		public readonly decimal ItemPriceBaseQuantity = 1;
 		public readonly string ItemPriceBaseQuantityUnitCode = "H87";
@@ -360,7 +356,7 @@ namespace SYSARO.HzzoInvAgent
 			InvoiceNotes = new List<string>();
 			{
 				// NOTE: šifra poslovnog procesa
-				(BusinessProcessType, BuyerProcessProfile) = ParseBT32(record);
+				(BusinessProcessType, BuyerProcessProfile) = ParseBT23(record);
 			}
 			FisOperatorMoniker = fisOperator.Handle;
 			FisOperatorOib = fisOperator.Oib;
@@ -379,8 +375,8 @@ namespace SYSARO.HzzoInvAgent
 			RemittanceInformation = "HR00 " + record.InvoiceNumber.ToString('-');
 			PaymentAccountIdentifier = orgUnit.PaymentAccountId;
 			VatExemptionReason = seller.VatExemptionReason;
-			InvocedLineNetAmount = record.InvoiceRecap.Amount;
-			ItemNetPrice = InvocedLineNetAmount;
+			InvoicedLineNetAmount = record.InvoiceRecap.Amount;
+			ItemNetPrice = InvoicedLineNetAmount;
 			ItemName = settings.ItemName;
 			ItemClassificationId = settings.ItemClassificationId;
 		}
@@ -389,7 +385,7 @@ namespace SYSARO.HzzoInvAgent
 		/// BT23 must start with "P99:". The text after the prefix becomes the buyer's process
 		/// profile, e.g. "P99:ABC" gives "ABC"; any other prefix throws.
 		/// </summary>
-		private (BusinessProcessTypes Type, string Profile) ParseBT32(InvoiceRecord invoice)
+		private (BusinessProcessTypes Type, string Profile) ParseBT23(InvoiceRecord invoice)
 		{
 			if (!invoice.InvoiceRecap.BT23.StartsWith("P99:"))
 			{

@@ -56,7 +56,7 @@ namespace SYSARO.HzzoInvAgent
                     break;
 
                 default:
-                    throw new UnexpectedException(nameof(RunAsync));
+                    throw new UnexpectedException();
             }
         }
 
@@ -73,16 +73,16 @@ namespace SYSARO.HzzoInvAgent
         {
             (var periodFrom, var periodTo) = this.SetOperationPeriod(out _, out _);
 
-            InvoiceSource agent = this.m_sources.GetInvoiceSource(
-                this.m_options.Schema ?? throw new UnexpectedException(nameof(MakeInvoicesForRecapsAsync)));
+            InvoiceSource source = this.m_sources.GetInvoiceSource(
+                this.m_options.Schema ?? throw new UnexpectedException());
 
             var creator = new Invoicing(this.m_sources.Admin, this.m_settings.Invoicing);
 
             using IInvoiceCounter? invoiceCounter = this.m_sources.Admin.SellerProfile.InvoiceSequencingMode switch
             {
                 Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GetBranchInvoiceCounter(),
-                Data.InvoiceSequencingModes.ByTerminal => agent.GetTerminalInvoiceCounter(),
-                _ => throw new UnexpectedException(nameof(MakeInvoicesForRecapsAsync)),
+                Data.InvoiceSequencingModes.ByTerminal => source.GetTerminalInvoiceCounter(),
+                _ => throw new UnexpectedException(),
             };
 
             Terminal.WriteLine("Izrađuju se računi prema prihvaćenim specifikacijama.");
@@ -99,7 +99,7 @@ namespace SYSARO.HzzoInvAgent
             {
                 // Skipped rows do not consume the limit: recaps already invoiced and recaps with
                 // conflicting duplicates (count > 0) are passed over.
-                foreach ((Data.SpecRecord spec, Data.RecapRecord recap, uint count) in agent.SelectRecapsForInvoicing(periodFrom, periodTo, this.m_options.DocNumber))
+                foreach ((Data.SpecRecord spec, Data.RecapRecord recap, uint count) in source.SelectRecapsForInvoicing(periodFrom, periodTo, this.m_options.DocNumber))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -113,9 +113,7 @@ namespace SYSARO.HzzoInvAgent
                             // when it reaches the limit+1-th candidate. With MaxDocCount 3, the
                             // 4th eligible recap sees 0 and breaks, and the counter wraps to 65535
                             // unused.
-                            ushort invoicesRemainingToLimitCurrent = invoicesRemainingToLimit--;
-
-                            if (invoicesRemainingToLimitCurrent == 0)
+                            if (invoicesRemainingToLimit-- == 0)
                             {
                                 break;
                             }
@@ -130,7 +128,7 @@ namespace SYSARO.HzzoInvAgent
                                     creator.ValidateForInvoicing(spec, recap);
                                 }
 
-                                var invoice = creator.CreateInvoiceRecord(invoiceCounter, agent, spec, recap, this.m_options.FisOperatorHandle);
+                                var invoice = creator.CreateInvoiceRecord(invoiceCounter, source, spec, recap, this.m_options.FisOperatorHandle);
 
                                 Terminal.WriteLine(" Izrađen rbr. " + invoice.InvoiceNumber.ToString(invoice.InvoiceNumberPartSeparator) + ".");
                             }
@@ -165,16 +163,16 @@ namespace SYSARO.HzzoInvAgent
         {
             (var periodFrom, var periodTo) = SetOperationPeriod(out var month, out var year);
 
-            InvoiceSource agent = this.m_sources.GetInvoiceSource(
-                this.m_options.Schema ?? throw new UnexpectedException(nameof(MakeInvoicesForCapitsAsync)));
+            InvoiceSource source = this.m_sources.GetInvoiceSource(
+                this.m_options.Schema ?? throw new UnexpectedException());
 
             var creator = new Invoicing(this.m_sources.Admin, this.m_settings.Invoicing);
 
             using IInvoiceCounter? invoiceCounter = this.m_sources.Admin.SellerProfile.InvoiceSequencingMode switch
             {
                 Data.InvoiceSequencingModes.ByOrgUnit => this.m_sources.Admin.GetBranchInvoiceCounter(),
-                Data.InvoiceSequencingModes.ByTerminal => agent.GetTerminalInvoiceCounter(),
-                _ => throw new UnexpectedException(nameof(MakeInvoicesForCapitsAsync)),
+                Data.InvoiceSequencingModes.ByTerminal => source.GetTerminalInvoiceCounter(),
+                _ => throw new UnexpectedException(),
             };
 
             Terminal.WriteLine("Izrađuju se računi prema obračunatim glavarinama.");
@@ -187,7 +185,7 @@ namespace SYSARO.HzzoInvAgent
 
             try
             {
-                foreach ((Data.CapitRecord capit, uint count) in agent.SelectCapitsForInvoicing(periodFrom, periodTo, month, year))
+                foreach ((Data.CapitRecord capit, uint count) in source.SelectCapitsForInvoicing(periodFrom, periodTo, month, year))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -195,9 +193,7 @@ namespace SYSARO.HzzoInvAgent
                     // a warning.
                     if (!capit.IsInvoiceCreated && count == 0u)
                     {
-                        ushort invoicesRemainingToLimitCurrent = invoicesRemainingToLimit--;
-
-                        if (invoicesRemainingToLimitCurrent == 0)
+                        if (invoicesRemainingToLimit-- == 0)
                         {
                             break;
                         }
@@ -207,7 +203,7 @@ namespace SYSARO.HzzoInvAgent
 
                         try
                         {
-                            var invoice = creator.CreateInvoiceRecord(invoiceCounter, agent, capit, this.m_options.FisOperatorHandle);
+                            var invoice = creator.CreateInvoiceRecord(invoiceCounter, source, capit, this.m_options.FisOperatorHandle);
 
                             Terminal.WriteLine(" Izrađen rbr. " + invoice.InvoiceNumber.ToString(invoice.InvoiceNumberPartSeparator) + ".");
                         }
@@ -235,8 +231,8 @@ namespace SYSARO.HzzoInvAgent
         {
             (var periodFrom, var periodTo) = SetOperationPeriod(out _, out _);
 
-            InvoiceSource agent = this.m_sources.GetInvoiceSource(
-                this.m_options.Schema ?? throw new UnexpectedException(nameof(SendInvoicesAsync)));
+            InvoiceSource source = this.m_sources.GetInvoiceSource(
+                this.m_options.Schema ?? throw new UnexpectedException());
 
             Data.DocumentNumber invoiceNumber = Data.DocumentNumber.Nil;
 
@@ -259,13 +255,11 @@ namespace SYSARO.HzzoInvAgent
 
             try
             {
-                foreach (Data.InvoiceRecord record in agent.SelectInvoicesForSending(periodFrom, periodTo, invoiceNumber))
+                foreach (Data.InvoiceRecord record in source.SelectInvoicesForSending(periodFrom, periodTo, invoiceNumber))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    ushort invoicesRemainingToLimitCurrent = invoicesRemainingToLimit--;
-
-                    if (invoicesRemainingToLimitCurrent == 0)
+                    if (invoicesRemainingToLimit-- == 0)
                     {
                         break;
                     }
@@ -279,12 +273,12 @@ namespace SYSARO.HzzoInvAgent
                         Data.BuyerProfile buyerProfile = this.m_sources.Admin.GetWellKnownPayerProfile(record.PayerCode, this.m_settings.Invoicing.SellerContact);
                         // Only the HZZO payer gets the BT-13 reference: "ZZ" plus the office code
                         // padded to three digits. Office 7 gives "ZZ007".
-                        string? referenceBT13_HZZO = buyerProfile.PayerCode == Data.PayerCode.HealthInsuranceFund ? $"ZZ{agent.OrgUnitProfile.HzzoOfficeCode:D3}" : null;
+                        string? referenceBT13_HZZO = buyerProfile.PayerCode == Data.PayerCode.HealthInsuranceFund ? $"ZZ{source.OrgUnitProfile.HzzoOfficeCode:D3}" : null;
 
-                        var invoice = new Invoice(record, this.m_sources.Admin.SellerProfile, agent.OrgUnitProfile, buyerProfile, referenceBT13_HZZO, fisOperator, this.m_settings.Invoicing);
+                        var invoice = new Invoice(record, this.m_sources.Admin.SellerProfile, source.OrgUnitProfile, buyerProfile, referenceBT13_HZZO, fisOperator, this.m_settings.Invoicing);
 
                         // Preset status before actual sending to cover re-sending after restart
-                        agent.UpdateInvoiceSendingStatus(record, DateTime.Now, null);
+                        source.UpdateInvoiceSendingStatus(record, DateTime.Now, null);
 
                         // Actual sending is made by cient, which is communicating with invoice broker side
                         string id = await client.SendAsync(invoice, cancellationToken);
@@ -292,7 +286,7 @@ namespace SYSARO.HzzoInvAgent
                         // id set to record to accomplish communication
                         try
                         {
-                            agent.UpdateInvoiceSendingStatus(record, DateTime.Now, id);
+                            source.UpdateInvoiceSendingStatus(record, DateTime.Now, id);
                         }
                         catch
                         {
@@ -361,14 +355,14 @@ namespace SYSARO.HzzoInvAgent
                         break;
 
                     default:
-                        throw new UnexpectedException(nameof(SetOperationPeriod));
+                        throw new UnexpectedException();
                 }
             }
             else if (this.m_options.DateFrom != null && this.m_options.DateTo != null)
             {
                 if (this.m_options.DateTo.Value < this.m_options.DateFrom.Value)
                 {
-                    throw new UnexpectedException(nameof(SetOperationPeriod));
+                    throw new UnexpectedException();
                 }
 
                 periodFrom = this.m_options.DateFrom.Value;
@@ -378,7 +372,7 @@ namespace SYSARO.HzzoInvAgent
             }
             else
             {
-                throw new UnexpectedException(nameof(SetOperationPeriod));
+                throw new UnexpectedException();
             }
 
             return (periodFrom, periodTo);
@@ -397,21 +391,21 @@ namespace SYSARO.HzzoInvAgent
                 {
                     RunEnviron.Production => new InvClient(this.m_options, this.m_sources.Admin.SellerProfile, this.m_settings.InvClient.FinaProdB2B, this.m_settings.InvClient.AdriasoftClient, sellerContact),
                     RunEnviron.Test => new InvClient(this.m_options, this.m_sources.Admin.SellerProfile, this.m_settings.InvClient.FinaPrez, this.m_settings.InvClient.AdriasoftClient, sellerContact),
-                    _ => throw new UnexpectedException(nameof(SelectBroker)),
+                    _ => throw new UnexpectedException(),
                 },
                 InvAgentSettings.InvClientSettings.Brokers.FinaB2G => this.m_options.RunEnviron switch
                 {
                     RunEnviron.Production => new InvClient(this.m_options, this.m_sources.Admin.SellerProfile, this.m_settings.InvClient.FinaProdB2G, this.m_settings.InvClient.AdriasoftClient, sellerContact),
                     RunEnviron.Test => new InvClient(this.m_options, this.m_sources.Admin.SellerProfile, this.m_settings.InvClient.FinaPrez, this.m_settings.InvClient.AdriasoftClient, sellerContact),
-                    _ => throw new UnexpectedException(nameof(SelectBroker)),
+                    _ => throw new UnexpectedException(),
                 },
                 InvAgentSettings.InvClientSettings.Brokers.Mer => this.m_options.RunEnviron switch
                 {
                     RunEnviron.Production => new InvClient(this.m_options, this.m_sources.Admin.SellerProfile, this.m_settings.InvClient.MerProd, this.m_settings.InvClient.AdriasoftClient, sellerContact),
                     RunEnviron.Test => new InvClient(this.m_options, this.m_sources.Admin.SellerProfile, this.m_settings.InvClient.MerPrez, this.m_settings.InvClient.AdriasoftClient, sellerContact),
-                    _ => throw new UnexpectedException(nameof(SelectBroker)),
+                    _ => throw new UnexpectedException(),
                 },
-                _ => throw new UnexpectedException(nameof(SelectBroker)),
+                _ => throw new UnexpectedException(),
             };
         }
     }

@@ -48,8 +48,8 @@ namespace SYSARO.HzzoInvAgent
 	}
 	internal class InvalidDocumentNumber : InvoicingException
 	{
-		public InvalidDocumentNumber(string specNumber) :
-			base($"Neispravno formiran broj dokumenta {specNumber}.")
+		public InvalidDocumentNumber(string documentNumber) :
+			base($"Neispravno formiran broj dokumenta {documentNumber}.")
 		{ }
 	}
 	internal class UnexpectedBusinessProcessTypeException : InvoicingException
