@@ -40,14 +40,14 @@ internal class FileCopy
         string folder = Path.GetDirectoryName(filePath) ?? throw new UnexpectedException();
         string file = Path.GetFileNameWithoutExtension(filePath);
         string extension = Path.GetExtension(filePath);
-        string inter = string.IsNullOrWhiteSpace(token) ? "" : "." + token;
+        string tokenPart = string.IsNullOrWhiteSpace(token) ? "" : "." + token;
         // Copy and backup names share one second-resolution timestamp, e.g. "pzz.db" with token
         // "HzzoSchema" at 14:05:09 on 3 May gives "pzz.HzzoSchema.20xx0503-140509.db" and
         // "pzz.HzzoSchema.20xx0503-140509.bak.db". Two copies in the same second collide, and
         // File.Copy then throws because overwrite is not allowed.
-        string timestamp = $"{file}{inter}.{DateTime.Now:yyyyMMdd-HHmmss}";
-        string tempFile = timestamp + extension;
-        string backupFile = timestamp + ".bak" + extension;
+        string stampedName = $"{file}{tokenPart}.{DateTime.Now:yyyyMMdd-HHmmss}";
+        string tempFile = stampedName + extension;
+        string backupFile = stampedName + ".bak" + extension;
         OriginalFilePath = filePath;
         CopyFilePath = Path.Combine(folder, tempFile);
         OriginalBackupFilePath = Path.Combine(folder, backupFile);

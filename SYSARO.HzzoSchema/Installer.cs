@@ -16,27 +16,27 @@ namespace SYSARO.HzzoSchema;
 /// </summary>
 internal sealed class Installer
 {
-    private ProgramArgs ab;
-    private readonly List<(DataSourceBase.SchemaBase b, Schemas.Schema s, bool excluded)> m_schemas;
+    private ProgramArgs m_args;
+    private readonly List<(DataSourceBase.SchemaBase source, Schemas.Schema install, bool excluded)> m_schemas;
 
     public Installer(ProgramArgs args, InstallerSettings settings)
     {
-        ab = args;
+        m_args = args;
         // The admin schema is excluded whenever any --schema is given; each invoice schema is
         // excluded only when a different schema is chosen, so with no --schema all four are
         // processed.
         m_schemas =
         [
-            ( new AdminSource.Schema(), new Schemas.Admin(settings.KnownPayers), ab.Schema.HasValue ),
-            ( new InvoiceSource.PzzSchema(), new Schemas.PzzSchema(), (ab.Schema ?? Schema.Pzz) != Schema.Pzz ),
-            ( new InvoiceSource.ZzrSchema(), new Schemas.ZzrSchema(), (ab.Schema ?? Schema.Zzr) != Schema.Zzr ),
-            ( new InvoiceSource.SkzSchema(), new Schemas.SkzSchema(), (ab.Schema ?? Schema.Skz) != Schema.Skz )
+            ( new AdminSource.Schema(), new Schemas.Admin(settings.KnownPayers), m_args.Schema.HasValue ),
+            ( new InvoiceSource.PzzSchema(), new Schemas.PzzSchema(), (m_args.Schema ?? Schema.Pzz) != Schema.Pzz ),
+            ( new InvoiceSource.ZzrSchema(), new Schemas.ZzrSchema(), (m_args.Schema ?? Schema.Zzr) != Schema.Zzr ),
+            ( new InvoiceSource.SkzSchema(), new Schemas.SkzSchema(), (m_args.Schema ?? Schema.Skz) != Schema.Skz )
         ];
     }
 
     public async Task RunAsync(CancellationToken cancellationToken)
     {
-       if(ab.ShowInfo)
+       if(m_args.ShowInfo)
             await ShowInfoAsync(cancellationToken);
         else
             await InstallSchemasAsync(cancellationToken);
@@ -44,7 +44,7 @@ internal sealed class Installer
 
     private async Task ShowInfoAsync(CancellationToken cancellation)
     {
-        using var allSources = new InvoiceSources(new InvoiceSourceConfig(true, true, true, ab.HeraVerKey));
+        using var allSources = new InvoiceSources(new InvoiceSourceConfig(true, true, true, m_args.HeraVerKey));
         Terminal.WriteLine($"=== Shema {allSources.Admin.SchemaName} ===");
         ReportSeller(allSources.Admin.SellerProfile);
         foreach(var source in allSources.All())
@@ -57,17 +57,16 @@ internal sealed class Installer
 
     private async Task InstallSchemasAsync(CancellationToken cancellation)
     {
-        var settings = new HeraSettings(ab.HeraVerKey);
-        if (!ab.DontValidateSchemas)
+        var settings = new HeraSettings(m_args.HeraVerKey);
+        if (!m_args.DontValidateSchemas)
         {
             // Every included schema is validated and reported, even after one fails, so that all
             // missing elements are listed in one run.
             bool schemaOK = true;
             foreach (var s in m_schemas)
             {
-                var schema = s.b;
                 if (s.excluded) continue;
-                using var source = new DataSource(settings, schema, true);
+                using var source = new DataSource(settings, s.source, true);
                 schemaOK = ValidateShemaAndReport(source) && schemaOK;
             }
             if (!schemaOK)
@@ -79,20 +78,18 @@ internal sealed class Installer
 
         // Listing statements changes no files, so it counts as already confirmed and the prompt is
         // skipped.
-        var commitChanges = ab.ListDDLs ? Terminal.YesNo.Yes :
-            ab.CommitChanges ? Terminal.YesNo.Yes : Terminal.YesNo.Unknown;
+        var commitChanges = m_args.ListDDLs ? Terminal.YesNo.Yes :
+            m_args.CommitChanges ? Terminal.YesNo.Yes : Terminal.YesNo.Unknown;
         List<FileCopy> modifiedFiles = new();
         try
         {
-            foreach (var s in m_schemas)
+            foreach (var (schemaBase, schema, excluded) in m_schemas)
             {
-                DataSourceBase.SchemaBase schemaBase = s.b;
-                Schemas.Schema schema = s.s;
-                if (s.excluded) continue;
+                if (excluded) continue;
                 Terminal.WriteLine("Izrađuje se kopija baze " + schemaBase.SchemaName + ".");
                 // In list mode the original file is opened read-only and no working copy is
                 // created.
-                FileCopy file = ab.ListDDLs ?
+                FileCopy file = m_args.ListDDLs ?
                     new FileCopy(settings.GetDatabasePath(schemaBase.SchemaName)) :
                     new FileCopy("HzzoSchema", settings.GetDatabasePath(schemaBase.SchemaName));
                 using (var source = file.ReadOnly ?
@@ -106,13 +103,13 @@ internal sealed class Installer
                     foreach (string ddl in schema.InstallScript)
                     {
                         Terminal.WriteLine("  => " + ddl);
-                        if (!ab.ListDDLs)
+                        if (!m_args.ListDDLs)
                         {
                             try
                             {
                                 source.ExecuteDDL(ddl);
                             }
-                            catch (Exception ex) when (ErrorHandling.Continue == ab.ErrorHandling)
+                            catch (Exception ex) when (ErrorHandling.Continue == m_args.ErrorHandling)
                             {
                                 Terminal.ReportError("  !! ", ex);
                             }
